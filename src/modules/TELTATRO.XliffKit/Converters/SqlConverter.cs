@@ -1,0 +1,74 @@
+namespace TELTATRO.XliffKit
+{
+    using System.Collections.Generic;
+    using System.Data.SqlClient;
+    using System.Text.RegularExpressions;
+    using System.Xml;
+    using B3.AppKit;
+    using B3.CoreKit;
+    using B3.TextUtilitiesKit;
+    using B3.XmlKit;
+
+    public class SqlConverter : Converter
+    {
+        // Constructors
+        public SqlConverter(IUrl url, string sourceLanguage, XmlDocument filter)
+            : base(url, sourceLanguage, filter)
+        {
+            this.Original = url;
+            this.Skeleton = this.Original.AddExtension("skl");
+        }
+
+        // Methods
+        protected override string GetReplacementString(XliffFile xlf, TranslationUnit unit, bool scrambleIfTrial)
+        {
+            string replacingString = base.GetReplacementString(xlf, unit, scrambleIfTrial);
+            // Single quote (apostrophe) is an SQL special character. Apostrophes in a string should be escaped by repeating them.
+            // Reference: http://msdn.microsoft.com/en-us/library/ms378315.aspx
+            replacingString = replacingString.Replace("'", "''");
+            return XmlNodeCreator.FromXmlText(replacingString);
+        }
+
+        protected override IEnumerable<KeyValuePair<string, ITokenizedString>> GetSkeletonStrings()
+        {
+            IList<KeyValuePair<string, ITokenizedString>> results = new List<KeyValuePair<string, ITokenizedString>>();
+            // Convert everything to a string.
+            var original_string = B3.CoreKit.FileSystem.Shared.ReadStringFromDisk(this.Original);
+            //Section of the regex: (?<!')['](?!')(.+?)(?<!') Finds single quote chars that have a single quote before or after, skips those found, and also skips single quotes in strings.
+            var regex = new Regex(@"(?<!')['](?!')(.+?)(?<!')['](?!')", RegexOptions.Compiled | RegexOptions.Singleline);
+
+            // Replace the entire skeleton.
+            var new_skeleton = regex.Replace(
+                original_string,
+                m =>
+                {
+                    // Not enough matches.
+                    if (m.Groups.Count < 2)
+                    {
+                        return m.Value;
+                    }
+
+                    // Trim the string and skip it if it's empty or whitespace.
+                    string t_string = m.Groups[1].Value.Trim();
+                    if (string.IsNullOrEmpty(t_string))
+                    {
+                        return m.Value;
+                    }
+
+                    // Get an XLIFF ID.
+                    var id = TranslationUnit.StringFromID(results.Count + 1);
+
+                    // Put this string into the list of results.
+                    results.Add(new KeyValuePair<string, ITokenizedString>("string", new TokenizedString(XmlNodeCreator.ToXmlText(t_string.Replace("''", "'")))));
+
+                    // Replace t_string with its ID.
+                    return m.Value.Replace(t_string, id);
+                });
+
+            // Write the skeleton to disk.
+            B3.CoreKit.FileSystem.Shared.WriteToDisk(new_skeleton, this.Skeleton, System.Text.Encoding.UTF8);
+
+            return results;
+        }
+    }
+}

@@ -7,6 +7,8 @@ using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
 using TELTATRO.TextUtilitiesKit;
 using TELTATRO.XmlKit;
+using TELTATRO.MoviePlayerKit;
+using System.Drawing;
 
 namespace TELTATRO.XliffKit
 {
@@ -321,6 +323,32 @@ namespace TELTATRO.XliffKit
 
                 SaveCaptureBitmap(restoredFile);
                 return restoredFile;
+            }
+        }
+
+        private static void SaveCaptureBitmap (IUrl propsFile)
+        {
+            XmlDocument propsDocument = new XmlDocument();
+            XmlDocumentWrapper.Load (propsDocument, propsFile);
+
+            XmlNode overlayNode = XmlNodeWrapper.AquireChild (propsDocument.DocumentElement, "ImageOverlay");
+            XmlNode imageNode = XmlNodeWrapper.AquireChild (overlayNode, "OriginalImage");
+
+            using (ImageShape imageShape = new ImageShape (imageNode))
+            {
+                imageShape.IsBackground = true;
+                imageShape.Init();
+                using (BitmapPainter painter = new BitmapPainter(null, null, null, imageShape))
+                {
+                    using (Bitmap bitmap = painter.CreateBitmap ()) {
+
+                        try {
+                            imageShape.SaveBitmap(bitmap, propsFile.RemoveExtension(), null);
+                        } catch (Exception) {
+                            // ignore for bitmaps with zero width or height
+                        }
+                    }
+                }
             }
         }
 

@@ -30,7 +30,7 @@ namespace TELTATRO.XliffKit
     private bool mIsDocToHelpFile;
     private List<string> mD2hLinksText;
 
-    public static readonly string kIDFormatString = "";
+    public static readonly string kIDFormatString = "\u783B\u05E7\u0E22\u0E14{0}\u0E15\u0E27\u878D";
 
     #endregion
     #region Public methods
@@ -367,6 +367,11 @@ namespace TELTATRO.XliffKit
           xliffUrl = xliffUrl.ToFolder().AddFile(xliffUrl.RemoveExtension().GetLanguageUrl(targetLanguage).AddExtension(Extension).Name);
       }
       return xliffUrl;
+    }
+
+    public static XliffFile GetXliff(IUrl url)
+    {
+      return GetXliff(url, null);
     }
 
     public static XliffFile GetXliff(IUrl url, string targetLanguage)

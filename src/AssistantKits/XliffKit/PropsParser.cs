@@ -102,31 +102,6 @@ namespace TELTATRO.XliffKit
 		}
 
 		//---------------------------------------------------------------------
-		private static void SaveCaptureBitmap (IUrl propsFile)
-		{
-            XmlDocument propsDocument = new XmlDocument();
-			XmlDocumentWrapper.Load (propsDocument, propsFile);
-
-			XmlNode overlayNode = XmlNodeWrapper.AquireChild (propsDocument.DocumentElement, "ImageOverlay");
-			XmlNode imageNode = XmlNodeWrapper.AquireChild (overlayNode, "OriginalImage");
-
-            using (ImageShape imageShape = new ImageShape (imageNode))
-			{
-				imageShape.IsBackground = true;
-                imageShape.Init();
-                using (BitmapPainter painter = new BitmapPainter(null, null, null, imageShape))
-				{
-					using (Bitmap bitmap = painter.CreateBitmap ()) {
-
-						try {
-                            imageShape.SaveBitmap(bitmap, propsFile.RemoveExtension(), null);
-						} catch (Exception) {
-							// ignore for bitmaps with zero width or height
-						}
-					}
-				}
-			}
-		}
 
 		//---------------------------------------------------------------------
 		protected override Regex GetIdFinder()

@@ -57,7 +57,11 @@ namespace TELTATRO.XliffKit
         Loading,
         ContextMatch,
         Repetition,
-        MachineTranslated
+        MachineTranslated,
+        Unprocessed = Untranslated,
+        UnTranslated = Untranslated,
+        New = Untranslated,
+        Translated = Accepted
     }
 
     public enum SegmentType

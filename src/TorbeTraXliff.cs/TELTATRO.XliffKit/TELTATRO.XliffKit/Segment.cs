@@ -305,6 +305,8 @@ namespace TELTATRO.XliffKit
 			
         }
 
+        public Segment(int id, ITokenizedString content) : this(id, content, null) { }
+
         public Segment(XmlElement seg, string datatype)
         {
             

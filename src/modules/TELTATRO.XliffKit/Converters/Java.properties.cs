@@ -6,11 +6,11 @@ namespace TELTATRO.XliffKit
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Xml;
-    using B3.AppKit;
-    using B3.CoreKit;
-    using B3.CoreKit.FileSystem;
-    using B3.TextUtilitiesKit;
-    using B3.XmlKit;
+    using TELTATRO.AppKit;
+    using TELTATRO.CoreKit;
+    using static TELTATRO.CoreKit.FileSystem;
+    using TELTATRO.TextUtilitiesKit;
+    using TELTATRO.XmlKit;
 
     public class JavaPropertiesConverter : Converter
     {

@@ -4,10 +4,10 @@ namespace TELTATRO.XliffKit
     using System.Data.SqlClient;
     using System.Text.RegularExpressions;
     using System.Xml;
-    using B3.AppKit;
-    using B3.CoreKit;
-    using B3.TextUtilitiesKit;
-    using B3.XmlKit;
+    using TELTATRO.AppKit;
+    using TELTATRO.CoreKit;
+    using TELTATRO.TextUtilitiesKit;
+    using TELTATRO.XmlKit;
 
     public class SqlConverter : Converter
     {
@@ -33,7 +33,7 @@ namespace TELTATRO.XliffKit
         {
             IList<KeyValuePair<string, ITokenizedString>> results = new List<KeyValuePair<string, ITokenizedString>>();
             // Convert everything to a string.
-            var original_string = B3.CoreKit.FileSystem.Shared.ReadStringFromDisk(this.Original);
+            var original_string = TELTATRO.CoreKit.FileSystem.Shared.ReadStringFromDisk(this.Original);
             //Section of the regex: (?<!')['](?!')(.+?)(?<!') Finds single quote chars that have a single quote before or after, skips those found, and also skips single quotes in strings.
             var regex = new Regex(@"(?<!')['](?!')(.+?)(?<!')['](?!')", RegexOptions.Compiled | RegexOptions.Singleline);
 
@@ -66,7 +66,7 @@ namespace TELTATRO.XliffKit
                 });
 
             // Write the skeleton to disk.
-            B3.CoreKit.FileSystem.Shared.WriteToDisk(new_skeleton, this.Skeleton, System.Text.Encoding.UTF8);
+            TELTATRO.CoreKit.FileSystem.Shared.WriteToDisk(new_skeleton, this.Skeleton, System.Text.Encoding.UTF8);
 
             return results;
         }

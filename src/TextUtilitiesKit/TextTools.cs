@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using TELTATRO.AppKit;
+
+namespace TELTATRO.TextUtilitiesKit
+{
+    /// <summary>
+    /// Splits text into sentences: after . ! ? (and the full-width 。！？) with what closes them, where whitespace
+    /// follows and the next word does not start in lower case. Each sentence keeps the whitespace that follows it.
+    /// </summary>
+    public class SegmentSplitter
+    {
+        private static readonly Dictionary<string, SegmentSplitter> smShared = new Dictionary<string, SegmentSplitter>();
+        private static readonly Regex smSentenceEnd = new Regex("(?<=[.!?\u2026][\"'\u2019\u201D)\\]]*)\\s+(?=[^\\s])|(?<=[\u3002\uFF01\uFF1F])", RegexOptions.Compiled);
+        private readonly CultureInfo mCulture;
+
+        private SegmentSplitter(CultureInfo culture)
+        {
+            mCulture = culture;
+        }
+
+        public static SegmentSplitter GetShared(string language)
+        {
+            string key = language ?? String.Empty;
+            lock (smShared)
+            {
+                SegmentSplitter splitter;
+                if (!smShared.TryGetValue(key, out splitter))
+                {
+                    CultureInfo culture;
+                    try { culture = CultureInfo.GetCultureInfo(key.Replace('_', '-')); }
+                    catch (CultureNotFoundException) { culture = CultureInfo.InvariantCulture; }
+                    smShared[key] = splitter = new SegmentSplitter(culture);
+                }
+                return splitter;
+            }
+        }
+
+        public IEnumerable<ITokenizedString> Split(ITokenizedString input)
+        {
+            string text = input.ComparisonString;
+            int start = 0;
+            foreach (Match m in smSentenceEnd.Matches(text))
+            {
+                int next = m.Index + m.Length;
+                if (next >= text.Length)
+                    break;
+                char first = TagHelpers.StripTokenMarkers(text.Substring(next)).FirstOrDefault();
+                if (Char.IsLower(first) || next <= start)
+                    continue;
+                yield return input.Substring(start, next - start);
+                start = next;
+            }
+            yield return input.Substring(start);
+        }
+    }
+
+    /// <summary>
+    /// RTF text: escaping for RTF, and the tagged string of an RTF text.
+    /// </summary>
+    public static class RtfTokenizer
+    {
+        private static readonly Regex smRtfToken = new Regex(@"\\'(?<hex>[0-9a-fA-F]{2})|\\u(?<code>-?\d+)\??|\\(?<symbol>[\\{}])|\\[a-zA-Z]+-?\d* ?|\\[^a-zA-Z]|[{}]|\r?\n", RegexOptions.Compiled);
+
+        /// <summary>Escapes text for RTF: \ { } and characters outside ASCII (as \uN?).</summary>
+        public static string Escape(string text)
+        {
+            if (text == null)
+                return null;
+            StringBuilder sb = new StringBuilder(text.Length);
+            foreach (char c in text)
+            {
+                if (c == '\\' || c == '{' || c == '}')
+                    sb.Append('\\').Append(c);
+                else if (c > 0x7F)
+                    sb.AppendFormat(CultureInfo.InvariantCulture, "\\u{0}?", (short)c);
+                else
+                    sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>RTF as a tagged string: control words, symbols and braces become tags; text and escaped characters stay text (XML text form).</summary>
+        internal static ITokenizedString Tokenize(string rtf)
+        {
+            rtf = rtf ?? String.Empty;
+            StringBuilder text = new StringBuilder();
+            List<ITagToken> tags = new List<ITagToken>();
+            Stack<int> open = new Stack<int>();
+            int position = 0;
+            foreach (Match m in smRtfToken.Matches(rtf))
+            {
+                text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(rtf.Substring(position, m.Index - position)));
+                position = m.Index + m.Length;
+                string character = m.Groups["hex"].Success ? Encoding.Default.GetString(new[] { Byte.Parse(m.Groups["hex"].Value, NumberStyles.HexNumber) })
+                    : m.Groups["code"].Success ? ((char)(ushort)Int16.Parse(m.Groups["code"].Value, CultureInfo.InvariantCulture)).ToString()
+                    : m.Groups["symbol"].Success ? m.Groups["symbol"].Value : null;
+                if (character != null)
+                {
+                    text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(character));
+                    continue;
+                }
+                TagType type = m.Value == "{" ? TagType.Start : m.Value == "}" ? TagType.End : TagType.Isolated;
+                int id = type == TagType.End && open.Count > 0 ? open.Pop() : tags.Count + 1;
+                if (type == TagType.Start)
+                    open.Push(id);
+                string name = m.Value.Trim().TrimStart('\\');
+                TagToken tag = new TagToken(text.Length, m.Value, null, Regex.Replace(name, @"-?\d+$", String.Empty), type, id);
+                tags.Add(tag);
+                text.Append(tag.Marker);
+            }
+            text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(rtf.Substring(position)));
+            return new TokenizedString(text.ToString(), tags);
+        }
+    }
+
+    /// <summary>
+    /// The edit distance of two strings (insertions, deletions and substitutions), computed along the diagonals
+    /// in the manner of Berghel and Roach: only as far from the main diagonal as the distance found so far needs.
+    /// </summary>
+    public class BerghelDistance
+    {
+        public static BerghelDistance Shared { get; } = new BerghelDistance();
+
+        public int Compute(string a, string b)
+        {
+            a = a ?? String.Empty;
+            b = b ?? String.Empty;
+            if (a.Length < b.Length)
+            {
+                string t = a; a = b; b = t;
+            }
+            // band grows until the distance found fits inside it
+            for (int band = 1; ; band *= 2)
+            {
+                int d = Banded(a, b, band);
+                if (d <= band || band >= a.Length)
+                    return d;
+            }
+        }
+
+        private static int Banded(string a, string b, int band)
+        {
+            int infinity = a.Length + b.Length + 1;
+            int[] previous = new int[b.Length + 1];
+            int[] current = new int[b.Length + 1];
+            for (int j = 0; j <= b.Length; j++)
+                previous[j] = j <= band ? j : infinity;
+            for (int i = 1; i <= a.Length; i++)
+            {
+                for (int j = 0; j <= b.Length; j++)
+                    current[j] = infinity;
+                if (i <= band)
+                    current[0] = i;
+                for (int j = Math.Max(1, i - band); j <= Math.Min(b.Length, i + band); j++)
+                {
+                    int cost = a[i - 1] == b[j - 1] ? 0 : 1;
+                    current[j] = Math.Min(Math.Min(previous[j] + 1, current[j - 1] + 1), previous[j - 1] + cost);
+                }
+                int[] swap = previous; previous = current; current = swap;
+            }
+            return previous[b.Length];
+        }
+    }
+}

@@ -43,7 +43,7 @@ namespace TELTATRO.CoreKit
         {
             if (url.StartsWith(kResourcesScheme, StringComparison.OrdinalIgnoreCase))
             {
-                string folder = Path.GetDirectoryName(typeof(Url).Assembly.Location);
+                string folder = Path.GetDirectoryName(new Uri(typeof(Url).Assembly.CodeBase).LocalPath);
                 url = Path.Combine(folder, "Resources", url.Substring(kResourcesScheme.Length));
             }
             else if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))

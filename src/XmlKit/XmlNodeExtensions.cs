@@ -174,7 +174,10 @@ namespace TELTATRO.XmlKit
 
         public static void Save(this XDocument doc, IUrl url)
         {
-            doc.Save(url.ToFileSystemPath(), SaveOptions.DisableFormatting);
+            using (XmlWriter writer = XmlWriter.Create(url.ToFileSystemPath(), new XmlWriterSettings { OmitXmlDeclaration = doc.Declaration == null, Encoding = new UTF8Encoding(false) }))
+            {
+                doc.Save(writer);
+            }
         }
     }
 

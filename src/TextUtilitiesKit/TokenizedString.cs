@@ -318,10 +318,11 @@ namespace TELTATRO.TextUtilitiesKit
             return Append(other, false);
         }
 
-        /// <summary>Appends other (after a space when withSpace) to this string, and returns it.</summary>
+        /// <summary>Appends other to this string, and returns it; withSpace puts a space between them where neither has one.</summary>
         public ITokenizedString Append(ITokenizedString other, bool withSpace)
         {
-            if (withSpace && mText.Length > 0)
+            string next = other.ComparisonString;
+            if (withSpace && mText.Length > 0 && !Char.IsWhiteSpace(mText[mText.Length - 1]) && !(next.Length > 0 && Char.IsWhiteSpace(next[0])))
                 mText += " ";
             int offset = mText.Length;
             foreach (ITagToken tag in other.Tags)
@@ -330,7 +331,7 @@ namespace TELTATRO.TextUtilitiesKit
                 copy.Location += offset;
                 mTags.Add(copy);
             }
-            mText += other.ComparisonString;
+            mText += next;
             return this;
         }
 

@@ -230,7 +230,7 @@ namespace TELTATRO.XliffKit
         var alternates = from a in compSegs
                          where a.segSim > threshold
                          orderby a.segSim descending
-                         select new AlternateTranslationUnit(current.Index.ToString(CultureInfo.InvariantCulture), a.old.Source.TokenizedString, a.old.Target.TokenizedString, a.segSim);
+                         select new AlternateTranslationUnit((current.Index + 1).ToString(CultureInfo.InvariantCulture), a.old.Source.TokenizedString, a.old.Target.TokenizedString, a.segSim);
 
         var altId = 0;
         foreach (var alt in alternates)

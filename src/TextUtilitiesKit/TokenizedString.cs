@@ -335,22 +335,31 @@ namespace TELTATRO.TextUtilitiesKit
             return this;
         }
 
-        /// <summary>The string without the whitespace and standalone tags that lead it.</summary>
+        /// <summary>Takes the whitespace and standalone tags that lead this string off it, and gives them.</summary>
         public ITokenizedString DetachEmptyTokenPrefix()
         {
             int start = 0;
             while (start < mText.Length && IsEmptyToken(start))
                 start++;
-            return Substring(start);
+            return Detach(0, start);
         }
 
-        /// <summary>The string without the whitespace and standalone tags that trail it.</summary>
+        /// <summary>Takes the whitespace and standalone tags that trail this string off it, and gives them.</summary>
         public ITokenizedString DetachEmptyTokenSuffix()
         {
             int end = mText.Length;
             while (end > 0 && IsEmptyToken(end - 1))
                 end--;
-            return Substring(0, end);
+            return Detach(end, mText.Length - end);
+        }
+
+        private ITokenizedString Detach(int start, int length)
+        {
+            ITokenizedString detached = Substring(start, length);
+            TokenizedString rest = (TokenizedString)(start == 0 ? Substring(length) : Substring(0, start));
+            mText = rest.mText;
+            mTags = rest.mTags;
+            return detached;
         }
 
         private bool IsEmptyToken(int index)

@@ -137,11 +137,14 @@ namespace TELTATRO.XmlKit
             attr.Value = value;
         }
 
-        /// <summary>Inserts the XML fragment after the node.</summary>
+        /// <summary>Inserts the XML fragment after the node, on a line of its own where the node stands on one.</summary>
         public static void InsertAfter(XmlNode node, string xml)
         {
             XmlDocumentFragment fragment = node.OwnerDocument.CreateDocumentFragment();
             fragment.InnerXml = xml;
+            XmlNode layout = node.PreviousSibling;
+            if (layout != null && String.IsNullOrWhiteSpace(layout.Value) && layout.Value.Contains("\n"))
+                fragment.PrependChild(node.OwnerDocument.CreateWhitespace(layout.Value));
             node.ParentNode.InsertAfter(fragment, node);
         }
 

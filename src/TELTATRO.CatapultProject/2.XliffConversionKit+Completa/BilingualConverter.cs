@@ -85,6 +85,8 @@ namespace TELTATRO.XliffKit
 						CurrentSegmentType = SegmentType.Target;
 					}
 					line = idFinder.Replace(line, m => {
+						int sourceAt = line.LastIndexOf(SourceTag, m.Index), targetAt = line.LastIndexOf(TargetTag, m.Index);
+						if (sourceAt >= 0 || targetAt >= 0) CurrentSegmentType = sourceAt > targetAt ? SegmentType.SegSource : SegmentType.Target;
 						var id = m.Groups["id"].Value;
 						if (string.IsNullOrEmpty(id)) {
 							throw new Exception("Invalid replacement string found in the skeleton file");

@@ -89,7 +89,7 @@ namespace TELTATRO.XliffKit
 
         protected override string TranslatedStatusStringForThisFileFormat
         {
-            get { return "Manual"; }
+            get { return "manual"; }
         }
         #endregion
 

@@ -10,7 +10,8 @@ namespace TELTATRO.TextUtilitiesKit
 {
     /// <summary>
     /// Splits text into sentences: after . ! ? (and the full-width 。！？) with what closes them, where whitespace
-    /// follows and the next word does not start in lower case. Each sentence keeps the whitespace that follows it.
+    /// follows and the next word does not start in lower case, and after a line break tag (br). Each sentence keeps
+    /// the whitespace that follows it.
     /// </summary>
     public class SegmentSplitter
     {
@@ -44,13 +45,12 @@ namespace TELTATRO.TextUtilitiesKit
         {
             string text = input.ComparisonString;
             int start = 0;
-            foreach (Match m in smSentenceEnd.Matches(text))
+            HashSet<int> lineBreaks = new HashSet<int>(input.Tags.Where(t => t.Name.Equals("br", StringComparison.OrdinalIgnoreCase)).Select(t => t.Location + 1));
+            foreach (int next in smSentenceEnd.Matches(text).Cast<Match>().Select(m => m.Index + m.Length).Concat(lineBreaks).Distinct().OrderBy(i => i).ToList())
             {
-                int next = m.Index + m.Length;
-                if (next >= text.Length)
-                    break;
-                char first = TagHelpers.StripTokenMarkers(text.Substring(next)).FirstOrDefault();
-                if (Char.IsLower(first) || next <= start)
+                if (next <= start || next >= text.Length)
+                    continue;
+                if (!lineBreaks.Contains(next) && Char.IsLower(TagHelpers.StripTokenMarkers(text.Substring(next)).FirstOrDefault()))
                     continue;
                 yield return input.Substring(start, next - start);
                 start = next;

@@ -18,7 +18,6 @@ namespace TELTATRO.TextUtilitiesKit
     public class TokenizedString : ITokenizedString
     {
         private static readonly Regex smMarkup = new Regex(@"<!--.*?-->|<!\[CDATA\[.*?\]\]>|<\?.*?\?>|</?[A-Za-z_][^<>]*>", RegexOptions.Singleline);
-        private static readonly Regex smBareAmpersand = new Regex(@"&(?!(#\d+|#x[0-9a-fA-F]+|\w+);)");
 
         private string mText;
         private List<ITagToken> mTags;
@@ -223,7 +222,7 @@ namespace TELTATRO.TextUtilitiesKit
 
         private string ToXliff(string text)
         {
-            return Render(smBareAmpersand.Replace(text, "&amp;").Replace("<", "&lt;"), (tag, i) =>
+            return Render(XmlNodeCreator.ToXmlText(text), (tag, i) =>
             {
                 ISubTagToken sub = (ISubTagToken)tag;
                 string element = tag.Type == TagType.Start ? "bpt" : tag.Type == TagType.End ? "ept" : "ph";
@@ -232,7 +231,7 @@ namespace TELTATRO.TextUtilitiesKit
                 string xid = token != null && token.Subflows != null && token.Subflows.Count > 0
                     ? String.Format(" xid=\"{0}\"", String.Join(" ", token.Subflows.Select(s => s is SubTagToken ? ((SubTagToken)s).Xid : s.ID.ToString(CultureInfo.InvariantCulture))))
                     : String.Empty;
-                return String.Format(CultureInfo.InvariantCulture, "<{0} id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, XmlNodeCreator.ToXmlText(sub.Content));
+                return String.Format(CultureInfo.InvariantCulture, "<{0} id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, sub.Content.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
             });
         }
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace TELTATRO.XmlKit
@@ -189,10 +190,12 @@ namespace TELTATRO.XmlKit
             Node.AppendChild(fragment);
         }
 
-        /// <summary>Escapes text for XML element content.</summary>
+        private static readonly Regex smBareAmpersand = new Regex(@"&(?!(#\d+|#x[0-9a-fA-F]+|\w+);)");
+
+        /// <summary>Escapes text for XML element content; entities and character references already in it stay as they are.</summary>
         public static string ToXmlText(string text)
         {
-            return text == null ? null : text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            return text == null ? null : smBareAmpersand.Replace(text, "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         /// <summary>Escapes text for an XML attribute value.</summary>

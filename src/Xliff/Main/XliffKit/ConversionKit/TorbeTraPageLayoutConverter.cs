@@ -27,7 +27,7 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-				return ".//xhtml:img/@xhtml:alt | .//xhtml:img/@xhtml:title | .//*[@xhtml:href]/@xhtml:alt | .//*[@xhtml:href]/@xhtml:title";
+				return ".//xhtml:img/@alt | .//xhtml:img/@title | .//*[@href]/@alt | .//*[@href]/@title";
 			}
 		}
 

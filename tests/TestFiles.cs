@@ -18,6 +18,7 @@ namespace XliffKit.Tests
             Folder = Path.Combine(Path.GetTempPath(), "xliffkit-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             GlobalVariables.InTrial = true;
+            XliffFile.BilingualXliff = false;
         }
 
         public string Folder { get; private set; }
@@ -42,6 +43,12 @@ namespace XliffKit.Tests
                     unit.Target[i].TokenizedString = TokenizedString.CreateFromXliff(translate(unit.SegSource.Segments[i].TokenizedString.XliffString));
             }
             xliff.Save();
+        }
+
+        /// <summary>A translation that upper-cases the text of an XLIFF segment and leaves its tags alone.</summary>
+        public static string Upper(string xliff)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(xliff, @"<(bpt|ept|ph|it)\b[^>]*>.*?</\1>|&#?\w+;|[^<&]+", m => m.Value[0] == '<' || m.Value[0] == '&' ? m.Value : m.Value.ToUpperInvariant());
         }
 
         /// <summary>Restores the file's target-language XLIFF (its source when source) out of trial into name, and gives the text written.</summary>

@@ -64,7 +64,7 @@ namespace TELTATRO.TextUtilitiesKit
     /// </summary>
     public static class RtfTokenizer
     {
-        private static readonly Regex smRtfToken = new Regex(@"\\'(?<hex>[0-9a-fA-F]{2})|\\u(?<code>-?\d+)\??|\\(?<symbol>[\\{}])|\\[a-zA-Z]+-?\d* ?|\\[^a-zA-Z]|[{}]|\r?\n", RegexOptions.Compiled);
+        private static readonly Regex smRtfCode = new Regex(@"(?<text>\\[\\{}]|\\'[0-9a-fA-F]{2})|(?<group>\{\\(\*|fonttbl|colortbl|stylesheet|info|listtable|listoverridetable|rsidtbl|generator)\b)|\\[a-zA-Z]+-?\d* ?|\\[^a-zA-Z\r\n]|[{}]", RegexOptions.Compiled);
 
         /// <summary>Escapes text for RTF: \ { } and characters outside ASCII (as \uN?).</summary>
         public static string Escape(string text)
@@ -84,7 +84,11 @@ namespace TELTATRO.TextUtilitiesKit
             return sb.ToString();
         }
 
-        /// <summary>RTF as a tagged string: control words, symbols and braces become tags; text and escaped characters stay text (XML text form).</summary>
+        /// <summary>
+        /// RTF as a tagged string: control words, control symbols and braces become tags (a group's braces a pair);
+        /// the text, with its escaped characters (\\ \{ \} \'hh and the line break that ends a paragraph), stays as it
+        /// is written, so that the tagged string gives back the RTF.
+        /// </summary>
         internal static ITokenizedString Tokenize(string rtf)
         {
             rtf = rtf ?? String.Empty;
@@ -92,29 +96,42 @@ namespace TELTATRO.TextUtilitiesKit
             List<ITagToken> tags = new List<ITagToken>();
             Stack<int> open = new Stack<int>();
             int position = 0;
-            foreach (Match m in smRtfToken.Matches(rtf))
+            for (Match m = smRtfCode.Match(rtf); m.Success; m = smRtfCode.Match(rtf, position))
             {
-                text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(rtf.Substring(position, m.Index - position)));
+                text.Append(rtf, position, m.Index - position);
                 position = m.Index + m.Length;
-                string character = m.Groups["hex"].Success ? Encoding.Default.GetString(new[] { Byte.Parse(m.Groups["hex"].Value, NumberStyles.HexNumber) })
-                    : m.Groups["code"].Success ? ((char)(ushort)Int16.Parse(m.Groups["code"].Value, CultureInfo.InvariantCulture)).ToString()
-                    : m.Groups["symbol"].Success ? m.Groups["symbol"].Value : null;
-                if (character != null)
+                if (m.Groups["text"].Success)
                 {
-                    text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(character));
+                    text.Append(m.Value);
                     continue;
                 }
-                TagType type = m.Value == "{" ? TagType.Start : m.Value == "}" ? TagType.End : TagType.Isolated;
+                string code = m.Groups["group"].Success ? rtf.Substring(m.Index, (position = GroupEnd(rtf, m.Index)) - m.Index) : m.Value;
+                TagType type = code == "{" ? TagType.Start : code == "}" ? TagType.End : TagType.Isolated;
                 int id = type == TagType.End && open.Count > 0 ? open.Pop() : tags.Count + 1;
                 if (type == TagType.Start)
                     open.Push(id);
-                string name = m.Value.Trim().TrimStart('\\');
-                TagToken tag = new TagToken(text.Length, m.Value, null, Regex.Replace(name, @"-?\d+$", String.Empty), type, id);
+                TagToken tag = new TagToken(text.Length, code, null, Regex.Replace(m.Value.Trim().TrimStart('{', '\\'), @"-?\d+$", String.Empty), type, id);
                 tags.Add(tag);
                 text.Append(tag.Marker);
             }
-            text.Append(TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(rtf.Substring(position)));
+            text.Append(rtf, position, rtf.Length - position);
             return new TokenizedString(text.ToString(), tags);
+        }
+
+        /// <summary>The index after the brace that closes the group opening at start.</summary>
+        private static int GroupEnd(string rtf, int start)
+        {
+            int depth = 0;
+            for (int i = start; i < rtf.Length; i++)
+            {
+                if (rtf[i] == '\\')
+                    i++;
+                else if (rtf[i] == '{')
+                    depth++;
+                else if (rtf[i] == '}' && --depth == 0)
+                    return i + 1;
+            }
+            return rtf.Length;
         }
     }
 

@@ -113,7 +113,7 @@ namespace TELTATRO.XmlKit
                                     return KnownXmlFileType.WordXml;
                                 if (reader.LocalName == "html")
                                     return KnownXmlFileType.XHtmlDoc;
-                                if (inxInstruction && reader.LocalName == "Document")
+                                if ((inxInstruction && reader.LocalName == "Document") || reader.NamespaceURI.StartsWith("http://ns.adobe.com/AdobeInDesign/"))
                                     return KnownXmlFileType.InDesignInx;
                                 if (reader.LocalName == "eMadBook")
                                     return KnownXmlFileType.eMadBookFixedLayout;

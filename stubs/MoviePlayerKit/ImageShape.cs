@@ -1,6 +1,10 @@
-// Stand-in for MoviePlayerKit, the renderer of Mimic captures: the members SaveCaptureBitmap calls.
+// Stand-in for MoviePlayerKit, the maker's renderer of Mimic captures: the members SaveCaptureBitmap calls.
+// It draws the capture's original image (PNG data, base64, in the OriginalImage element) and saves it; the shapes
+// of the capture are not rendered onto it.
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Xml;
 using TELTATRO.CoreKit;
 
@@ -8,17 +12,57 @@ namespace TELTATRO.MoviePlayerKit
 {
     public class ImageShape : IDisposable
     {
-        public ImageShape(XmlNode imageNode) { }
+        private readonly XmlNode mImageNode;
+
+        public ImageShape(XmlNode imageNode)
+        {
+            mImageNode = imageNode;
+        }
+
         public bool IsBackground { get; set; }
-        public void Init() { throw new NotImplementedException(); }
-        public void SaveBitmap(Bitmap bitmap, IUrl url, object format) { throw new NotImplementedException(); }
-        public void Dispose() { }
+
+        public Image Image { get; private set; }
+
+        public void Init()
+        {
+            string data = mImageNode.InnerText.Trim();
+            Image = data.Length == 0 ? null : Image.FromStream(new MemoryStream(Convert.FromBase64String(data)));
+        }
+
+        public void SaveBitmap(Bitmap bitmap, IUrl url, ImageFormat format)
+        {
+            bitmap.Save(url.ToFileSystemPath(), format ?? ImageFormat.Png);
+        }
+
+        public void Dispose()
+        {
+            if (Image != null)
+                Image.Dispose();
+        }
     }
 
     public class BitmapPainter : IDisposable
     {
-        public BitmapPainter(object a, object b, object c, ImageShape shape) { }
-        public Bitmap CreateBitmap() { throw new NotImplementedException(); }
-        public void Dispose() { }
+        private readonly ImageShape mShape;
+
+        public BitmapPainter(object movie, object frame, object view, ImageShape shape)
+        {
+            mShape = shape;
+        }
+
+        /// <summary>A bitmap of the shape's image (1 by 1 for a capture without one).</summary>
+        public Bitmap CreateBitmap()
+        {
+            if (mShape.Image == null)
+                return new Bitmap(1, 1);
+            Bitmap bitmap = new Bitmap(mShape.Image.Width, mShape.Image.Height);
+            using (Graphics g = Graphics.FromImage(bitmap))
+                g.DrawImage(mShape.Image, 0, 0, mShape.Image.Width, mShape.Image.Height);
+            return bitmap;
+        }
+
+        public void Dispose()
+        {
+        }
     }
 }

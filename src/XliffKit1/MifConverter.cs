@@ -161,7 +161,7 @@ namespace TELTATRO.XliffKit
             TELTATRO.TextUtilitiesKit.SubTagToken marker;
             Keywords.TryGetValue(mtext.ValueInUnicode, out marker);
             marker.Location = comparisonIndex;
-            processedInnerMif = processedInnerMif.Replace(comparisonMif, marker.Marker);
+            processedInnerMif = processedInnerMif.Replace(comparisonMif, "<MText `" + marker.Marker + "'>");
             subs.Add(marker);
 
             return processedInnerMif;
@@ -183,7 +183,7 @@ namespace TELTATRO.XliffKit
                                  let stuff = new
                                  {
                                      untranslatable = unt,
-                                     subflowContent = this.GetSubflowContent(unt.Target)
+                                     subflowContent = this.GetSubflowContent(unt.TranslationContent)
                                  }
                                  select new System.Collections.Generic.KeyValuePair<string, string>(stuff.untranslatable.ID.ToString(), stuff.subflowContent);
             string idfinder = mif.IsUnicodeEnabled ? XliffFile.kIDFormatString.Replace("{0}", @"(\d+)") : @"\?\?\?\?(\d+)\?\?\?";

@@ -81,6 +81,7 @@ namespace XliffKit.Tests
                     + "<content comments=\"true\" hiddenText=\"false\" index=\"true\" footnote=\"true\" /><style includeMinorFormatting=\"false\" /></settings></TorbeTraFilter>");
                 XliffFile xliff = XliffFile.GetXliff(new TELTATRO.CoreKit.Url(Docx(files, "doc.docx")), "en", "fr", filter);
                 Assert.Equal(new[] { "Hello world.", "Then more.", "Tabhere", "Line two.", "Shown." }, TestFiles.Sources(xliff));
+                Assert.Contains("Microsoft Word", Assert.ThrowsAny<System.Exception>(() => XliffFile.GetXliff(files.Write("old.doc", "binary"), "en", "fr", null)).Message);
             }
         }
     

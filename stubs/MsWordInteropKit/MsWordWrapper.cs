@@ -50,8 +50,20 @@ namespace TELTATRO.MsWordInteropKit
         private MemoryStream mStream;
         private WordprocessingDocument mDocument;
         private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+        private NotSupportedException mOpenFailure;
 
         public AsposeWrapper() : this(null) { }
+
+        /// <summary>The main part of the open document; where none could be opened, why.</summary>
+        private MainDocumentPart Main
+        {
+            get
+            {
+                if (mDocument == null)
+                    throw mOpenFailure ?? (Exception)new InvalidOperationException("No document is open.");
+                return mDocument.MainDocumentPart;
+            }
+        }
 
         public AsposeWrapper(IDictionary<string, string> settings)
         {
@@ -68,8 +80,9 @@ namespace TELTATRO.MsWordInteropKit
 
         public override void OpenCurrentDocument(IUrl url, bool readOnly)
         {
+            mDocument = null;
             if (!url.RemoveExtension().HasExtensionIn("docx") && !url.HasExtensionIn("docx"))
-                throw WordNeeded("Opening " + url.Name + " (not a .docx)");
+                throw mOpenFailure = WordNeeded("Opening " + url.Name + " (not a .docx)");
             mParts.Clear();
             mStream = new MemoryStream();
             using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
@@ -83,7 +96,7 @@ namespace TELTATRO.MsWordInteropKit
                 throw WordNeeded("Saving as ." + format.ToString().ToLowerInvariant());
             foreach (var part in mParts)
                 OfficeRuns.Store(part.Key, part.Value);
-            mDocument.Dispose();
+            Main.OpenXmlPackage.Dispose();
             FileSystem.Shared.WriteToDisk(mStream, url);
             mDocument = null;
             mParts.Clear();
@@ -100,7 +113,7 @@ namespace TELTATRO.MsWordInteropKit
         /// <summary>The parts that hold text: the body, and the comments and footnotes where the filter takes them.</summary>
         private IEnumerable<XDocument> TextParts()
         {
-            MainDocumentPart main = mDocument.MainDocumentPart;
+            MainDocumentPart main = Main;
             yield return Part(main);
             if (Setting("comments") && main.WordprocessingCommentsPart != null)
                 yield return Part(main.WordprocessingCommentsPart);
@@ -168,7 +181,7 @@ namespace TELTATRO.MsWordInteropKit
         /// <summary>Asks Word to update the document's fields when it next opens it.</summary>
         public override void UpdateFields(string language)
         {
-            DocumentSettingsPart settings = mDocument.MainDocumentPart.DocumentSettingsPart;
+            DocumentSettingsPart settings = Main.DocumentSettingsPart;
             if (settings == null)
                 return;
             XElement root = Part(settings).Root;
@@ -181,7 +194,7 @@ namespace TELTATRO.MsWordInteropKit
         {
             bool rightToLeft = System.Globalization.CultureInfo.GetCultureInfo(language).TextInfo.IsRightToLeft;
             var properties = TextParts().SelectMany(x => x.Descendants(W + "rPr")).ToList();
-            StyleDefinitionsPart styles = mDocument.MainDocumentPart.StyleDefinitionsPart;
+            StyleDefinitionsPart styles = Main.StyleDefinitionsPart;
             if (styles != null)
                 properties.AddRange(Part(styles).Descendants(W + "rPrDefault").Select(d => d.Element(W + "rPr")).Where(p => p != null));
             foreach (XElement props in properties)
@@ -194,7 +207,7 @@ namespace TELTATRO.MsWordInteropKit
         /// <summary>Points the field codes, hyperlinks and picture descriptions of the document from each old name to its new one.</summary>
         public void UpdateDocToHelpImageLinks(Dictionary<string, string> links)
         {
-            XDocument body = Part(mDocument.MainDocumentPart);
+            XDocument body = Part(Main);
             var texts = body.Descendants(W + "instrText").Cast<XObject>()
                 .Concat(body.Descendants().Attributes().Where(a => a.Name == W + "instr" || a.Name == W + "anchor" || a.Name == W + "tooltip" || a.Name.LocalName == "descr"));
             foreach (XObject text in texts.ToList())

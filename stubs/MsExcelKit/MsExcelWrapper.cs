@@ -22,9 +22,7 @@ namespace TELTATRO.MsExcelKit
         private static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
         private static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         private readonly Dictionary<string, string> mSettings;
-        private MemoryStream mStream;
-        private SpreadsheetDocument mWorkbook;
-        private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+        private OfficePackage<SpreadsheetDocument> mWorkbook;
 
         public MsExcelWrapper() : this(null) { }
 
@@ -55,20 +53,10 @@ namespace TELTATRO.MsExcelKit
         {
             if (!url.HasExtensionIn("xlsx") && !url.RemoveExtension().HasExtensionIn("xlsx"))
                 throw new NotSupportedException("Opening " + url.Name + " (not a .xlsx) needs Microsoft Excel, which is not installed.");
-            mParts.Clear();
-            mStream = new MemoryStream();
-            using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
-                file.CopyTo(mStream);
-            mWorkbook = SpreadsheetDocument.Open(mStream, true);
+            mWorkbook = new OfficePackage<SpreadsheetDocument>(url, stream => SpreadsheetDocument.Open(stream, true));
         }
 
-        private XDocument Part(OpenXmlPart part)
-        {
-            XDocument xml;
-            if (!mParts.TryGetValue(part, out xml))
-                mParts[part] = xml = OfficeRuns.Load(part);
-            return xml;
-        }
+        private XDocument Part(OpenXmlPart part) { return mWorkbook.Part(part); }
 
         /// <summary>
         /// Gives each text cell (and sheet name, as the settings say) to replace: extracting, replace gets the unit's
@@ -78,7 +66,7 @@ namespace TELTATRO.MsExcelKit
         public IEnumerable<KeyValuePair<string, ITokenizedString>> FindFormattedRuns(bool restoring, Func<string, string> replace)
         {
             var units = new List<KeyValuePair<string, ITokenizedString>>();
-            WorkbookPart book = mWorkbook.WorkbookPart;
+            WorkbookPart book = mWorkbook.Package.WorkbookPart;
             XDocument workbook = Part(book);
             List<string> shared = book.SharedStringTablePart == null ? new List<string>()
                 : Part(book.SharedStringTablePart).Root.Elements(S + "si").Select(si => String.Concat(si.Descendants(S + "t").Select(t => t.Value))).ToList();
@@ -139,12 +127,8 @@ namespace TELTATRO.MsExcelKit
 
         public void CloseAndSave(IUrl url)
         {
-            foreach (var part in mParts)
-                OfficeRuns.Store(part.Key, part.Value);
-            mWorkbook.Dispose();
-            FileSystem.Shared.WriteToDisk(mStream, url);
+            mWorkbook.SaveTo(url);
             mWorkbook = null;
-            mParts.Clear();
         }
     }
 }

@@ -46,41 +46,31 @@ namespace TELTATRO.MsPowerPointInteropKit
     {
         private static readonly XNamespace A = RunDialect.A;
         private IUrl mUrl;
-        private MemoryStream mStream;
-        private PresentationDocument mPresentation;
-        private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+        private OfficePackage<PresentationDocument> mPresentation;
 
         public void OpenPresentation(IUrl url)
         {
             if (!url.HasExtensionIn("pptx") && !url.RemoveExtension().HasExtensionIn("pptx"))
                 throw new NotSupportedException("Opening " + url.Name + " (not a .pptx) needs Microsoft PowerPoint, which is not installed.");
             mUrl = url;
-            mParts.Clear();
-            mStream = new MemoryStream();
-            using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
-                file.CopyTo(mStream);
-            mPresentation = PresentationDocument.Open(mStream, true);
-            foreach (SlidePart slide in SlideParts())
+            mPresentation = new OfficePackage<PresentationDocument>(url, stream => PresentationDocument.Open(stream, true));
+            PresentationPart presentation = mPresentation.Package.PresentationPart;
+            foreach (var id in presentation.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>())
             {
-                mParts[slide] = OfficeRuns.Load(slide);
+                SlidePart slide = (SlidePart)presentation.GetPartById(id.RelationshipId);
+                mPresentation.Part(slide);
                 if (slide.NotesSlidePart != null)
-                    mParts[slide.NotesSlidePart] = OfficeRuns.Load(slide.NotesSlidePart);
+                    mPresentation.Part(slide.NotesSlidePart);
             }
-        }
-
-        private IEnumerable<SlidePart> SlideParts()
-        {
-            var ids = mPresentation.PresentationPart.Presentation.SlideIdList.Elements<DocumentFormat.OpenXml.Presentation.SlideId>();
-            return ids.Select(id => (SlidePart)mPresentation.PresentationPart.GetPartById(id.RelationshipId));
         }
 
         public IEnumerable<KeyValuePair<string, ITokenizedString>> GetFormattedRuns(string idFormat)
         {
             var result = new List<KeyValuePair<string, ITokenizedString>>();
-            foreach (var part in mParts)
+            foreach (XDocument part in mPresentation.Parts.ToList())
             {
-                string type = part.Key is SlidePart ? "x-ppt-slide" : "x-ppt-notes";
-                foreach (XElement paragraph in part.Value.Descendants(A + "p").ToList())
+                string type = part.Root.Name.LocalName == "sld" ? "x-ppt-slide" : "x-ppt-notes";
+                foreach (XElement paragraph in part.Descendants(A + "p").ToList())
                 {
                     ITokenizedString text = OfficeRuns.Extract(paragraph, RunDialect.Drawing, true, run => false, String.Format(idFormat, result.Count + 1));
                     if (text != null)
@@ -93,7 +83,7 @@ namespace TELTATRO.MsPowerPointInteropKit
         /// <summary>Puts texts[n - 1] in place of each marker n (the tags of each unit ride in its text).</summary>
         public void ReplaceRunTexts(List<string> texts, Regex idFinder, Dictionary<int, List<ITagToken>> tokens)
         {
-            foreach (XElement t in mParts.Values.SelectMany(x => x.Descendants(A + "t")).Where(e => idFinder.IsMatch(e.Value)).ToList())
+            foreach (XElement t in mPresentation.Parts.SelectMany(x => x.Descendants(A + "t")).Where(e => idFinder.IsMatch(e.Value)).ToList())
                 OfficeRuns.Restore(t, texts[OfficeRuns.MarkerId(idFinder.Match(t.Value)) - 1], RunDialect.Drawing);
         }
 
@@ -102,7 +92,7 @@ namespace TELTATRO.MsPowerPointInteropKit
         {
             set
             {
-                foreach (XElement props in mParts.Values.SelectMany(x => x.Descendants()).Where(e => e.Name == A + "rPr" || e.Name == A + "endParaRPr"))
+                foreach (XElement props in mPresentation.Parts.SelectMany(x => x.Descendants()).Where(e => e.Name == A + "rPr" || e.Name == A + "endParaRPr"))
                     props.SetAttributeValue("lang", value.Name);
             }
         }
@@ -110,7 +100,7 @@ namespace TELTATRO.MsPowerPointInteropKit
         /// <summary>Sets every paragraph right to left, or left to right.</summary>
         public void SwitchRTL(bool rightToLeft)
         {
-            foreach (XElement paragraph in mParts.Values.SelectMany(x => x.Descendants(A + "p")))
+            foreach (XElement paragraph in mPresentation.Parts.SelectMany(x => x.Descendants(A + "p")))
             {
                 XElement props = paragraph.Element(A + "pPr");
                 if (props == null)
@@ -124,12 +114,8 @@ namespace TELTATRO.MsPowerPointInteropKit
 
         public void CloseAndSave(IUrl url)
         {
-            foreach (var part in mParts)
-                OfficeRuns.Store(part.Key, part.Value);
-            mPresentation.Dispose();
-            FileSystem.Shared.WriteToDisk(mStream, url);
+            mPresentation.SaveTo(url);
             mPresentation = null;
-            mParts.Clear();
         }
 
         /// <summary>Stand-in for rendering the slides: writes a blank page, as no renderer of slides is here.</summary>

@@ -47,28 +47,28 @@ namespace TELTATRO.MsWordInteropKit
         private static readonly XNamespace W = RunDialect.W;
         private static readonly Regex smIndexEntry = new Regex(@"(XE\s+"")([^""]+)("")");
         private IDictionary<string, string> mSettings;
-        private MemoryStream mStream;
-        private WordprocessingDocument mDocument;
-        private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+        private OfficePackage<WordprocessingDocument> mDocument;
         private NotSupportedException mOpenFailure;
 
         public AsposeWrapper() : this(null) { }
-
-        /// <summary>The main part of the open document; where none could be opened, why.</summary>
-        private MainDocumentPart Main
-        {
-            get
-            {
-                if (mDocument == null)
-                    throw mOpenFailure ?? (Exception)new InvalidOperationException("No document is open.");
-                return mDocument.MainDocumentPart;
-            }
-        }
 
         public AsposeWrapper(IDictionary<string, string> settings)
         {
             mSettings = settings;
         }
+
+        /// <summary>The open document; where none could be opened, why.</summary>
+        private OfficePackage<WordprocessingDocument> Document
+        {
+            get
+            {
+                if (mDocument == null)
+                    throw mOpenFailure ?? (Exception)new InvalidOperationException("No document is open.");
+                return mDocument;
+            }
+        }
+
+        private MainDocumentPart Main { get { return Document.Package.MainDocumentPart; } }
 
         private bool Setting(string name)
         {
@@ -83,32 +83,18 @@ namespace TELTATRO.MsWordInteropKit
             mDocument = null;
             if (!url.RemoveExtension().HasExtensionIn("docx") && !url.HasExtensionIn("docx"))
                 throw mOpenFailure = WordNeeded("Opening " + url.Name + " (not a .docx)");
-            mParts.Clear();
-            mStream = new MemoryStream();
-            using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
-                file.CopyTo(mStream);
-            mDocument = WordprocessingDocument.Open(mStream, !readOnly);
+            mDocument = new OfficePackage<WordprocessingDocument>(url, stream => WordprocessingDocument.Open(stream, !readOnly));
         }
 
         public override void SaveCurrentDocumentAs(IUrl url, FileFormat format)
         {
             if (format != FileFormat.Docx)
                 throw WordNeeded("Saving as ." + format.ToString().ToLowerInvariant());
-            foreach (var part in mParts)
-                OfficeRuns.Store(part.Key, part.Value);
-            Main.OpenXmlPackage.Dispose();
-            FileSystem.Shared.WriteToDisk(mStream, url);
+            Document.SaveTo(url);
             mDocument = null;
-            mParts.Clear();
         }
 
-        private XDocument Part(OpenXmlPart part)
-        {
-            XDocument xml;
-            if (part != null && !mParts.TryGetValue(part, out xml))
-                mParts[part] = xml = OfficeRuns.Load(part);
-            return part == null ? null : mParts[part];
-        }
+        private XDocument Part(OpenXmlPart part) { return Document.Part(part); }
 
         /// <summary>The parts that hold text: the body, and the comments and footnotes where the filter takes them.</summary>
         private IEnumerable<XDocument> TextParts()

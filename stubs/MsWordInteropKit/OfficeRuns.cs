@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
 using TELTATRO.TextUtilitiesKit;
 using TELTATRO.XmlKit;
 
@@ -92,26 +93,54 @@ namespace TELTATRO.MsWordInteropKit
         }
     }
 
+    /// <summary>An Office document open in memory, whose XML parts are edited as XDocuments and written back on saving.</summary>
+    internal sealed class OfficePackage<T> where T : OpenXmlPackage
+    {
+        private readonly MemoryStream mStream = new MemoryStream();
+        private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+
+        public OfficePackage(IUrl url, Func<Stream, T> open)
+        {
+            using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
+                file.CopyTo(mStream);
+            Package = open(mStream);
+        }
+
+        public T Package { get; private set; }
+
+        public XDocument Part(OpenXmlPart part)
+        {
+            XDocument xml;
+            if (!mParts.TryGetValue(part, out xml))
+            {
+                using (Stream stream = part.GetStream())
+                    mParts[part] = xml = XDocument.Load(stream, LoadOptions.PreserveWhitespace);
+            }
+            return xml;
+        }
+
+        public IEnumerable<XDocument> Parts { get { return mParts.Values; } }
+
+        public void SaveTo(IUrl url)
+        {
+            foreach (var part in mParts)
+            {
+                using (MemoryStream stream = new MemoryStream())
+                {
+                    part.Value.Save(stream, SaveOptions.DisableFormatting);
+                    stream.Position = 0;
+                    part.Key.FeedData(stream);
+                }
+            }
+            Package.Dispose();
+            FileSystem.Shared.WriteToDisk(mStream, url);
+        }
+    }
+
     internal static class OfficeRuns
     {
         private static readonly Regex smTaggedPiece = new Regex(@"<span(?<attrs>(\s+\w+=""[^""]*"")*)\s*>|</span>|<tab />|<softbreak />|<break type=""(?<break>\w+)"" />|<[^>]*>|[^<]+");
         private static readonly Regex smAttribute = new Regex(@"(\w+)=""([^""]*)""");
-
-        public static XDocument Load(OpenXmlPart part)
-        {
-            using (Stream stream = part.GetStream())
-                return XDocument.Load(stream, LoadOptions.PreserveWhitespace);
-        }
-
-        public static void Store(OpenXmlPart part, XDocument document)
-        {
-            using (MemoryStream stream = new MemoryStream())
-            {
-                document.Save(stream, SaveOptions.DisableFormatting);
-                stream.Position = 0;
-                part.FeedData(stream);
-            }
-        }
 
         /// <summary>
         /// The text of a paragraph's runs as a tagged string, its runs replaced by one run holding the marker; null,

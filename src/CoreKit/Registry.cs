@@ -33,7 +33,7 @@ namespace TELTATRO.CoreKit
             }
         }
 
-        public string GetString(string key, string defaultValue)
+        private string GetString(string key, string defaultValue)
         {
             XmlElement entry = Find(key);
             return entry == null ? defaultValue : entry.GetAttribute("value");
@@ -90,8 +90,6 @@ namespace TELTATRO.CoreKit
         }
 
         public int Position { get; set; }
-
-        public int Length { get { return mText.Length; } }
 
         public override int Peek() { return Position < mText.Length ? mText[Position] : -1; }
 

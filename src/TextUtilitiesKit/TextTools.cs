@@ -136,8 +136,8 @@ namespace TELTATRO.TextUtilitiesKit
     }
 
     /// <summary>
-    /// The edit distance of two strings (insertions, deletions and substitutions), computed along the diagonals
-    /// in the manner of Berghel and Roach: only as far from the main diagonal as the distance found so far needs.
+    /// The edit distance of two strings (insertions, deletions and substitutions), computed only in a band around the
+    /// main diagonal that doubles until the distance fits in it (Ukkonen's cut-off, which Berghel and Roach refined).
     /// </summary>
     public class BerghelDistance
     {

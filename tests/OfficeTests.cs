@@ -162,7 +162,7 @@ namespace XliffKit.Tests
                     var book = doc.AddWorkbookPart();
                     book.Workbook = new S.Workbook(new S.Sheets());
                     var shared = book.AddNewPart<SharedStringTablePart>();
-                    shared.SharedStringTable = new S.SharedStringTable(new S.SharedStringItem(new S.Text("Price")), new S.SharedStringItem(new S.Text("Total")));
+                    shared.SharedStringTable = new S.SharedStringTable(new S.SharedStringItem(new S.Text("Price")), new S.SharedStringItem(new S.Text("Total & tax")));
                     uint sheetId = 1;
                     foreach (var row in new[] { new S.Row(new S.Cell { CellReference = "A1", DataType = S.CellValues.SharedString, CellValue = new S.CellValue("0") }, new S.Cell { CellReference = "B1", CellValue = new S.CellValue("42") }),
                                                 new S.Row(new S.Cell { CellReference = "A1", DataType = S.CellValues.SharedString, CellValue = new S.CellValue("1") }, new S.Cell { CellReference = "B1", CellFormula = new S.CellFormula("SUM(1,2)"), CellValue = new S.CellValue("3") }) })
@@ -176,14 +176,14 @@ namespace XliffKit.Tests
                 var filter = new XmlDocument();
                 filter.LoadXml("<TorbeTraFilter><settings><translationDirection Direction=\"InrowsHorizontallTranslation\" /><Sheet includeSheetLabels=\"false\" /></settings></TorbeTraFilter>");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "de", filter);
-                Assert.Equal(new[] { "Price", "Total" }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Price", "Total & tax" }, TestFiles.Sources(xliff));
 
-                TestFiles.Translate(xliff, s => s == "Price" ? "Preis" : "Summe");
+                TestFiles.Translate(xliff, s => s == "Price" ? "Preis" : "Summe &amp; Steuer");
                 files.Restore(original, "de", "out.xlsx");
                 using (var doc = SpreadsheetDocument.Open(Path.Combine(files.Folder, "out.xlsx"), false))
                 {
                     var cells = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<S.Cell>()).ToList();
-                    Assert.Equal(new[] { "Preis", "Summe" }, cells.Where(c => c.DataType != null).Select(c => c.InnerText).OrderBy(t => t).ToArray());
+                    Assert.Equal(new[] { "Preis", "Summe & Steuer" }, cells.Where(c => c.DataType != null).Select(c => c.InnerText).OrderBy(t => t).ToArray());
                     Assert.Equal(new[] { "42", "SUM(1,2)3" }, cells.Where(c => c.DataType == null).Select(c => c.InnerText).ToArray());
                 }
 

@@ -11,6 +11,7 @@ using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
 using TELTATRO.MsWordInteropKit;
 using TELTATRO.TextUtilitiesKit;
+using TELTATRO.XmlKit;
 
 namespace TELTATRO.MsExcelKit
 {
@@ -61,7 +62,7 @@ namespace TELTATRO.MsExcelKit
         /// <summary>
         /// Gives each text cell (and sheet name, as the settings say) to replace: extracting, replace gets the unit's
         /// number and gives the marker to put in the cell, and the cells come back as units; restoring, replace gets
-        /// the cell's text and gives the text to put there (empty to leave it).
+        /// the cell's text and gives the text to put there, in XML text form (empty to leave it).
         /// </summary>
         public IEnumerable<KeyValuePair<string, ITokenizedString>> FindFormattedRuns(bool restoring, Func<string, string> replace)
         {
@@ -73,7 +74,7 @@ namespace TELTATRO.MsExcelKit
             Func<string, string, string> take = (text, type) =>
             {
                 if (restoring)
-                    return replace(text);
+                    return XmlNodeCreator.FromXmlText(replace(text));
                 units.Add(new KeyValuePair<string, ITokenizedString>(type, TokenizedString.Create(text.Replace("&", "&amp;").Replace("<", "&lt;"))));
                 return replace(units.Count.ToString(CultureInfo.InvariantCulture));
             };

@@ -231,7 +231,7 @@ namespace TELTATRO.TextUtilitiesKit
                 string xid = token != null && token.Subflows != null && token.Subflows.Count > 0
                     ? String.Format(" xid=\"{0}\"", String.Join(" ", token.Subflows.Select(s => s is SubTagToken ? ((SubTagToken)s).Xid : s.ID.ToString(CultureInfo.InvariantCulture))))
                     : String.Empty;
-                return String.Format(CultureInfo.InvariantCulture, "<{0} id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, sub.Content.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
+                return String.Format(CultureInfo.InvariantCulture, "<{0} id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, XmlNodeCreator.EscapeRawText(sub.Content));
             });
         }
 

@@ -198,6 +198,12 @@ namespace TELTATRO.XmlKit
             return text == null ? null : smBareAmpersand.Replace(text, "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
+        /// <summary>Escapes every &amp;, &lt; and &gt; of raw text (text that holds no entities yet).</summary>
+        internal static string EscapeRawText(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        }
+
         /// <summary>Escapes text for an XML attribute value.</summary>
         public static string ToXmlAttributeText(string text)
         {

@@ -75,7 +75,7 @@ namespace TELTATRO.MsExcelKit
             {
                 if (restoring)
                     return XmlNodeCreator.FromXmlText(replace(text));
-                units.Add(new KeyValuePair<string, ITokenizedString>(type, TokenizedString.Create(text.Replace("&", "&amp;").Replace("<", "&lt;"))));
+                units.Add(new KeyValuePair<string, ITokenizedString>(type, TokenizedString.Create(XmlNodeCreator.EscapeRawText(text))));
                 return replace(units.Count.ToString(CultureInfo.InvariantCulture));
             };
             foreach (XElement sheet in workbook.Descendants(S + "sheet").ToList())

@@ -10,6 +10,7 @@ using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
+using TELTATRO.XmlKit;
 
 namespace TELTATRO.MsWordInteropKit
 {
@@ -145,7 +146,7 @@ namespace TELTATRO.MsWordInteropKit
                 foreach (XElement code in part.Descendants(W + "instrText").Where(e => smIndexEntry.IsMatch(e.Value)))
                 {
                     Match m = smIndexEntry.Match(code.Value);
-                    result.Add(new KeyValuePair<string, ITokenizedString>("x-word-index", TELTATRO.TextUtilitiesKit.TokenizedString.Create(m.Groups[2].Value.Replace("&", "&amp;").Replace("<", "&lt;"))));
+                    result.Add(new KeyValuePair<string, ITokenizedString>("x-word-index", TELTATRO.TextUtilitiesKit.TokenizedString.Create(XmlNodeCreator.EscapeRawText(m.Groups[2].Value))));
                     code.Value = smIndexEntry.Replace(code.Value, "$1" + String.Format(idFormat, result.Count) + "$3", 1);
                 }
             }
@@ -160,7 +161,7 @@ namespace TELTATRO.MsWordInteropKit
                 foreach (XElement t in part.Descendants(W + "t").Where(e => idFinder.IsMatch(e.Value)).ToList())
                     OfficeRuns.Restore(t, texts[OfficeRuns.MarkerId(idFinder.Match(t.Value)) - 1], RunDialect.Word);
                 foreach (XElement code in part.Descendants(W + "instrText").Where(e => idFinder.IsMatch(e.Value)))
-                    code.Value = idFinder.Replace(code.Value, m => Regex.Replace(texts[OfficeRuns.MarkerId(m) - 1], "<[^>]*>", String.Empty).Replace("&lt;", "<").Replace("&amp;", "&"));
+                    code.Value = idFinder.Replace(code.Value, m => XmlNodeCreator.FromXmlText(Regex.Replace(texts[OfficeRuns.MarkerId(m) - 1], "<[^>]*>", String.Empty)));
             }
         }
 

@@ -11,14 +11,14 @@ namespace XliffKit.Tests
         {
             using (var files = new TestFiles())
             {
-                string text = "Hello world. Is this split? Yes!\n\nA second paragraph & more.\n";
+                string text = "Hello world. Is this split? Yes!\n\nA second paragraph & more &copy; &#36;5.\n";
                 var original = files.Write("notes.txt", text);
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
-                Assert.Equal(new[] { "Hello world.", "Is this split?", "Yes!", "A second paragraph & more." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Hello world.", "Is this split?", "Yes!", "A second paragraph & more &copy; &#36;5." }, TestFiles.Sources(xliff));
                 Assert.True(files.Url("notes_fr.txt.xlf").DoesFileExist());
 
                 TestFiles.Translate(xliff, s => "[" + s + "]");
-                Assert.Equal("[Hello world.] [Is this split?] [Yes!]\n\n[A second paragraph & more.]\n", files.Restore(original, "fr", "out.txt"));
+                Assert.Equal("[Hello world.] [Is this split?] [Yes!]\n\n[A second paragraph & more &copy; &#36;5.]\n", files.Restore(original, "fr", "out.txt"));
 
                 XliffFile.GetXliff(original, "fr").Restore(files.Url("trial.txt"));
                 Assert.NotEqual(files.Read("out.txt"), files.Read("trial.txt"));

@@ -16,16 +16,17 @@ namespace XliffKit.Tests
             {
                 var original = files.Write("topic.htm", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<html xmlns:TorbeTra=\"http://www.teltatro.com/Schemas/TorbeTra.xsd\">\n"
                     + "  <head><title>Topic title</title></head>\n  <body>\n    <p>Click <b>Save</b> now.<br />Then close it.</p>\n"
-                    + "    <p><img src=\"a.png\" alt=\"A picture\" /> See it.</p>\n    <p><TorbeTra:keyword term=\"Saving\" />Keywords.</p>\n  </body>\n</html>\n");
+                    + "    <p><img src=\"a.png\" alt=\"A picture\" /> See <a href=\"m.htm\" title=\"More\">it</a>.</p>\n    <p><TorbeTra:keyword term=\"Saving;Files\" />Keywords.</p>\n  </body>\n</html>\n");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "ar", null);
-                Assert.Equal(new[] { "A picture", "Topic title", "Click Save now.", "Then close it.", " See it.", "Keywords." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "A picture", "More", "Topic title", "Click Save now.", "Then close it.", " See it.", "Keywords." }, TestFiles.Sources(xliff));
 
                 TestFiles.Translate(xliff, TestFiles.Upper);
                 string restored = files.Restore(original, "ar", "out.htm");
                 Assert.Contains("<html xmlns:TorbeTra=\"http://www.teltatro.com/Schemas/TorbeTra.xsd\" xml:lang=\"ar\" dir=\"rtl\">", restored);
                 Assert.Contains("<p>CLICK <b>SAVE</b> NOW.<br />THEN CLOSE IT.</p>", restored);
-                Assert.Contains("<img src=\"a.png\" alt=\"A PICTURE\" /> SEE IT.", restored);
-                Assert.Contains("term=\"Saving\"", restored);
+                Assert.Contains("<img src=\"a.png\" alt=\"A PICTURE\" /> SEE <a href=\"m.htm\" title=\"MORE\">IT</a>.", restored);
+                Assert.Contains("term=\"Saving;Files\"", restored);
+                Assert.DoesNotContain("xmlns=\"\"", files.Read("topic_ar.htm.xlf"));
             }
         }
 
@@ -84,9 +85,9 @@ namespace XliffKit.Tests
             using (var files = new TestFiles())
             {
                 var original = files.Write("app.mcstrings", "<Strings>\n<String Name=\"Open\"><Loc Language=\"en\">Open {0} files</Loc><Loc Language=\"fr\">Ouvrir {0} fichiers</Loc></String>\n"
-                    + "<String Name=\"Close\"><Loc Language=\"en\">Close</Loc></String>\n</Strings>");
+                    + "<String Name=\"Close\"><Loc Language=\"en\">Close</Loc></String>\n<String Name=\"Hi\"><Loc Language=\"en\">Hello &lt;$user&gt;</Loc></String>\n</Strings>");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
-                Assert.Equal(new[] { "Open  files", "Close" }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Open  files", "Close", "Hello " }, TestFiles.Sources(xliff));
                 Assert.Equal("Ouvrir {0} fichiers", xliff.TranslationUnits[0].Target[0].TokenizedString.TaggedString);
                 Assert.Equal(SegmentStatus.Translated, xliff.TranslationUnits[0].Target[0].Status);
 
@@ -94,6 +95,7 @@ namespace XliffKit.Tests
                 var restored = new XmlDocument();
                 restored.LoadXml(files.Restore(original, "fr", "out.mcstrings"));
                 Assert.Equal("Fermer", restored.SelectSingleNode("//String[@Name='Close']/Loc[@Language='fr']").InnerText);
+                Assert.Equal("Hello <$user>", restored.SelectSingleNode("//String[@Name='Hi']/Loc[@Language='fr']").InnerText);
             }
         }
 

@@ -31,12 +31,13 @@ namespace XliffKit.Tests
         public void XliffFormKeepsTagsAndEntities()
         {
             ITokenizedString ts = TokenizedString.CreateFromTagged("A &amp; <i class=\"x\">B</i>");
-            Assert.Equal("A &amp; <bpt id=\"1\">&lt;i class=\"x\"&gt;</bpt>B<ept id=\"1\">&lt;/i&gt;</ept>", ts.XliffString);
+            Assert.Equal("A &amp; <bpt xmlns=\"urn:oasis:names:tc:xliff:document:1.2\" id=\"1\">&lt;i class=\"x\"&gt;</bpt>B<ept xmlns=\"urn:oasis:names:tc:xliff:document:1.2\" id=\"1\">&lt;/i&gt;</ept>", ts.XliffString);
             ITokenizedString back = TokenizedString.CreateFromXliff(ts.XliffString);
             Assert.True(ts.Equals(back));
             Assert.Equal("A & B", back.DisplayString);
             Assert.NotEqual(ts.TaggedString, ts.ScrambledString);
             Assert.Equal(ts.Tags.Count, TokenizedString.CreateFromXliff(ts.ScrambledXliffString).Tags.Count);
+            Assert.Equal("&amp;copy;", TokenizedString.CreateFromXliff("&amp;copy;").XliffString);
         }
     }
 }

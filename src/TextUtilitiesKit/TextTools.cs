@@ -66,7 +66,7 @@ namespace TELTATRO.TextUtilitiesKit
     {
         private static readonly Regex smRtfCode = new Regex(@"(?<text>\\[\\{}]|\\'[0-9a-fA-F]{2})|(?<group>\{\\(\*|fonttbl|colortbl|stylesheet|info|listtable|listoverridetable|rsidtbl|generator)\b)|\\[a-zA-Z]+-?\d* ?|\\[^a-zA-Z\r\n]|[{}]", RegexOptions.Compiled);
 
-        /// <summary>Escapes text for RTF: \ { } and characters outside ASCII (as \uN?).</summary>
+        /// <summary>Escapes a tagged string for RTF: characters outside ASCII (as \uN?); its tags and escapes are RTF already.</summary>
         public static string Escape(string text)
         {
             if (text == null)
@@ -74,9 +74,7 @@ namespace TELTATRO.TextUtilitiesKit
             StringBuilder sb = new StringBuilder(text.Length);
             foreach (char c in text)
             {
-                if (c == '\\' || c == '{' || c == '}')
-                    sb.Append('\\').Append(c);
-                else if (c > 0x7F)
+                if (c > 0x7F)
                     sb.AppendFormat(CultureInfo.InvariantCulture, "\\u{0}?", (short)c);
                 else
                     sb.Append(c);

@@ -138,7 +138,7 @@ namespace TELTATRO.TextUtilitiesKit
                 {
                     case "bpt":
                     case "bx":
-                        AddTag(text, tags, new TagToken(text.Length, e.InnerText, TagType.Start, id));
+                        AddTag(text, tags, WithXid(new TagToken(text.Length, e.InnerText, TagType.Start, id), e));
                         break;
                     case "ept":
                     case "ex":
@@ -149,10 +149,7 @@ namespace TELTATRO.TextUtilitiesKit
                         break;
                     case "ph":
                     case "x":
-                        TagToken tag = new TagToken(text.Length, e.InnerText, e.GetAttribute("ctype") == "x-spacing" ? TagType.Spacing : TagType.Isolated, id);
-                        if (e.HasAttribute("xid"))
-                            tag.Subflows = e.GetAttribute("xid").Split(' ').Select(x => (ISubTagToken)new SubTagToken(0, String.Empty, null, null, null, 0) { Xid = x }).ToList();
-                        AddTag(text, tags, tag);
+                        AddTag(text, tags, WithXid(new TagToken(text.Length, e.InnerText, e.GetAttribute("ctype") == "x-spacing" ? TagType.Spacing : TagType.Isolated, id), e));
                         break;
                     case "g":
                         AddTag(text, tags, new TagToken(text.Length, String.Empty, TagType.Start, id));
@@ -164,6 +161,14 @@ namespace TELTATRO.TextUtilitiesKit
                         break;
                 }
             }
+        }
+
+        /// <summary>The tag with the subflows that the element's xid names.</summary>
+        private static TagToken WithXid(TagToken tag, XmlElement e)
+        {
+            if (e.HasAttribute("xid"))
+                tag.Subflows = e.GetAttribute("xid").Split(' ').Select(x => (ISubTagToken)new SubTagToken(0, String.Empty, null, null, null, 0) { Xid = x }).ToList();
+            return tag;
         }
 
         private static void AddTag(StringBuilder text, List<ITagToken> tags, TagToken tag)
@@ -222,7 +227,7 @@ namespace TELTATRO.TextUtilitiesKit
 
         private string ToXliff(string text)
         {
-            return Render(XmlNodeCreator.ToXmlText(text), (tag, i) =>
+            return Render(XmlNodeCreator.EscapeXmlTextForm(text), (tag, i) =>
             {
                 ISubTagToken sub = (ISubTagToken)tag;
                 string element = tag.Type == TagType.Start ? "bpt" : tag.Type == TagType.End ? "ept" : "ph";
@@ -231,7 +236,7 @@ namespace TELTATRO.TextUtilitiesKit
                 string xid = token != null && token.Subflows != null && token.Subflows.Count > 0
                     ? String.Format(" xid=\"{0}\"", String.Join(" ", token.Subflows.Select(s => s is SubTagToken ? ((SubTagToken)s).Xid : s.ID.ToString(CultureInfo.InvariantCulture))))
                     : String.Empty;
-                return String.Format(CultureInfo.InvariantCulture, "<{0} id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, XmlNodeCreator.EscapeRawText(sub.Content));
+                return String.Format(CultureInfo.InvariantCulture, "<{0} xmlns=\"{5}\" id=\"{1}\"{2}{3}>{4}</{0}>", element, sub.ID, ctype, xid, XmlNodeCreator.ToXmlText(sub.Content), XliffNamespaces.Namespace_1_2);
             });
         }
 

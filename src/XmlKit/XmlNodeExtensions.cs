@@ -159,7 +159,7 @@ namespace TELTATRO.XmlKit
         public static MemoryStream SaveToMemory(this XmlDocument doc, Encoding encoding)
         {
             MemoryStream stream = new MemoryStream();
-            using (XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding, CloseOutput = false }))
+            using (XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding, CloseOutput = false, NamespaceHandling = NamespaceHandling.OmitDuplicates }))
             {
                 doc.Save(writer);
             }

@@ -185,6 +185,7 @@ namespace TELTATRO.XmlKit
             }
             catch (XmlException)
             {
+                fragment.RemoveAll();
                 fragment.AppendChild(Node.OwnerDocument.CreateTextNode(xml));
             }
             Node.AppendChild(fragment);
@@ -192,22 +193,22 @@ namespace TELTATRO.XmlKit
 
         private static readonly Regex smBareAmpersand = new Regex(@"&(?!(#\d+|#x[0-9a-fA-F]+|\w+);)");
 
-        /// <summary>Escapes text for XML element content; entities and character references already in it stay as they are.</summary>
+        /// <summary>Escapes raw text (text that holds no entities yet) for XML element content.</summary>
         public static string ToXmlText(string text)
         {
-            return text == null ? null : smBareAmpersand.Replace(text, "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            return text == null ? null : text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
-        /// <summary>Escapes every &amp;, &lt; and &gt; of raw text (text that holds no entities yet).</summary>
-        internal static string EscapeRawText(string text)
+        /// <summary>Escapes text in XML text form for element content: entities and character references already in it stay as they are.</summary>
+        internal static string EscapeXmlTextForm(string text)
         {
-            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            return smBareAmpersand.Replace(text, "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
-        /// <summary>Escapes text for an XML attribute value.</summary>
+        /// <summary>Escapes text in XML text form for an XML attribute value.</summary>
         public static string ToXmlAttributeText(string text)
         {
-            return text == null ? null : ToXmlText(text).Replace("\"", "&quot;");
+            return text == null ? null : EscapeXmlTextForm(text).Replace("\"", "&quot;");
         }
 
         /// <summary>Decodes the XML entities and character references of text.</summary>

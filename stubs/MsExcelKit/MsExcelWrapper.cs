@@ -75,7 +75,7 @@ namespace TELTATRO.MsExcelKit
             {
                 if (restoring)
                     return XmlNodeCreator.FromXmlText(replace(text));
-                units.Add(new KeyValuePair<string, ITokenizedString>(type, TokenizedString.Create(XmlNodeCreator.EscapeRawText(text))));
+                units.Add(new KeyValuePair<string, ITokenizedString>(type, TokenizedString.Create(XmlNodeCreator.ToXmlText(text))));
                 return replace(units.Count.ToString(CultureInfo.InvariantCulture));
             };
             foreach (XElement sheet in workbook.Descendants(S + "sheet").ToList())

@@ -146,7 +146,7 @@ namespace TELTATRO.MsWordInteropKit
                 foreach (XElement code in part.Descendants(W + "instrText").Where(e => smIndexEntry.IsMatch(e.Value)))
                 {
                     Match m = smIndexEntry.Match(code.Value);
-                    result.Add(new KeyValuePair<string, ITokenizedString>("x-word-index", TELTATRO.TextUtilitiesKit.TokenizedString.Create(XmlNodeCreator.EscapeRawText(m.Groups[2].Value))));
+                    result.Add(new KeyValuePair<string, ITokenizedString>("x-word-index", TELTATRO.TextUtilitiesKit.TokenizedString.Create(XmlNodeCreator.ToXmlText(m.Groups[2].Value))));
                     code.Value = smIndexEntry.Replace(code.Value, "$1" + String.Format(idFormat, result.Count) + "$3", 1);
                 }
             }

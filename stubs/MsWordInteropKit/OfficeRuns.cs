@@ -173,7 +173,7 @@ namespace TELTATRO.MsWordInteropKit
                 foreach (XElement piece in child.Elements())
                 {
                     if (piece.Name.LocalName == "t")
-                        tagged.Append(XmlNodeCreator.EscapeRawText(piece.Value));
+                        tagged.Append(XmlNodeCreator.ToXmlText(piece.Value));
                     else if (piece.Name.LocalName == "tab")
                         tagged.Append("<tab />");
                     else if (piece.Name.LocalName == "cr" || (piece.Name.LocalName == "br" && piece.Attribute(dialect.Ns + "type") == null))

@@ -564,9 +564,14 @@ namespace TELTATRO.XliffKit
 		{
 			var tags = input.Tags;
 
-			if (type == "torbetra:keywordPopup/torbetra:keyword" ||
-				type == "torbetra:concept" ||
-				type == "x-xhtml-generic-torbetra:qrcode")
+			if (type.Contains("torbetra:keyword") ||
+				type.Contains("torbetra:concept"))
+			{
+				foreach (var term in input)
+					yield return term;
+				yield break;
+			}
+			if (type == "x-xhtml-generic-torbetra:qrcode")
 			{
 				var skelsplits = new StringList(';');
 				skelsplits.AddRange(input.Select(seg => seg.DisplayString.Replace(";", "\\;")));

@@ -13,7 +13,7 @@ namespace XliffKit.Tests
             + "<VariableFormats\n <VariableFormat <VariableName `Product'> <VariableDef `Widget Pro'>>\n>\n"
             + "<Tbls\n <Tbl <TblID 1> <TblBody <Row <Cell <CellContent <Para <PgfTag `CellBody'> <ParaLine <String `Cell text.'>>>>>>>>\n>\n"
             + "<TextFlow <TFTag `A'>\n <Para <PgfTag `Body'>\n  <ParaLine\n   <String `Hello '>\n   <Font <FTag `Emphasis'>>\n   <String `world'>\n   <Font <FTag `'>>\n"
-            + "   <String `. It\\Qs fine.'>\n   <Marker <MType 2> <MText `index term'>>\n   <ATbl 1>\n  >\n >\n>\n";
+            + "   <String `. It\\Qs fine.'>\n   <Marker <MType 2> <MText `<$startrange\\>Smith\\Qs law'>>\n   <ATbl 1>\n  >\n >\n>\n";
 
         private static MifDocument Parse(IUrl url)
         {
@@ -30,14 +30,14 @@ namespace XliffKit.Tests
                 var original = files.Write("doc.mif", Mif);
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "ja", null);
                 Assert.Equal(new[] { "Widget Pro", "Hello world.", "It's fine.", "Cell text." }, TestFiles.Sources(xliff));
-                Assert.Equal("index term", xliff.UntranslatableUnits.Single().Source.TokenizedString.DisplayString);
+                Assert.Equal("<$startrange>Smith's law", xliff.UntranslatableUnits.Single().Source.TokenizedString.DisplayString);
 
                 TestFiles.Translate(xliff, TestFiles.Upper);
                 files.Restore(original, "ja", "out.mif");
                 MifDocument restored = Parse(files.Url("out.mif"));
                 Assert.Equal(new[] { "CELL TEXT.", "HELLO ", "WORLD", ". IT'S FINE." }, restored.RootNode.CollectStrings().Select(s => s.ValueInUnicode).ToArray());
                 Assert.Equal("WIDGET PRO", restored.RootNode.CollectDescendantsByTagName("VariableDef").Single().ValueInUnicode);
-                Assert.Equal("index term", restored.RootNode.CollectDescendantsByTagName("MText").Single().ValueInUnicode);
+                Assert.Equal("<$startrange>Smith's law", restored.RootNode.CollectDescendantsByTagName("MText").Single().ValueInUnicode);
                 Assert.Equal("MS Mincho", restored.RootNode.CollectDescendantsByTagName("FFamily").First().ValueInUnicode);
             }
         }
@@ -76,7 +76,7 @@ namespace XliffKit.Tests
                 Assert.Contains("<String `it\\xd5 s ?'>", saved);
                 Assert.Contains("=FrameImage\n&%v\n=EndInset\n", saved);
 
-                File.WriteAllBytes(Path.Combine(files.Folder, "c.fm"), new byte[] { 0x3C, 0x4D, 0x61, 0x6B, 0x65, 0x72, 0x44, 0x6F, 0x63, 0x0 });
+                File.WriteAllBytes(Path.Combine(files.Folder, "c.fm"), System.Text.Encoding.ASCII.GetBytes("<MakerFile 9.0>\0\u0001"));
                 Assert.Throws<InvalidDataException>(() => Parse(files.Url("c.fm")));
             }
         }

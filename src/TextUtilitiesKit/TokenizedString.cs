@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using TELTATRO.AppKit;
+using TELTATRO.MifKit;
 using TELTATRO.XmlKit;
 
 namespace TELTATRO.TextUtilitiesKit
@@ -267,7 +268,10 @@ namespace TELTATRO.TextUtilitiesKit
                 {
                     SubTagToken sub = next < token.Subflows.Count ? token.Subflows[next++] as SubTagToken : null;
                     string value;
-                    return sub != null && sub.Xid != null && table.TryGetValue(sub.Xid, out value) ? XmlNodeCreator.ToXmlAttributeText(XmlNodeCreator.FromXmlText(value)) : m.Value;
+                    if (sub == null || sub.Xid == null || !table.TryGetValue(sub.Xid, out value))
+                        return m.Value;
+                    // a marker in a MIF string (`...') takes the text with MIF's escapes, one in an XML attribute with XML's
+                    return m.Index > 0 && content[m.Index - 1] == '`' ? MifWriter.GetUnicodeStringValue(value, true, true) : XmlNodeCreator.ToXmlAttributeText(XmlNodeCreator.FromXmlText(value));
                 });
             });
         }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 using TELTATRO.XliffKit;
 using Xunit;
@@ -68,17 +69,18 @@ namespace XliffKit.Tests
                 string unit = "<trans-unit id=\"{0}\">\n<source>{1}</source>\n<seg-source><mrk mtype=\"seg\" mid=\"{0}\">{1}</mrk></seg-source>\n<target><mrk mtype=\"seg\" mid=\"{0}\">{2}</mrk></target>\n<sdl:seg-defs>\n<sdl:seg id=\"{0}\"{3} />\n</sdl:seg-defs>\n</trans-unit>\n";
                 var original = files.Write("doc.sdlxliff", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<xliff xmlns:sdl=\"http://sdl.com/FileTypes/SdlXliff/1.0\" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\" version=\"1.2\">\n"
                     + "<file original=\"a.docx\" source-language=\"en-US\" target-language=\"fr-FR\" datatype=\"x-sdlfilterframework2\">\n<body>\n"
-                    + string.Format(unit, 1, "Open the file.", "Ouvrez le fichier.", " conf=\"Translated\"")
+                    + "<trans-unit id=\"1\">\n<source>Open the file. Keep it.</source>\n<seg-source><mrk mtype=\"seg\" mid=\"1\">Open the file.</mrk> <mrk mtype=\"seg\" mid=\"4\">Keep it.</mrk></seg-source>\n"
+                    + "<target><mrk mtype=\"seg\" mid=\"1\">Ouvrez le fichier.</mrk> <mrk mtype=\"seg\" mid=\"4\">Gardez-le.</mrk></target>\n<sdl:seg-defs>\n<sdl:seg id=\"1\" conf=\"Translated\" />\n<sdl:seg id=\"4\" conf=\"Translated\" />\n</sdl:seg-defs>\n</trans-unit>\n"
                     + string.Format(unit, 2, "Save <g id=\"5\">all</g> files.", "", "")
                     + string.Format(unit, 3, "Close it.", "", " conf=\"Draft\"")
                     + "</body>\n</file>\n</xliff>\n");
                 XliffFile xliff = XliffFile.GetXliff(original, "en-us", "fr-fr", null);
-                Assert.Equal(new[] { "Open the file.", "Save all files.", "Close it." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Open the file.", "Keep it.", "Save all files.", "Close it." }, TestFiles.Sources(xliff));
                 Assert.Equal(SegmentStatus.Accepted, xliff.TranslationUnits[0].Target[0].Status);
-                Assert.Equal(SegmentStatus.Unprocessed, xliff.TranslationUnits[2].Target[0].Status);
+                Assert.Equal(SegmentStatus.Unprocessed, xliff.TranslationUnits[3].Target[0].Status);
 
-                TestFiles.Translate(xliff, s => s.Replace("Open the file.", "Ouvrez le fichier.").Replace("Save", "Enregistrez").Replace("all", "tous les").Replace("files", "fichiers").Replace("Close it.", "Fermez-le."));
-                xliff.TranslationUnits[2].Target[0].Status = SegmentStatus.Accepted;
+                TestFiles.Translate(xliff, s => s.Replace("Open the file.", "Ouvrez le fichier.").Replace("Save", "Enregistrez").Replace("all", "tous les").Replace("files", "fichiers").Replace("Close it.", "Fermez-le.").Replace("Keep it.", "Gardez-le."));
+                xliff.TranslationUnits[3].Target[0].Status = SegmentStatus.Accepted;
                 xliff.Save();
                 var restored = new XmlDocument();
                 restored.LoadXml(files.Restore(original, "fr-fr", "out.sdlxliff"));
@@ -86,12 +88,10 @@ namespace XliffKit.Tests
                 ns.AddNamespace("x", "urn:oasis:names:tc:xliff:document:1.2");
                 ns.AddNamespace("sdl", "http://sdl.com/FileTypes/SdlXliff/1.0");
                 var targets = restored.SelectNodes("//x:target/x:mrk", ns);
-                Assert.Equal("Enregistrez <g id=\"5\">tous les</g> fichiers.", targets[1].InnerXml.Replace(" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", ""));
-                Assert.Equal("Fermez-le.", targets[2].InnerText);
+                Assert.Equal("Enregistrez <g id=\"5\">tous les</g> fichiers.", targets[2].InnerXml.Replace(" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\"", ""));
+                Assert.Equal("Fermez-le.", targets[3].InnerText);
                 var confs = restored.SelectNodes("//sdl:seg", ns);
-                Assert.Equal("Translated", confs[0].Attributes["conf"].Value);
-                Assert.Null(confs[1].Attributes["conf"]);
-                Assert.Equal("Translated", confs[2].Attributes["conf"].Value);
+                Assert.Equal(new[] { "Translated", "Translated", null, "Translated" }, confs.Cast<XmlNode>().Select(c => c.Attributes["conf"]?.Value).ToArray());
             }
         }
     

@@ -53,6 +53,21 @@ namespace XliffKit.Tests
         }
 
         [Fact]
+        public void FilterSearchSkipsAFilterWithoutSettings()
+        {
+            using (var files = FilesWithOwnSettings())
+            {
+                var controller = new FilterController("xml");
+                controller.UpdateFilter("draft", controller.GetTemplateDocument("draft", true));
+                controller.UpdateFilter("menu-1", controller.GetTemplateDocument("menu-1", true));
+                string second = controller.ExistingFilters[1];
+                TitleFilter(controller, second);
+                var book = files.Write("book.xml", "<!DOCTYPE book SYSTEM \"book.dtd\"><book><title>Title</title></book>");
+                Assert.Equal(second, controller.FindFilterForXmlDocument(book, null));
+            }
+        }
+
+        [Fact]
         public void BrokenFilterIsRecreatedFromTheTemplate()
         {
             using (var files = FilesWithOwnSettings())

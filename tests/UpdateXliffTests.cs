@@ -43,6 +43,29 @@ namespace XliffKit.Tests
         }
 
         [Fact]
+        public void UseAlternatesTakesTheBestAboveTheThreshold()
+        {
+            using (var files = new TestFiles())
+            {
+                var original = files.Write("d.txt", "Each invoice must be paid within thirty days.\n\nEach invoice must be paid within ten days.\n");
+                XliffFile old = XliffFile.GetXliff(original, "en", "fr", null);
+                TestFiles.Translate(old, s => "[" + s + "]");
+                Directory.CreateDirectory(Path.Combine(files.Folder, "old"));
+                old.SaveCopyTo(files.Url("old/d_fr.txt.xlf"));
+                old.Cleanup();
+                files.Write("d.txt", "Each invoice must be paid within forty days.\n\nEach invoice must be paid within ten days.\n");
+                XliffFile edited = XliffFile.GetXliff(original, "en", "fr", null);
+                edited.ApplyOldXliff(XliffFile.GetXliff(files.Url("old/d.txt"), "fr"), 70, false);
+                Assert.Equal(new[] { 93, 88 }, edited.TranslationUnits[0].Alternates.Select(a => a.MatchQuality).ToArray());
+
+                edited.UseAlternatesWithThreshold(80);
+                Segment target = edited.TranslationUnits[0].Target[0];
+                Assert.Equal("[Each invoice must be paid within thirty days.]", target.TokenizedString.DisplayString);
+                Assert.Equal(93, target.MatchPercent);
+            }
+        }
+
+        [Fact]
         public void NoAlternateAboveTheSimilarityReached()
         {
             using (var files = new TestFiles())
@@ -72,6 +95,8 @@ namespace XliffKit.Tests
                 Assert.True(files.Url("copy/b.txt.skl").DoesFileExist());
                 Assert.Equal(2, copy.Count);
                 Assert.Equal("FIRST.", copy.TranslationUnits[0].Target[0].TokenizedString.DisplayString);
+                copy.Reload();
+                Assert.Single(copy.TranslationUnits);
             }
         }
 
@@ -85,8 +110,11 @@ namespace XliffKit.Tests
                 Segment second = segSource[0].Split(6);
                 Assert.Equal(new[] { "Alpha ", "beta gamma." }, segSource.Segments.Select(s => s.DisplayString).ToArray());
                 Assert.Equal(2, second.ID);
-
+                Segment third = second.Split(5);
                 segSource[0].Join(new[] { second });
+                Assert.Equal(new[] { 1, 2 }, segSource.Segments.Select(s => s.ID).ToArray());
+
+                segSource[0].Join(new[] { third });
                 Assert.Equal("Alpha beta gamma.", segSource.Segments.Single().DisplayString);
             }
         }

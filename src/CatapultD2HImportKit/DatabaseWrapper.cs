@@ -99,7 +99,7 @@ namespace TELTATRO.CatapultD2HImportKit
 
         private static AccessLink ReadLink(IDataRecord r)
         {
-            return new AccessLink { ID = Number(r, 0), Goto = Number(r, 1), OriginalTag = Text(r, 2), Text = Text(r, 3) };
+            return new AccessLink { ID = Number(r, 0), Goto = Number(r, 1), OriginalTag = r.IsDBNull(2) ? null : Text(r, 2), Text = Text(r, 3) };
         }
 
         private List<T> Query<T>(string sql, string parameter, Func<IDataRecord, T> read)

@@ -278,7 +278,7 @@ namespace TELTATRO.XliffKit
       var translationUnits = (from unit in TranslationUnits where unit.Alternates != null && unit.Alternates.Count != 0 select unit);
       foreach (var tu in translationUnits)
       {
-        foreach (var alt in tu.Alternates)
+        foreach (var alt in tu.Alternates.OrderBy(a => a.MatchQuality))
         {
           int index = Value.GetIntValue(Math.Max(Value.GetIntValue(alt.ID, 0) - 1, 0), 0);
           var seg = tu.Target[index];
@@ -1111,6 +1111,7 @@ namespace TELTATRO.XliffKit
       var nodes = BodyElement.LookupChildren("trans-unit");
       if (nodes.Count == 0)
         nodes = BodyElement.SelectNodes("./trans-unit", NamespaceManager);
+      mTransUnitCache.Clear();
       mTransUnitCache.AddRange(nodes.Cast<XmlNode>().Select(node => new TranslationUnit(node as XmlElement)));
 
       for (var i = 0; i < mTransUnitCache.Count; i++)

@@ -115,6 +115,9 @@ namespace TELTATRO.XliffKit
 					}
 					if (inATranslationUnit && line.Contains(SegStatTag)) {
 						if (SegStatExclusionTag == null || !line.Contains(SegStatExclusionTag)) {
+							if (currentUnit != null) {
+								currentUnitIndex++;
+							}
 							isNonTranslatedSegmentOpen = true;
 							currentUnit = translationUnits[currentUnitIndex];
 							ReplaceSegStatLines(currentUnit, ref line);

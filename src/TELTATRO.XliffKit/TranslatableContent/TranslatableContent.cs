@@ -691,6 +691,10 @@ namespace TELTATRO.XliffKit
 			{
 				Segments.Remove(seg);
 			}
+			for (int i = Segments.IndexOf(sender as Segment) + 1; i < Segments.Count; i++)
+			{
+				Segments[i].ID = Segments[i - 1].ID + 1;
+			}
 		}
 
 		private void seg_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -158,7 +158,7 @@ namespace TELTATRO.XliffKit
                         filter = new XmlDocument();
                         LoadFilter(filter, fltr, true);
                         var setnode = XmlNodeWrapper.LookupChild(filter.DocumentElement, "settings");
-                        if (setnode == null) return string.Empty;
+                        if (setnode == null) continue;
                         var docnode = XmlNodeWrapper.LookupChild(setnode, "dtdOrSchema");
                         if (docnode == null) continue;
                         var fltrDtd = new Url(XmlNodeWrapper.GetAttributeString(docnode, "referencedFile","")).Name;

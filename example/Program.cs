@@ -9,6 +9,20 @@ static class Program
 {
     static int Main(string[] args)
     {
+        try
+        {
+            return Run(args);
+        }
+        catch (Exception e)
+        {
+            // the library refuses a file it cannot read here, and says why
+            Console.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    static int Run(string[] args)
+    {
         if (args.Length >= 4 && args[0] == "extract")
         {
             XmlDocument filter = null;

@@ -138,6 +138,11 @@ namespace XliffKit.Tests
                 Assert.Contains("CLICK THE BUTTON.", files.Restore(files.Url("shot.png"), "fr", "fr/shot.png.props"));
                 using (var restored = System.Drawing.Image.FromFile(Path.Combine(files.Folder, "fr/shot.png")))
                     Assert.Equal(3, restored.Width);
+
+                var topic = files.Write("topic.props", "<fileProperties><Shape Type=\"Bubble\">A note.</Shape></fileProperties>");
+                XliffFile.GetXliff(topic, "en", "fr", null);
+                files.Restore(topic, "fr", "fr/topic.props");
+                Assert.False(File.Exists(Path.Combine(files.Folder, "fr/topic")));
             }
         }
 

@@ -32,7 +32,10 @@ namespace XliffKit.Tests
                 main.Document = new W.Document(new W.Body(
                     new W.Paragraph(Run("Hello "), Run("world", bold: true), Run(". Then "), Run("more", italic: true), Run(".")),
                     new W.Paragraph(Run("Tab"), new W.Run(new W.TabChar()), Run("here"), new W.Run(new W.Break()), Run("Line two.")),
-                    new W.Paragraph(Run("Shown."), Run("Hidden.", hidden: true))));
+                    new W.Paragraph(Run("Shown."), Run("Hidden.", hidden: true)),
+                    new W.Paragraph(Run("Visit "), new W.Hyperlink(Run("our site")) { Id = "rId9" }, Run(" for details. See the note."), new W.Run(new W.FootnoteReference { Id = 1 }), Run(" Ask Bob."))));
+                main.AddHyperlinkRelationship(new System.Uri("http://example.com/"), true, "rId9");
+                main.AddNewPart<FootnotesPart>().Footnotes = new W.Footnotes(new W.Footnote(new W.Paragraph(new W.Run(new W.FootnoteReferenceMark()), Run(" Footnote text here."))) { Id = 1 });
                 main.AddNewPart<DocumentSettingsPart>().Settings = new W.Settings();
             }
             return path;
@@ -51,13 +54,13 @@ namespace XliffKit.Tests
             {
                 var original = new TELTATRO.CoreKit.Url(Docx(files, "doc.docx"));
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
-                Assert.Equal(new[] { "Hello world.", "Then more.", "TabhereLine two.", "Shown.Hidden." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Hello world.", "Then more.", "TabhereLine two.", "Shown.Hidden.", "Visit our site for details.", "See the note. Ask Bob.", "Footnote text here." }, TestFiles.Sources(xliff));
                 Assert.Equal("Hello <span b=\"1\">world</span>.", xliff.TranslationUnits[0].SegSource[0].TokenizedString.TaggedString);
 
                 TestFiles.Translate(xliff, TestFiles.Upper);
                 files.Restore(original, "fr", "out.docx");
                 string restored = Path.Combine(files.Folder, "out.docx");
-                Assert.Equal(new[] { "HELLO WORLD. THEN MORE.", "TABHERELINE TWO.", "SHOWN.HIDDEN." }, Paragraphs(restored));
+                Assert.Equal(new[] { "HELLO WORLD. THEN MORE.", "TABHERELINE TWO.", "SHOWN.HIDDEN.", "VISIT OUR SITE FOR DETAILS. SEE THE NOTE. ASK BOB." }, Paragraphs(restored));
                 using (var doc = WordprocessingDocument.Open(restored, false))
                 {
                     var bold = doc.MainDocumentPart.Document.Body.Descendants<W.Run>().Single(r => r.RunProperties?.Bold != null);
@@ -67,6 +70,11 @@ namespace XliffKit.Tests
                     var second = doc.MainDocumentPart.Document.Body.Elements<W.Paragraph>().ElementAt(1);
                     Assert.Single(second.Descendants<W.TabChar>());
                     Assert.Single(second.Descendants<W.Break>());
+                    Assert.Equal("OUR SITE", doc.MainDocumentPart.Document.Descendants<W.Hyperlink>().Single().InnerText);
+                    var mark = doc.MainDocumentPart.Document.Descendants<W.FootnoteReference>().Single().Parent;
+                    Assert.EndsWith("SEE THE NOTE.", mark.PreviousSibling().InnerText);
+                    Assert.Equal(" ASK BOB.", mark.NextSibling().InnerText);
+                    Assert.Equal(" FOOTNOTE TEXT HERE.", doc.MainDocumentPart.FootnotesPart.Footnotes.InnerText);
                 }
             }
         }
@@ -80,11 +88,32 @@ namespace XliffKit.Tests
                 filter.LoadXml("<TorbeTraFilter><settings><segmenting softBreak=\"Insert tag and create new segment\" tab=\"Insert tag\" />"
                     + "<content comments=\"true\" hiddenText=\"false\" index=\"true\" footnote=\"true\" /><style includeMinorFormatting=\"false\" /></settings></TorbeTraFilter>");
                 XliffFile xliff = XliffFile.GetXliff(new TELTATRO.CoreKit.Url(Docx(files, "doc.docx")), "en", "fr", filter);
-                Assert.Equal(new[] { "Hello world.", "Then more.", "Tabhere", "Line two.", "Shown." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Hello world.", "Then more.", "Tabhere", "Line two.", "Shown.", "Visit our site for details.", "See the note. Ask Bob.", "Footnote text here." }, TestFiles.Sources(xliff));
                 Assert.Contains("Microsoft Word", Assert.ThrowsAny<System.Exception>(() => XliffFile.GetXliff(files.Write("old.doc", "binary"), "en", "fr", null)).Message);
             }
         }
     
+        [Fact]
+        public void Word2007XmlIsAFlatPackageAndWord2003XmlNeedsWord()
+        {
+            using (var files = new TestFiles())
+            {
+                string flat;
+                using (var doc = WordprocessingDocument.Open(Docx(files, "doc.docx"), false))
+                    flat = doc.ToFlatOpcString();
+                var original = files.Write("doc.xml", flat);
+                XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
+                Assert.Equal("Hello world.", TestFiles.Sources(xliff).First());
+                TestFiles.Translate(xliff, TestFiles.Upper);
+                System.Xml.Linq.XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+                var restored = System.Xml.Linq.XDocument.Parse(files.Restore(original, "fr", "out.xml"));
+                Assert.Equal("HELLO WORLD. THEN MORE.", string.Concat(restored.Descendants(w + "p").First().Descendants(w + "t").Select(t => t.Value)));
+
+                var word2003 = files.Write("old.xml", "<?xml version=\"1.0\"?>\n<?mso-application progid=\"Word.Document\"?>\n<w:wordDocument xmlns:w=\"http://schemas.microsoft.com/office/word/2003/wordml\"><w:body><w:p><w:r><w:t>Old.</w:t></w:r></w:p></w:body></w:wordDocument>");
+                Assert.Contains("Microsoft Word", Assert.ThrowsAny<System.Exception>(() => XliffFile.GetXliff(word2003, "en", "fr", null)).Message);
+            }
+        }
+
         private static P.Shape TextBox(params D.Paragraph[] paragraphs)
         {
             return new P.Shape(new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Text" }, new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
@@ -165,7 +194,7 @@ namespace XliffKit.Tests
                     shared.SharedStringTable = new S.SharedStringTable(new S.SharedStringItem(new S.Text("Price")), new S.SharedStringItem(new S.Text("Total & tax")));
                     uint sheetId = 1;
                     foreach (var row in new[] { new S.Row(new S.Cell { CellReference = "A1", DataType = S.CellValues.SharedString, CellValue = new S.CellValue("0") }, new S.Cell { CellReference = "B1", CellValue = new S.CellValue("42") }),
-                                                new S.Row(new S.Cell { CellReference = "A1", DataType = S.CellValues.SharedString, CellValue = new S.CellValue("1") }, new S.Cell { CellReference = "B1", CellFormula = new S.CellFormula("SUM(1,2)"), CellValue = new S.CellValue("3") }) })
+                                                new S.Row(new S.Cell { CellReference = "A1", DataType = S.CellValues.SharedString, CellValue = new S.CellValue("1") }, new S.Cell { CellReference = "B1", CellFormula = new S.CellFormula("Sheet1!B1+1"), CellValue = new S.CellValue("43") }) })
                     {
                         var sheet = book.AddNewPart<WorksheetPart>();
                         sheet.Worksheet = new S.Worksheet(new S.SheetData(row));
@@ -174,17 +203,18 @@ namespace XliffKit.Tests
                 }
                 var original = new TELTATRO.CoreKit.Url(path);
                 var filter = new XmlDocument();
-                filter.LoadXml("<TorbeTraFilter><settings><translationDirection Direction=\"InrowsHorizontallTranslation\" /><Sheet includeSheetLabels=\"false\" /></settings></TorbeTraFilter>");
+                filter.LoadXml("<TorbeTraFilter><settings><translationDirection Direction=\"InrowsHorizontallTranslation\" /><Sheet includeSheetLabels=\"true\" /></settings></TorbeTraFilter>");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "de", filter);
-                Assert.Equal(new[] { "Price", "Total & tax" }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Sheet1", "Price", "Sheet2", "Total & tax" }, TestFiles.Sources(xliff));
 
-                TestFiles.Translate(xliff, s => s == "Price" ? "Preis" : "Summe &amp; Steuer");
+                TestFiles.Translate(xliff, s => s == "Price" ? "Preis" : s == "Sheet1" ? "Daten" : s == "Sheet2" ? "Summe" : "Summe &amp; Steuer");
                 files.Restore(original, "de", "out.xlsx");
                 using (var doc = SpreadsheetDocument.Open(Path.Combine(files.Folder, "out.xlsx"), false))
                 {
                     var cells = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<S.Cell>()).ToList();
                     Assert.Equal(new[] { "Preis", "Summe & Steuer" }, cells.Where(c => c.DataType != null).Select(c => c.InnerText).OrderBy(t => t).ToArray());
-                    Assert.Equal(new[] { "42", "SUM(1,2)3" }, cells.Where(c => c.DataType == null).Select(c => c.InnerText).ToArray());
+                    Assert.Equal(new[] { "42", "'Daten'!B1+143" }, cells.Where(c => c.DataType == null).Select(c => c.InnerText).ToArray());
+                    Assert.Equal(new[] { "Daten", "Summe" }, doc.WorkbookPart.Workbook.Sheets.Elements<S.Sheet>().Select(s => s.Name.Value).ToArray());
                 }
 
                 Assert.Contains("Microsoft Excel", Assert.ThrowsAny<System.Exception>(() => XliffFile.GetXliff(files.Write("old.xls", "binary"), "en", "de", null)).Message);

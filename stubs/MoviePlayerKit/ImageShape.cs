@@ -1,6 +1,6 @@
 // Stand-in for MoviePlayerKit, the maker's renderer of Mimic captures: the members SaveCaptureBitmap calls.
 // It draws the capture's original image (PNG data, base64, in the OriginalImage element) and saves it; the shapes
-// of the capture are not rendered onto it.
+// of the capture are not rendered onto it, and a capture without an image saves nothing.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -29,8 +29,11 @@ namespace TELTATRO.MoviePlayerKit
             Image = data.Length == 0 ? null : Image.FromStream(new MemoryStream(Convert.FromBase64String(data)));
         }
 
+        /// <summary>Saves the bitmap; a capture without an image has no bitmap to save, and says so.</summary>
         public void SaveBitmap(Bitmap bitmap, IUrl url, ImageFormat format)
         {
+            if (Image == null)
+                throw new InvalidOperationException("The capture has no image to save.");
             bitmap.Save(url.ToFileSystemPath(), format ?? ImageFormat.Png);
         }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using TELTATRO.AppKit;
@@ -83,7 +84,7 @@ namespace TELTATRO.MsExcelKit
                 if (!Setting("includeHiddenWorksheet") && (string)sheet.Attribute("state") == "hidden")
                     continue;
                 if (Setting("includeSheetLabels"))
-                    Replace(sheet.Attribute("name"), take((string)sheet.Attribute("name"), "x-excel-sheet"));
+                    Rename(sheet.Attribute("name"), take((string)sheet.Attribute("name"), "x-excel-sheet"));
                 XDocument cells = Part(book.GetPartById((string)sheet.Attribute(R + "id")));
                 foreach (XElement cell in Ordered(cells).Where(c => IsText(c)))
                 {
@@ -98,10 +99,17 @@ namespace TELTATRO.MsExcelKit
             return units;
         }
 
-        private static void Replace(XAttribute attribute, string replacement)
+        /// <summary>Renames a sheet as Excel does: the formulas and defined names that name it take its new name.</summary>
+        private void Rename(XAttribute name, string replacement)
         {
-            if (!String.IsNullOrEmpty(replacement))
-                attribute.Value = replacement;
+            if (String.IsNullOrEmpty(replacement))
+                return;
+            Regex reference = new Regex(@"(?<![\w.'])(?:'" + Regex.Escape(name.Value.Replace("'", "''")) + "'|" + Regex.Escape(name.Value) + ")!", RegexOptions.IgnoreCase);
+            string renamed = "'" + replacement.Replace("'", "''") + "'!";
+            WorkbookPart book = mWorkbook.Package.WorkbookPart;
+            foreach (XElement formula in book.WorksheetParts.SelectMany(sheet => Part(sheet).Descendants(S + "f")).Concat(Part(book).Descendants(S + "definedName")))
+                formula.Value = reference.Replace(formula.Value, m => renamed);
+            name.Value = replacement;
         }
 
         /// <summary>Text cells: shared and inline strings, not numbers, and not formulas (whose results Excel computes).</summary>

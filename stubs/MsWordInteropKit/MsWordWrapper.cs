@@ -1,6 +1,6 @@
 // Stand-in for the Microsoft Word wrapper (MsWordWrapper) and the Aspose.Words wrapper (AsposeWrapper): neither Word
 // nor the paid Aspose.Words package can be had here. Called members only. MsWordWrapper needs Word for everything and
-// says so; AsposeWrapper does the work on .docx documents through DocumentFormat.OpenXml.
+// says so; AsposeWrapper does the work on .docx documents and Word 2007 XML through DocumentFormat.OpenXml.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +16,7 @@ namespace TELTATRO.MsWordInteropKit
 {
     public class MsWordWrapper
     {
-        public enum FileFormat { Doc, Docx, Rtf }
+        public enum FileFormat { Doc, Docx, Rtf, Xml }
 
         protected static NotSupportedException WordNeeded(string what)
         {
@@ -46,6 +46,7 @@ namespace TELTATRO.MsWordInteropKit
     public class AsposeWrapper : MsWordWrapper
     {
         private static readonly XNamespace W = RunDialect.W;
+        private static readonly XNamespace Pkg = "http://schemas.microsoft.com/office/2006/xmlPackage";
         private static readonly Regex smIndexEntry = new Regex(@"(XE\s+"")([^""]+)("")");
         private IDictionary<string, string> mSettings;
         private OfficePackage<WordprocessingDocument> mDocument;
@@ -79,9 +80,18 @@ namespace TELTATRO.MsWordInteropKit
 
         public override void SetFilter(IDictionary<string, string> settings) { mSettings = settings; }
 
+        /// <summary>Opens a .docx, or a Word 2007 XML document (a flat package); Word 2003 XML and the rest need Word.</summary>
         public override void OpenCurrentDocument(IUrl url, bool readOnly)
         {
             mDocument = null;
+            if (url.RemoveExtension().HasExtensionIn("xml") || url.HasExtensionIn("xml"))
+            {
+                XDocument flat = XDocument.Load(url.ToFileSystemPath());
+                if (flat.Root.Name != Pkg + "package")
+                    throw mOpenFailure = WordNeeded("Opening " + url.Name + " (Word 2003 XML)");
+                mDocument = new OfficePackage<WordprocessingDocument>(flat, (xml, stream) => WordprocessingDocument.FromFlatOpcDocument(xml, stream, true), stream => WordprocessingDocument.Open(stream, !readOnly));
+                return;
+            }
             if (!url.RemoveExtension().HasExtensionIn("docx") && !url.HasExtensionIn("docx"))
                 throw mOpenFailure = WordNeeded("Opening " + url.Name + " (not a .docx)");
             mDocument = new OfficePackage<WordprocessingDocument>(url, stream => WordprocessingDocument.Open(stream, !readOnly));
@@ -89,7 +99,7 @@ namespace TELTATRO.MsWordInteropKit
 
         public override void SaveCurrentDocumentAs(IUrl url, FileFormat format)
         {
-            if (format != FileFormat.Docx)
+            if (format != FileFormat.Docx && format != FileFormat.Xml)
                 throw WordNeeded("Saving as ." + format.ToString().ToLowerInvariant());
             Document.SaveTo(url);
             mDocument = null;

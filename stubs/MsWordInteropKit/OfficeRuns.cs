@@ -1,6 +1,7 @@
 // Part of the Office stand-ins (Word and PowerPoint): a paragraph's runs as a tagged string, and back.
 // Formatting runs become <span ...> tags whose attributes are the run's properties; tabs are <tab />,
-// line breaks <softbreak />, page and column breaks <break type="..." />.
+// line breaks <softbreak />, page and column breaks <break type="..." />; what else stands among the runs is kept
+// in the marker run and stands in the text as <keep n="..." /> (a container of runs, <keep n="..."> around their text).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -93,16 +94,28 @@ namespace TELTATRO.MsWordInteropKit
         }
     }
 
-    /// <summary>An Office document open in memory, whose XML parts are edited as XDocuments and written back on saving.</summary>
+    /// <summary>
+    /// An Office document open in memory, whose XML parts are edited as XDocuments and written back on saving: a package,
+    /// or a flat XML document (Flat OPC) that is saved as one again.
+    /// </summary>
     internal sealed class OfficePackage<T> where T : OpenXmlPackage
     {
         private readonly MemoryStream mStream = new MemoryStream();
         private readonly Dictionary<OpenXmlPart, XDocument> mParts = new Dictionary<OpenXmlPart, XDocument>();
+        private readonly bool mFlat;
 
         public OfficePackage(IUrl url, Func<Stream, T> open)
         {
             using (FileStream file = File.OpenRead(url.ToFileSystemPath()))
                 file.CopyTo(mStream);
+            Package = open(mStream);
+        }
+
+        /// <summary>Opens a flat XML document: write puts the package it holds into the stream, open opens that.</summary>
+        public OfficePackage(XDocument flat, Func<XDocument, Stream, T> write, Func<Stream, T> open)
+        {
+            mFlat = true;
+            write(flat, mStream).Dispose();
             Package = open(mStream);
         }
 
@@ -132,6 +145,14 @@ namespace TELTATRO.MsWordInteropKit
                     part.Key.FeedData(stream);
                 }
             }
+            if (mFlat)
+            {
+                XDocument flat = Package.ToFlatOpcDocument();
+                Package.Dispose();
+                FileSystem.Shared.CreateDirectory(url.ToFolder());
+                flat.Save(url.ToFileSystemPath(), SaveOptions.DisableFormatting);
+                return;
+            }
             Package.Dispose();
             FileSystem.Shared.WriteToDisk(mStream, url);
         }
@@ -139,33 +160,72 @@ namespace TELTATRO.MsWordInteropKit
 
     internal static class OfficeRuns
     {
-        private static readonly Regex smTaggedPiece = new Regex(@"<span(?<attrs>(\s+\w+=""[^""]*"")*)\s*>|</span>|<tab />|<softbreak />|<break type=""(?<break>\w+)"" />|<[^>]*>|[^<]+");
+        private static readonly Regex smTaggedPiece = new Regex(@"<span(?<attrs>(\s+\w+=""[^""]*"")*)\s*>|</span>|<tab />|<softbreak />|<break type=""(?<break>\w+)"" />|<keep n=""(?<keep>\d+)""(?<empty> /)?>|</keep>|<[^>]*>|[^<]+");
         private static readonly Regex smAttribute = new Regex(@"(\w+)=""([^""]*)""");
+        // the elements around runs whose text is the paragraph's: hyperlinks, insertions, smart tags, simple fields, content controls
+        private static readonly string[] smContainers = { "hyperlink", "ins", "smartTag", "fldSimple", "sdt" };
 
         /// <summary>
-        /// The text of a paragraph's runs as a tagged string, its runs replaced by one run holding the marker; null,
-        /// and the paragraph left as it is, where the runs hold no word. Runs for which skip is true stay as they are.
+        /// The text of a paragraph, from the first run that holds text to the last, as a tagged string, those runs
+        /// replaced by one run holding the marker; null, and the paragraph left as it is, where no run holds a word.
+        /// What stands between the runs (a run without text, a run for which skip is true) is kept in the marker run
+        /// and stands in the text as a keep tag; a container of runs, as a pair of keep tags around their text. What
+        /// leads and trails the text, its spaces too, stays where it is.
         /// </summary>
         public static ITokenizedString Extract(XElement paragraph, RunDialect dialect, bool minor, Func<XElement, bool> skip, string marker)
         {
+            Func<XElement, string, bool> holds = (e, pattern) => e.DescendantsAndSelf(dialect.Ns + "r").Any(r => IsTextRun(r, dialect, skip) && Regex.IsMatch(String.Concat(r.Elements(dialect.Ns + "t").Select(t => t.Value)), pattern));
+            Func<XElement, bool> holdsText = e => holds(e, @"\S");
+            List<XElement> children = paragraph.Elements().ToList();
+            int first = children.FindIndex(c => holdsText(c)), last = children.FindLastIndex(c => holdsText(c));
+            if (!children.Any(c => holds(c, @"\w")))
+                return null;
+            List<XElement> taken = children.GetRange(first, last - first + 1);
+            MoveEdgeSpace(taken.First(), dialect, true);
+            MoveEdgeSpace(taken.Last(), dialect, false);
+
             StringBuilder tagged = new StringBuilder();
-            List<XElement> taken = new List<XElement>();
+            List<XElement> kept = new List<XElement>();
+            XElement firstRun = null;
             string open = null;
-            foreach (XElement child in paragraph.Elements().ToList())
+            Action closeSpan = () =>
+            {
+                if (!String.IsNullOrEmpty(open))
+                    tagged.Append("</span>");
+                open = null;
+            };
+            Action<XElement> add = null;
+            add = child =>
             {
                 if (child.Name == dialect.Ns + "br")
                 {
                     tagged.Append("<softbreak />");
-                    taken.Add(child);
-                    continue;
+                    return;
                 }
-                if (child.Name != dialect.Ns + "r" || skip(child) || child.Elements().Any(e => !IsTextPiece(e, dialect)))
-                    continue;
+                if (!IsTextRun(child, dialect, skip))
+                {
+                    closeSpan();
+                    kept.Add(child);
+                    if (!smContainers.Contains(child.Name.LocalName) || !holdsText(child))
+                    {
+                        tagged.AppendFormat("<keep n=\"{0}\" />", kept.Count);
+                        return;
+                    }
+                    // the container is kept without its runs, which are text
+                    tagged.AppendFormat("<keep n=\"{0}\">", kept.Count);
+                    List<XElement> content = (child.Element(dialect.Ns + "sdtContent") ?? child).Elements().Where(e => !e.Name.LocalName.EndsWith("Pr")).ToList();
+                    foreach (XElement inner in content)
+                        add(inner);
+                    closeSpan();
+                    tagged.Append("</keep>");
+                    content.Remove();
+                    return;
+                }
+                firstRun = firstRun ?? child;
                 string span = String.Concat(dialect.Formatting(child, minor).Select(f => String.Format(" {0}=\"{1}\"", f.Key, f.Value.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;"))));
                 if (span != open)
                 {
-                    if (!String.IsNullOrEmpty(open))
-                        tagged.Append("</span>");
+                    closeSpan();
                     if (span.Length > 0)
                         tagged.Append("<span").Append(span).Append('>');
                     open = span;
@@ -181,19 +241,20 @@ namespace TELTATRO.MsWordInteropKit
                     else if (piece.Name.LocalName == "br")
                         tagged.Append(String.Format("<break type=\"{0}\" />", piece.Attribute(dialect.Ns + "type").Value));
                 }
-                taken.Add(child);
-            }
-            if (!String.IsNullOrEmpty(open))
-                tagged.Append("</span>");
-            if (!Regex.IsMatch(Regex.Replace(tagged.ToString(), "<[^>]*>", String.Empty), @"\w"))
-                return null;
+            };
+            foreach (XElement child in taken)
+                add(child);
+            closeSpan();
 
-            XElement first = taken.First(e => e.Name == dialect.Ns + "r");
-            XElement markerRun = new XElement(dialect.Ns + "r", dialect.BaseProperties(first, minor), new XElement(dialect.Ns + "t", marker));
-            first.AddBeforeSelf(markerRun);
+            taken.First().AddBeforeSelf(new XElement(dialect.Ns + "r", dialect.BaseProperties(firstRun, minor), new XElement(dialect.Ns + "t", marker), kept));
             foreach (XElement e in taken)
                 e.Remove();
             return TokenizedString.CreateFromTagged(tagged.ToString());
+        }
+
+        private static bool IsTextRun(XElement run, RunDialect dialect, Func<XElement, bool> skip)
+        {
+            return run.Name == dialect.Ns + "r" && !skip(run) && run.Elements().All(e => IsTextPiece(e, dialect));
         }
 
         private static bool IsTextPiece(XElement e, RunDialect dialect)
@@ -202,13 +263,42 @@ namespace TELTATRO.MsWordInteropKit
             return e.Name.Namespace == dialect.Ns && (name == "rPr" || name == "t" || name == "tab" || name == "br" || name == "cr");
         }
 
-        /// <summary>Replaces the marker run of a text element with runs made from the tagged string.</summary>
+        /// <summary>Moves the spaces that lead (or trail) a text run's text into a run of their own beside it.</summary>
+        private static void MoveEdgeSpace(XElement run, RunDialect dialect, bool leading)
+        {
+            XElement piece = leading ? run.Elements().FirstOrDefault(e => e.Name != dialect.Ns + "rPr") : run.Elements().LastOrDefault();
+            if (run.Name != dialect.Ns + "r" || piece == null || piece.Name != dialect.Ns + "t")
+                return;
+            string text = piece.Value, trimmed = leading ? text.TrimStart() : text.TrimEnd();
+            if (trimmed.Length == text.Length)
+                return;
+            piece.Value = trimmed;
+            XElement space = new XElement(dialect.Ns + "r", run.Element(dialect.Ns + "rPr"), Text(dialect, leading ? text.Substring(0, text.Length - trimmed.Length) : text.Substring(trimmed.Length)));
+            if (leading)
+                run.AddBeforeSelf(space);
+            else
+                run.AddAfterSelf(space);
+        }
+
+        /// <summary>
+        /// Replaces the marker run of a text element with runs made from the tagged string, and puts back what the
+        /// marker run keeps where its keep tags stand.
+        /// </summary>
         public static void Restore(XElement textElement, string tagged, RunDialect dialect)
         {
             XElement run = textElement.Parent;
             XElement baseProps = run.Element(dialect.Ns + "rPr");
+            List<XElement> kept = run.Elements().Where(e => e != textElement && e != baseProps).ToList();
             var formatting = new List<KeyValuePair<string, string>>();
             var made = new List<XElement>();
+            var containers = new Stack<XElement>();
+            Action<XElement> add = e =>
+            {
+                if (containers.Count == 0)
+                    made.Add(e);
+                else
+                    (containers.Peek().Element(dialect.Ns + "sdtContent") ?? containers.Peek()).Add(e);
+            };
             foreach (Match m in smTaggedPiece.Matches(tagged ?? String.Empty))
             {
                 string piece = m.Value;
@@ -216,14 +306,23 @@ namespace TELTATRO.MsWordInteropKit
                     formatting = smAttribute.Matches(m.Groups["attrs"].Value).Cast<Match>().Select(a => new KeyValuePair<string, string>(a.Groups[1].Value, XmlNodeCreator.FromXmlText(a.Groups[2].Value))).ToList();
                 else if (piece == "</span>")
                     formatting = new List<KeyValuePair<string, string>>();
+                else if (m.Groups["keep"].Success)
+                {
+                    XElement element = new XElement(kept[Int32.Parse(m.Groups["keep"].Value) - 1]);
+                    add(element);
+                    if (!m.Groups["empty"].Success)
+                        containers.Push(element);
+                }
+                else if (piece == "</keep>")
+                    containers.Pop();
                 else if (piece == "<softbreak />")
-                    made.Add(dialect.PropertiesAsAttributes ? new XElement(dialect.Ns + "br", dialect.Properties(baseProps, formatting)) : NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "br")));
+                    add(dialect.PropertiesAsAttributes ? new XElement(dialect.Ns + "br", dialect.Properties(baseProps, formatting)) : NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "br")));
                 else if (piece == "<tab />")
-                    made.Add(dialect.PropertiesAsAttributes ? NewRun(dialect, baseProps, formatting, Text(dialect, "\t")) : NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "tab")));
+                    add(dialect.PropertiesAsAttributes ? NewRun(dialect, baseProps, formatting, Text(dialect, "\t")) : NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "tab")));
                 else if (m.Groups["break"].Success)
-                    made.Add(NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "br", new XAttribute(dialect.Ns + "type", m.Groups["break"].Value))));
+                    add(NewRun(dialect, baseProps, formatting, new XElement(dialect.Ns + "br", new XAttribute(dialect.Ns + "type", m.Groups["break"].Value))));
                 else if (!piece.StartsWith("<"))
-                    made.Add(NewRun(dialect, baseProps, formatting, Text(dialect, XmlNodeCreator.FromXmlText(piece))));
+                    add(NewRun(dialect, baseProps, formatting, Text(dialect, XmlNodeCreator.FromXmlText(piece))));
             }
             run.ReplaceWith(made);
         }

@@ -111,7 +111,10 @@ namespace TELTATRO.MsWordInteropKit
             Package = open(mStream);
         }
 
-        /// <summary>Opens a flat XML document: write puts the package it holds into the stream, open opens that.</summary>
+        /// <summary>
+        /// Opens a flat XML document: write puts the package it holds into the stream, open opens that (under Mono the
+        /// package that write gives does not show its parts).
+        /// </summary>
         public OfficePackage(XDocument flat, Func<XDocument, Stream, T> write, Func<Stream, T> open)
         {
             mFlat = true;

@@ -15,23 +15,26 @@ namespace XliffKit.Tests
                 var original = files.Write("doc.txml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<txml locale=\"en\" targetlocale=\"fr\" version=\"1.0\">\n<translatable blockId=\"1\">\n"
                     + "<segment segmentId=\"1\" modified=\"true\">\n<source>Hello world.</source>\n<target>Bonjour le monde.</target>\n</segment>\n"
                     + "<segment segmentId=\"2\">\n<source>Click <ut type=\"start\">&lt;b&gt;</ut>here<ut type=\"end\">&lt;/b&gt;</ut> now.</source>\n</segment>\n"
-                    + "<segment segmentId=\"3\">\n<source>Empty target.</source>\n<target></target>\n</segment>\n</translatable>\n</txml>\n");
+                    + "<segment segmentId=\"3\">\n<source>Empty target.</source>\n<target></target>\n</segment>\n<segment segmentId=\"4\"><revisions /><source>No layout.</source></segment>\n</translatable>\n</txml>\n");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
-                Assert.Equal(new[] { "Hello world.", "Click here now.", "Empty target." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Hello world.", "Click here now.", "Empty target.", "No layout." }, TestFiles.Sources(xliff));
                 var units = xliff.TranslationUnits;
                 Assert.Equal("Bonjour le monde.", units[0].Target[0].TokenizedString.DisplayString);
                 Assert.Equal(SegmentStatus.Accepted, units[0].Target[0].Status);
                 Assert.Equal(SegmentStatus.Untranslated, units[2].Target[0].Status);
 
-                TestFiles.Translate(xliff, s => s.Replace("Hello world.", "Bonjour le monde.").Replace("Click", "Cliquez").Replace("here", "ici").Replace("now", "maintenant").Replace("Empty target", "Cible vide"));
+                TestFiles.Translate(xliff, s => s.Replace("Hello world.", "Bonjour le monde.").Replace("Click", "Cliquez").Replace("here", "ici").Replace("now", "maintenant").Replace("Empty target", "Cible vide").Replace("No layout", "Sans mise en page"));
                 var restored = new XmlDocument();
                 restored.LoadXml(files.Restore(original, "fr", "out.txml"));
                 var targets = restored.SelectNodes("//segment/target");
-                Assert.Equal(3, targets.Count);
+                Assert.Equal(4, targets.Count);
                 Assert.Equal("Bonjour le monde.", targets[0].InnerXml);
                 Assert.Equal("Cliquez <ut type=\"start\">&lt;b&gt;</ut>ici<ut type=\"end\">&lt;/b&gt;</ut> maintenant.", targets[1].InnerXml);
                 Assert.Equal("Cible vide.", targets[2].InnerXml);
+                Assert.Equal("Sans mise en page.", targets[3].InnerXml);
                 Assert.Equal("true", restored.SelectNodes("//segment")[0].Attributes["modified"].Value);
+                Assert.Equal("fr", TXMLConverter.GetDefaultTargetLanguage(original));
+                Assert.Null(TXMLConverter.GetDefaultTargetLanguage(files.Write("mono.txml", "<txml locale=\"en\"><segment><source>Hi.</source></segment></txml>")));
             }
         }
     
@@ -43,9 +46,9 @@ namespace XliffKit.Tests
                 var original = files.Write("doc.ttx", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<TRADOStag Version=\"2.0\"><FrontMatter><UserSettings SourceLanguage=\"EN-US\" TargetLanguage=\"DE-DE\" /></FrontMatter><Body><Raw>\n"
                     + "<Tu Origin=\"manual\" MatchPercent=\"100\"><Tuv Lang=\"EN-US\">Good morning.</Tuv><Tuv Lang=\"DE-DE\">Guten Morgen.</Tuv></Tu>\n"
                     + "<Tu MatchPercent=\"0\"><Tuv Lang=\"EN-US\">Press <ut Type=\"start\">&lt;b&gt;</ut>Enter<ut Type=\"end\">&lt;/b&gt;</ut> now.</Tuv><Tuv Lang=\"DE-DE\"></Tuv></Tu>\n"
-                    + "<Tu MatchPercent=\"0\"><Tuv Lang=\"EN-US\">Thank you.</Tuv><Tuv Lang=\"DE-DE\"></Tuv></Tu>\n</Raw></Body></TRADOStag>\n");
+                    + "<Tu MatchPercent=\"0\"><Tuv Lang=\"EN-US\">Thank you.</Tuv><Tuv Lang=\"DE-DE\"></Tuv></Tu>\n<Tu MatchPercent=\"0\"><Tuv Lang=\"EN-US\">No target.</Tuv></Tu>\n</Raw></Body></TRADOStag>\n");
                 XliffFile xliff = XliffFile.GetXliff(original, "en-us", "de-de", null);
-                Assert.Equal(new[] { "Good morning.", "Press Enter now.", "Thank you." }, TestFiles.Sources(xliff));
+                Assert.Equal(new[] { "Good morning.", "Press Enter now.", "Thank you.", "No target." }, TestFiles.Sources(xliff));
                 Assert.Equal("Guten Morgen.", xliff.TranslationUnits[0].Target[0].TokenizedString.DisplayString);
                 Assert.Equal(SegmentStatus.Translated, xliff.TranslationUnits[0].Target[0].Status);
                 Assert.Equal(SegmentStatus.UnTranslated, xliff.TranslationUnits[1].Target[0].Status);

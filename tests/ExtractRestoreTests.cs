@@ -23,6 +23,10 @@ namespace XliffKit.Tests
                 XliffFile.GetXliff(original, "fr").Restore(files.Url("trial.txt"));
                 Assert.NotEqual(files.Read("out.txt"), files.Read("trial.txt"));
                 Assert.Equal(text, files.Restore(original, "fr", "source.txt", true));
+
+                var filter = new XmlDocument();
+                filter.LoadXml("<TorbeTraFilter><settings><segments segmentRegex=\"^\\w+:(.*)$\" /></settings></TorbeTraFilter>");
+                Assert.Equal(new[] { "Hello" }, TestFiles.Sources(XliffFile.GetXliff(files.Write("keys.txt", "title: Hello\nempty:\n"), "en", "fr", filter)));
             }
         }
 
@@ -74,14 +78,21 @@ namespace XliffKit.Tests
         {
             using (var files = new TestFiles())
             {
-                var original = files.Write("doc.xml", "<doc><title>Title</title><note>Skip me</note><img alt=\"A picture\" /></doc>");
+                var original = files.Write("doc.xml", "<!DOCTYPE doc [\n\n<!ELEMENT doc ANY>\n]>\n<doc><title>Title</title><note>Skip <code><title>me</title></code></note><img alt=\"A picture\" /></doc>");
                 var filter = new XmlDocument();
                 filter.LoadXml("<TorbeTraFilter><settings><nodes>"
                     + "<node name=\"title\" translatableTag=\"true\"><nodeAttributes /></node>"
                     + "<node name=\"img\" translatableTag=\"false\"><nodeAttributes><nodeAttribute attributeName=\"alt\" attributeTranslatable=\"true\" /></nodeAttributes></node>"
+                    + "<node name=\"note\" translatableTag=\"false\" /><node name=\"code\" translatableTag=\"false\"><nodeAttributes /></node>"
                     + "</nodes></settings></TorbeTraFilter>");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", filter);
                 Assert.Equal(new[] { "A picture", "Title" }, TestFiles.Sources(xliff));
+                TestFiles.Translate(xliff, TestFiles.Upper);
+                Assert.Contains("<!DOCTYPE doc [\n\n<!ELEMENT doc ANY>\n]>\n", files.Restore(original, "fr", "out.xml"));
+
+                filter.LoadXml("<TorbeTraFilter><settings><nodes><node name=\"title\" translatableTag=\"true\"><nodeAttributes /></node>"
+                    + "<node name=\"b\" inline=\"true\"><nodeAttributes><nodeAttribute attributeName=\"class\"><exclude values=\"x\" /></nodeAttribute></nodeAttributes></node></nodes></settings></TorbeTraFilter>");
+                Assert.Equal(new[] { "Title  end" }, TestFiles.Sources(XliffFile.GetXliff(files.Write("b.xml", "<doc><title>Title <b class=\"k\">bold</b> end</title></doc>"), "en", "fr", filter)));
             }
         }
 

@@ -64,6 +64,12 @@ namespace XliffKit.Tests
                 TitleFilter(controller, second);
                 var book = files.Write("book.xml", "<!DOCTYPE book SYSTEM \"book.dtd\"><book><title>Title</title></book>");
                 Assert.Equal(second, controller.FindFilterForXmlDocument(book, null));
+
+                string first = controller.ExistingFilters[0];
+                XmlDocument unreferenced = controller.GetTemplateDocument(first, true);
+                unreferenced.DocumentElement.InnerXml = "<settings><dtdOrSchema /></settings>";
+                controller.UpdateFilter(first, unreferenced);
+                Assert.Equal(second, controller.FindFilterForXmlDocument(book, null));
             }
         }
 

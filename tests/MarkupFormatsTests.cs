@@ -16,7 +16,7 @@ namespace XliffKit.Tests
             {
                 var original = files.Write("topic.htm", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<html xmlns:TorbeTra=\"http://www.teltatro.com/Schemas/TorbeTra.xsd\">\n"
                     + "  <head><title>Topic title</title></head>\n  <body>\n    <p>Click <b>Save</b> now.<br />Then close it.</p>\n"
-                    + "    <p><img src=\"a.png\" alt=\"A picture\" /> See <a href=\"m.htm\" title=\"More\">it</a>.</p>\n    <p><TorbeTra:keyword term=\"Saving;Files\" />Keywords.</p>\n  </body>\n</html>\n");
+                    + "    <p><img src=\"a.png\" alt=\"A picture\" /> See <a href=\"m.htm\" title=\"More\">it</a>.</p>\n    <p><TorbeTra:keyword term=\"Saving;Fish &amp; chips\" />Keywords.</p>\n  </body>\n</html>\n");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "ar", null);
                 Assert.Equal(new[] { "A picture", "More", "Topic title", "Click Save now.", "Then close it.", " See it.", "Keywords." }, TestFiles.Sources(xliff));
 
@@ -25,8 +25,14 @@ namespace XliffKit.Tests
                 Assert.Contains("<html xmlns:TorbeTra=\"http://www.teltatro.com/Schemas/TorbeTra.xsd\" xml:lang=\"ar\" dir=\"rtl\">", restored);
                 Assert.Contains("<p>CLICK <b>SAVE</b> NOW.<br />THEN CLOSE IT.</p>", restored);
                 Assert.Contains("<img src=\"a.png\" alt=\"A PICTURE\" /> SEE <a href=\"m.htm\" title=\"MORE\">IT</a>.", restored);
-                Assert.Contains("term=\"Saving;Files\"", restored);
+                Assert.Equal(new[] { "Saving", "Fish &amp; chips" }, xliff.UntranslatableUnits.SelectMany(u => u.SegSource.Segments).Select(seg => seg.TokenizedString.TaggedString).ToArray());
+                Assert.Contains("term=\"Saving;Fish &amp; chips\"", restored);
                 Assert.DoesNotContain("xmlns=\"\"", files.Read("topic_ar.htm.xlf"));
+
+                var plain = files.Write("plain.htm", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><head></head><body><p>Hello.</p></body></html>");
+                TestFiles.Translate(XliffFile.GetXliff(plain, "en", "fr", null), TestFiles.Upper);
+                Directory.CreateDirectory(Path.Combine(files.Folder, "Source"));
+                Assert.Contains("content=\"text/html;charset=utf-8\"", files.Restore(plain, "fr", "Source/plain.htm"));
             }
         }
 
@@ -85,7 +91,7 @@ namespace XliffKit.Tests
             using (var files = new TestFiles())
             {
                 var original = files.Write("app.mcstrings", "<Strings>\n<String Name=\"Open\"><Loc Language=\"en\">Open {0} files</Loc><Loc Language=\"fr\">Ouvrir {0} fichiers</Loc></String>\n"
-                    + "<String Name=\"Close\"><Loc Language=\"en\">Close</Loc></String>\n<String Name=\"Hi\"><Loc Language=\"en\">Hello &lt;$user&gt;</Loc></String>\n</Strings>");
+                    + "<String Name=\"Close\"><Loc Language=\"en\">Close</Loc></String>\n<String Name=\"Bye\"><Loc Language=\"de\">Tschüss</Loc></String>\n<String Name=\"Hi\"><Loc Language=\"en\">Hello &lt;$user&gt;</Loc></String>\n</Strings>");
                 XliffFile xliff = XliffFile.GetXliff(original, "en", "fr", null);
                 Assert.Equal(new[] { "Open  files", "Close", "Hello " }, TestFiles.Sources(xliff));
                 Assert.Equal("Ouvrir {0} fichiers", xliff.TranslationUnits[0].Target[0].TokenizedString.TaggedString);

@@ -34,5 +34,18 @@ namespace XliffKit.Tests
                     files.Read("out.rtf"));
             }
         }
+
+        [Fact]
+        public void RtfParagraphsTakeAnIDEach()
+        {
+            using (var files = new TestFiles())
+            {
+                var original = files.Write("two.rtf", "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\n\\f0 Same text.\\\n\\\n\\\n\\\nSame text.\\\n\\\nOne {\\b bold} end.\n}");
+                var units = new RtfConverter(original, "en", null).Extract(original, files.Url("two.rtf.skl")).ToList();
+                Assert.Equal(new[] { "Same text.", "Same text.", "One bold end." }, units.SelectMany(u => u.SegSource.Segments).Select(s => s.TokenizedString.DisplayString).ToArray());
+                string skeleton = files.Read("two.rtf.skl");
+                Assert.All(units, u => Assert.Contains(TranslationUnit.StringFromID(int.Parse(u.ID)), skeleton));
+            }
+        }
     }
 }

@@ -35,6 +35,9 @@ namespace XliffKit.Tests
                 Assert.Equal("[A third one stays.]", target[2].TokenizedString.DisplayString);
                 Assert.Equal(SegmentStatus.FuzzyMatch, target[1].Status);
                 Assert.Equal(82, edited.TranslationUnits[0].Alternates.Single().MatchQuality);
+                target[0].Split(4);
+                Assert.Equal(new[] { "[One", " sentence here.]" }, target.Segments.Take(2).Select(seg => seg.DisplayString).ToArray());
+                target[0].Join(new[] { target[1] });
 
                 edited.UseAlternatesWithThreshold(80);
                 Assert.Equal("[Another sentence there.]", target[1].TokenizedString.DisplayString);
@@ -97,6 +100,27 @@ namespace XliffKit.Tests
                 Assert.Equal("FIRST.", copy.TranslationUnits[0].Target[0].TokenizedString.DisplayString);
                 copy.Reload();
                 Assert.Single(copy.TranslationUnits);
+            }
+        }
+
+        [Fact]
+        public void XliffFromAnotherToolLoadsWithoutSegSourceAndWithItsOwnStates()
+        {
+            using (var files = new TestFiles())
+            {
+                var original = files.Write("e.txt", "First. Second.\n");
+                TestFiles.Translate(XliffFile.GetXliff(original, "en", "fr", null), s => s.ToUpperInvariant());
+                string xlf = System.Text.RegularExpressions.Regex.Replace(files.Read("e_fr.txt.xlf"), "<seg-source>.*?</seg-source>", "", System.Text.RegularExpressions.RegexOptions.Singleline);
+                files.Write("e_fr.txt.xlf", System.Text.RegularExpressions.Regex.Replace(xlf, "state=\"[^\"]*\"", "state=\"x-checked\""));
+                Assert.Equal("First. Second.\n", files.Restore(original, "fr", "source.txt", true));
+
+                TranslatableContent target = XliffFile.GetXliff(original, "fr").TranslationUnits[0].Target;
+                var read = new System.Collections.Generic.List<string>();
+                foreach (Segment seg in target)
+                    read.Add(seg.DisplayString);
+                foreach (Segment seg in (System.Collections.IEnumerable)target)
+                    read.Add(seg.DisplayString);
+                Assert.Equal(new[] { "FIRST.", "SECOND.", "FIRST.", "SECOND." }, read);
             }
         }
 

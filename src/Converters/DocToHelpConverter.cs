@@ -339,7 +339,7 @@ namespace TELTATRO.XliffKit
 												projectTU.Target.Segments[i].TokenizedString = projectTU.SegSource.Segments[i].TokenizedString.Clone() as ITokenizedString;
 											}
 											string projectXliffTargetValue = projectTU.Target.Segments[i].TokenizedString.DisplayString;
-											int keywordPosition = xliffTextValue.IndexOf(d2hLinkAttributePrefix);
+											int keywordPosition = projectXliffTargetValue.IndexOf(d2hLinkAttributePrefix);
 											int keywordEndPosition = keywordPosition >= 0 ? projectXliffTargetValue.IndexOf(";", keywordPosition) : -1;
 											if (keywordPosition > keywordEndPosition) {
 												keywordEndPosition = projectXliffTargetValue.Length;

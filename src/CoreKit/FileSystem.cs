@@ -73,6 +73,10 @@ namespace TELTATRO.CoreKit
 
         public void MoveFile(IUrl from, IUrl to)
         {
+            if (from.Equals(to))
+            {
+                return;
+            }
             DeleteFile(to, true);
             CreateDirectory(to.ToFolder());
             File.Move(from.ToFileSystemPath(), to.ToFileSystemPath());

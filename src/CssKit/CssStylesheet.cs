@@ -66,7 +66,7 @@ namespace TELTATRO.CssKit
         /// <summary>Gives the declaration name the value, as a single-quoted string.</summary>
         public void Set(string name, string value)
         {
-            CssDeclarationItem declaration = Declarations.Last(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            CssDeclarationItem declaration = Declarations.Last(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && d.Expression.IsQuotedString);
             declaration.NewValue = "'" + value.Replace("'", "\\'") + "'";
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using TELTATRO.CoreKit;
 using Agility = HtmlAgilityPack;
@@ -41,7 +42,8 @@ namespace TELTATRO.HtmlKit
         public XmlDocument ToXmlDocument()
         {
             XmlDocument doc = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
-            XmlElement root = ToXml(doc, mDocument.DocumentNode.ChildNodes.FirstOrDefault(n => n.NodeType == Agility.HtmlNodeType.Element)) as XmlElement;
+            Agility.HtmlNode top = mDocument.DocumentNode.ChildNodes.FirstOrDefault(n => n.NodeType == Agility.HtmlNodeType.Element);
+            XmlElement root = top == null ? null : ToXml(doc, top) as XmlElement;
             if (root == null)
                 throw new HtmlException("The HTML has no element");
             doc.AppendChild(root);
@@ -84,7 +86,7 @@ namespace TELTATRO.HtmlKit
                     return doc.CreateTextNode(Agility.HtmlEntity.DeEntitize(((Agility.HtmlTextNode)node).Text));
                 case Agility.HtmlNodeType.Comment:
                     string comment = ((Agility.HtmlCommentNode)node).Comment;
-                    return comment.StartsWith("<!--") ? doc.CreateComment(comment.Substring(4, Math.Max(0, comment.Length - 7)).Replace("--", "- -")) : null;
+                    return comment.StartsWith("<!--") ? doc.CreateComment(Regex.Replace(comment.Substring(4, Math.Max(0, comment.Length - 7)), "-(?=-|$)", "- ")) : null;
                 default:
                     return null;
             }

@@ -13,11 +13,11 @@ namespace TELTATRO.MifKit
     /// </summary>
     public static class MifCharCodeConverter
     {
-        private static readonly Regex smCharCode = new Regex(@"\\x([0-9a-fA-F]{2}) ?");
+        private static readonly Regex smCharCode = new Regex(@"\\(?:x([0-9a-fA-F]{2}) ?|([\\>qQt]))");
         private static readonly Encoding smFrameRoman = Encoding.GetEncoding(10000);
         private static readonly Dictionary<int, char> smSpecials = new Dictionary<int, char>
         {
-            { 0x04, '\u00AD' }, { 0x05, '\u2011' }, { 0x08, '\t' }, { 0x09, '\t' }, { 0x0A, '\n' }, { 0x10, '\u2007' }, { 0x11, '\u00A0' },
+            { 0x04, '\u00AD' }, { 0x05, '\u2011' }, { 0x08, '\t' }, { 0x09, '\u2028' }, { 0x0A, '\n' }, { 0x10, '\u2007' }, { 0x11, '\u00A0' },
             { 0x12, '\u2009' }, { 0x13, '\u2002' }, { 0x14, '\u2003' }, { 0x15, '\u2011' }
         };
         private static readonly Dictionary<string, string> smNamedChars = new Dictionary<string, string>
@@ -38,8 +38,8 @@ namespace TELTATRO.MifKit
         {
             if (mif == null)
                 return null;
-            string text = smCharCode.Replace(mif, m => ((char)CodeToUnicode(Int32.Parse(m.Groups[1].Value, NumberStyles.HexNumber))).ToString());
-            return codesOnly ? text : text.Replace("\\>", ">").Replace("\\q", "`").Replace("\\Q", "'").Replace("\\t", "\t").Replace("\\\\", "\\");
+            return smCharCode.Replace(mif, m => m.Groups[1].Success ? ((char)CodeToUnicode(Int32.Parse(m.Groups[1].Value, NumberStyles.HexNumber))).ToString()
+                : codesOnly ? m.Value : m.Groups[2].Value == "q" ? "'" : m.Groups[2].Value == "Q" ? "`" : m.Groups[2].Value == "t" ? "\t" : m.Groups[2].Value);
         }
 
         /// <summary>The character code of a named character (EmDash, HardSpace...), null for a name MIF does not have.</summary>
@@ -81,7 +81,7 @@ namespace TELTATRO.MifKit
             {
                 char c = value[i];
                 if (escape && (c == '>' || c == '`' || c == '\'' || c == '\t'))
-                    sb.Append(c == '>' ? "\\>" : c == '`' ? "\\q" : c == '\'' ? "\\Q" : "\\t");
+                    sb.Append(c == '>' ? "\\>" : c == '\'' ? "\\q" : c == '`' ? "\\Q" : "\\t");
                 else if (escape && c == '\\')
                     sb.Append(smCode.IsMatch(value.Substring(i)) ? "\\" : "\\\\");
                 else if (!unicode && c > 0x7F)

@@ -81,6 +81,8 @@ namespace TELTATRO.XliffKit
                         else
                             throw new Exception(ex.Message);
                     }                   
+                    else
+                        throw;
                 }
                 Wrapper.JoinRunsWithSameFormatting();
                 IEnumerable<KeyValuePair<string, ITokenizedString>> result = Wrapper.GetFormattedRuns(XliffFile.kIDFormatString, D2hLinksText);
@@ -317,7 +319,7 @@ namespace TELTATRO.XliffKit
                                                                                              }
                                                                                              else
                                                                                              {
-                                                                                                 var divvier = new Regex(((ISubTagToken)toksForRet[0]).Content + "(.*?)" + ((ISubTagToken)toksForRet[1]).Content);
+                                                                                                 var divvier = new Regex(Regex.Escape(((ISubTagToken)toksForRet[0]).Content) + "(.*?)" + Regex.Escape(((ISubTagToken)toksForRet[1]).Content));
 
                                                                                                  toRet = divvier.Match(toRet).Groups[1].Value;
 
@@ -377,13 +379,13 @@ namespace TELTATRO.XliffKit
             var settingsNode = XmlNodeWrapper.LookupChild(filter.DocumentElement, "settings");
             if (settingsNode == null)
                 return;
-            mFilterSettings = new Dictionary<string, string>();
+            mFilterSettings = new Dictionary<string, string>() { { "softBreak", "Insert tag" }, { "tab", "Insert tag" } };
             foreach (XmlNode childNode in settingsNode.ChildNodes)
             {
                 if (childNode.Name.Equals("segmenting"))
                 {
-                    mFilterSettings.Add("softBreak", XmlNodeWrapper.GetAttributeString(childNode, "softBreak", "Insert tag"));
-                    mFilterSettings.Add("tab", XmlNodeWrapper.GetAttributeString(childNode, "tab", "Insert tag"));
+                    mFilterSettings["softBreak"] = XmlNodeWrapper.GetAttributeString(childNode, "softBreak", "Insert tag");
+                    mFilterSettings["tab"] = XmlNodeWrapper.GetAttributeString(childNode, "tab", "Insert tag");
                 }
                 else if (childNode.Name.Equals("content"))
                 {

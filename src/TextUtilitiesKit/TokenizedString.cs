@@ -18,6 +18,7 @@ namespace TELTATRO.TextUtilitiesKit
     /// </summary>
     public class TokenizedString : ITokenizedString
     {
+        private static readonly Regex smEntityStart = new Regex(@"&#?\w+$");
         private static readonly Regex smMarkup = new Regex(@"<!--.*?-->|<!\[CDATA\[.*?\]\]>|<\?.*?\?>|</?[A-Za-z_][^<>]*>", RegexOptions.Singleline);
 
         private string mText;
@@ -494,13 +495,13 @@ namespace TELTATRO.TextUtilitiesKit
             return clone;
         }
 
-        /// <summary>The items of a ';' list, each its own string; the string itself where it holds no list.</summary>
+        /// <summary>The items of a ';' list (an entity's ';' separates nothing), each its own string; the string itself where it holds no list.</summary>
         public IEnumerator<ITokenizedString> GetEnumerator()
         {
             int start = 0;
             for (int i = 0; i <= mText.Length; i++)
             {
-                if (i == mText.Length || mText[i] == ';')
+                if (i == mText.Length || mText[i] == ';' && !smEntityStart.IsMatch(mText.Substring(start, i - start)))
                 {
                     yield return Substring(start, i - start);
                     start = i + 1;

@@ -39,7 +39,7 @@ namespace TELTATRO.XliffKit {
 
 
 		public static IEnumerable<string> SplitTerms(this string p) {
-			return new StringList(p, 'K');
+			return new StringList(p, ';');
 		}
 
 		static public IEnumerable<KeyValuePair<IUrl, IUrl>> UpdateLinks(this MifDocument book, IUrl oldFolder) {

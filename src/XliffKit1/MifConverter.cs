@@ -159,7 +159,10 @@ namespace TELTATRO.XliffKit
             string comparisonMif = mtext.ToRealOuterMif();
             int comparisonIndex = processedInnerMif.IndexOf(comparisonMif);
             TELTATRO.TextUtilitiesKit.SubTagToken marker;
-            Keywords.TryGetValue(mtext.ValueInUnicode, out marker);
+            if (!Keywords.TryGetValue(mtext.ValueInUnicode, out marker))
+            {
+                return processedInnerMif;
+            }
             marker.Location = comparisonIndex;
             processedInnerMif = processedInnerMif.Replace(comparisonMif, "<MText `" + marker.Marker + "'>");
             subs.Add(marker);
@@ -378,7 +381,7 @@ namespace TELTATRO.XliffKit
             System.Collections.Generic.IList<MifNode> FTags = fontCatalog.CollectDescendantsByTagName("FTag");
             foreach (MifNode fTag in FTags)
             {
-                gpsSb.AppendFormat("|{0}", fTag.ValueInUnicode);
+                gpsSb.AppendFormat("|{0}", System.Text.RegularExpressions.Regex.Escape(fTag.ValueInUnicode));
             }
             gpsSb.Append(@"|Default|[hH]ypertext|HeaderBold|XREF|URL|[sS]u(per|b)script|"
                 + @"[dD]ingbat|z\w+|[sS]ymbol|[jJ]ump x-ref|[uU]nderline|[sS]mall [cC]aps|[bB]old|DC-Red)[^>]*)>");
@@ -652,7 +655,7 @@ namespace TELTATRO.XliffKit
                 MifNode cur = scanNodes[i];
                 if (i > 0 && i < scanNodes.Count - 1)
                 { // if it ain't first or last
-                    if (TELTATRO.TextUtilitiesKit.TagHelpers.TokenRegex.IsMatch(sb[sb.Length - 1].ToString())// AND the previous character was window dressing
+                    if (sb.Length > 0 && TELTATRO.TextUtilitiesKit.TagHelpers.TokenRegex.IsMatch(sb[sb.Length - 1].ToString())// AND the previous character was window dressing
                         && cur.EqualNoCase("String") // AND the current node is a joe mif string
                         && string.IsNullOrEmpty(cur.ValueInUnicode.Trim()))// AND it CONSISTS solely of whitespace
                     {
@@ -881,7 +884,7 @@ namespace TELTATRO.XliffKit
         {
             if (this.Keywords.ContainsKey(input.DisplayString))
             {
-                TELTATRO.CoreKit.StringList list = new TELTATRO.CoreKit.StringList(input.DisplayString, 'K');
+                TELTATRO.CoreKit.StringList list = new TELTATRO.CoreKit.StringList(input.DisplayString, ';');
                 foreach (string content in list)
                 {
                     yield return new TELTATRO.TextUtilitiesKit.TokenizedString(content);
@@ -933,7 +936,7 @@ namespace TELTATRO.XliffKit
         }
         protected override string GetSubflowContent(TranslatableContent translatableContent)
         {
-            TELTATRO.CoreKit.StringList content = new TELTATRO.CoreKit.StringList('K');
+            TELTATRO.CoreKit.StringList content = new TELTATRO.CoreKit.StringList(';');
             content.AddRange(translatableContent.Select(seg => seg.DisplayString));
             return content.ToString();
         }

@@ -51,6 +51,7 @@ namespace TELTATRO.XliffKit
 					{
 						string nodeName = XmlNodeWrapper.GetAttributeString(nodeNode, "name", string.Empty);
 						XmlNode nodeAttributesNode = XmlNodeWrapper.LookupChild(nodeNode, "nodeAttributes");
+						if (nodeAttributesNode != null)
 						foreach (XmlNode nodeAttributeNode in nodeAttributesNode.ChildNodes)
 						{
 							var attributeName = XmlNodeWrapper.GetAttributeString(nodeAttributeNode, "attributeName", string.Empty);
@@ -102,13 +103,14 @@ namespace TELTATRO.XliffKit
             string nodeName = XmlNodeWrapper.GetAttributeString(nodeNode, "name", string.Empty);
             var nodeOriginalName = nodeName.Clone().ToString();
             XmlNode nodeAttributesNode = XmlNodeWrapper.LookupChild(nodeNode, "nodeAttributes");
+            if (nodeAttributesNode != null)
             foreach (XmlNode nodeAttributeNode in nodeAttributesNode.ChildNodes)
             {
               var attributeName = XmlNodeWrapper.GetAttributeString(nodeAttributeNode, "attributeName", string.Empty);
               foreach(XmlNode conditionsNode in nodeAttributeNode.ChildNodes)
               {
                 var attributeValues = new List<string>(XmlNodeWrapper.GetAttributeString(conditionsNode, "values", string.Empty).Split(new char[] {';'}));
-                if(attributeValues.Count > 0)
+                if(attributeValues.Count > 0 && (conditionsNode.Name == "include" || conditionsNode.Name == "exclude"))
                 {
                   var condition = "[";
                   if(conditionsNode.Name == "include")
@@ -135,7 +137,7 @@ namespace TELTATRO.XliffKit
                     mUntranslatables.Add(BuildUntranslatableAttributeRegex(nodeOriginalName, attributeName, attributeValues, false));
                   }
                   condition += "]";
-                  mUntranslatableParents.Add(nodeName);
+                  mUntranslatableParents.Add(nodeOriginalName);
                   nodeName += condition;
                 }
               }
@@ -151,8 +153,8 @@ namespace TELTATRO.XliffKit
             }
             else
             {
-              mUntranslatables.Add(new Regex("<"  + nodeName + ".*?</" + nodeName + ">"));
-              mUntranslatableParents.Add(nodeName);
+              mUntranslatables.Add(new Regex("<"  + nodeOriginalName + ".*?</" + nodeOriginalName + ">"));
+              mUntranslatableParents.Add(nodeOriginalName);
             }
           }
 
@@ -415,6 +417,7 @@ namespace TELTATRO.XliffKit
 							{
 								toRemove.Remove(node);
 								i--;
+								break;
 							}
 						}
 					}
@@ -457,7 +460,7 @@ namespace TELTATRO.XliffKit
             {
               index++; // move to next character in the line
 
-              if(index >= theLine.Length) // End of a line is reached, so we need to grab the next line and continue
+              while(index >= theLine.Length) // End of a line is reached (or an empty line), so we need to grab the next line and continue
               {
                 lineno++;
                 sb.Append('\n'); // Append the new line char since we've crossed a line boundary

@@ -144,7 +144,7 @@ namespace TELTATRO.XmlKit
             XmlDocumentFragment fragment = node.OwnerDocument.CreateDocumentFragment();
             fragment.InnerXml = xml;
             XmlNode layout = node.PreviousSibling;
-            if (layout != null && String.IsNullOrWhiteSpace(layout.Value) && layout.Value.Contains("\n"))
+            if (layout != null && layout.Value != null && String.IsNullOrWhiteSpace(layout.Value) && layout.Value.Contains("\n"))
                 fragment.PrependChild(node.OwnerDocument.CreateWhitespace(layout.Value));
             node.ParentNode.InsertAfter(fragment, node);
         }

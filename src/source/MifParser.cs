@@ -200,7 +200,10 @@ namespace TELTATRO.XliffKit
 			int location = parsed.IndexOf(mtextString);
 
 			SubTagToken subtoken;
-			Keywords.TryGetValue(mtext.ValueInUnicode, out subtoken);
+			if (!Keywords.TryGetValue(mtext.ValueInUnicode, out subtoken))
+			{
+				return parsed;
+			}
 
 			subtoken.Location = location;
 			parsed = parsed.Replace(mtextString, subtoken.Marker);
@@ -374,7 +377,7 @@ namespace TELTATRO.XliffKit
 			IList<MifNode> customTags = catalog.CollectDescendantsByTagName("FTag");
 			foreach (MifNode cust in customTags)
 			{
-				rgxbuilder.AppendFormat("|{0}", cust.ValueInUnicode);
+				rgxbuilder.AppendFormat("|{0}", Regex.Escape(cust.ValueInUnicode));
 			}
 			rgxbuilder.Append("|Default|[hH]ypertext|HeaderBold|XREF|URL|[sS]u(per|b)script|[dD]ingbat|z\\w+|[sS]ymbol|[jJ]ump x-ref|[uU]nderline|[sS]mall [cC]aps|[bB]old|DC-Red)[^>]*)>");
 			return new Regex(rgxbuilder.ToString());		
@@ -638,7 +641,7 @@ namespace TELTATRO.XliffKit
 				MifNode child = nodesToCheck[i];
 				if (i > 0 && i < nodesToCheck.Count - 1)
 				{
-					if (TagHelpers.TokenRegex.IsMatch(sb[sb.Length-1].ToString()) && child.EqualNoCase("String") && string.IsNullOrEmpty(child.ValueInUnicode.Trim()))
+					if (sb.Length > 0 && TagHelpers.TokenRegex.IsMatch(sb[sb.Length-1].ToString()) && child.EqualNoCase("String") && string.IsNullOrEmpty(child.ValueInUnicode.Trim()))
 					{						
 						MifNode previousSibling = nodesToCheck[i - 1];
 						MifNode nextSilbling = nodesToCheck[i + 1];

@@ -229,7 +229,7 @@ namespace TELTATRO.XliffKit
 			for (int i = 0; i < xpath.Count; i++) {
 				var item = xpathSkeleton[i];
 				var xpathForNote = item.Item1.XPath(this.NamespaceManager);
-				var xpathForSourceNode = item.Item2.XPath(this.NamespaceManager); 
+				var xpathForSourceNode = item.Item2 == null ? string.Empty : item.Item2.XPath(this.NamespaceManager); 
 
 
 				int skipNumber = 0;
@@ -261,7 +261,7 @@ namespace TELTATRO.XliffKit
 					string sourceString = GetRelevantText(item.Item1).Trim();
 					// If there is no targetNode, use an empty targetString
 					string targetString = hasTargetNode ? GetRelevantText(item.Item2).Trim() : string.Empty;
-					string translationStatus = TranslationStatusAttributeValue(item.Item3);
+					string translationStatus = item.Item3 == null ? string.Empty : TranslationStatusAttributeValue(item.Item3);
 					ITokenizedString sourceV;
 					ITokenizedString targetV;
 

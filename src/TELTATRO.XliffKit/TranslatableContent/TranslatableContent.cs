@@ -132,6 +132,7 @@ namespace TELTATRO.XliffKit
 		// Enumerator stuff.
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
 		{
+			Reset();
 			return this;
 		}
 
@@ -523,7 +524,8 @@ namespace TELTATRO.XliffKit
 				text = "NeedsReviewLocalization";
 			}
 
-			return (TargetState)(Enum.Parse(typeof(TargetState), text, true) ?? TargetState.Unknown);
+			TargetState state;
+			return Enum.TryParse(text, true, out state) ? state : TargetState.Unknown;
 		}
 
 		private static TargetState SegmentStatus2TargetState(SegmentStatus status)
@@ -657,11 +659,16 @@ namespace TELTATRO.XliffKit
 					break;
 
 				case NotifyCollectionChangedAction.Remove:
+				case NotifyCollectionChangedAction.Replace:
 					foreach (Segment seg in args.OldItems)
 					{
 						seg.PropertyChanged -= seg_PropertyChanged;
 						seg.SplitEvent -= seg_SplitEvent;
 						seg.JoinEvent -= seg_JoinEvent;
+					}
+					if (args.Action == NotifyCollectionChangedAction.Replace)
+					{
+						goto case NotifyCollectionChangedAction.Add;
 					}
 					break;
 				default:

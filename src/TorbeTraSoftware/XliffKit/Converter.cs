@@ -514,7 +514,7 @@ namespace TELTATRO.XliffKit
             
             Regex fontRegex = new Regex(@"^(?<fontuse>\\f[1-9][0-9]*)(?<dirch>\\(rtl|ltr)ch(?=[ \\]))?", RegexOptions.Multiline);
             replaced = fontRegex.Replace(replaced, delegate(Match m) {
-                return (!m.Groups["dirch"].Success) ? m.Value + @"\rtlch" : (!xl.IsRightToLeft ? m.Groups["fontuse"].Value : m.Groups["fontuse"].Value + @"\rtlch");
+                return (!m.Groups["dirch"].Success) ? (xl.IsRightToLeft ? m.Value + @"\rtlch" : m.Value) : (!xl.IsRightToLeft ? m.Groups["fontuse"].Value : m.Groups["fontuse"].Value + @"\rtlch");
             });
 
             return replaced;
@@ -582,7 +582,7 @@ namespace TELTATRO.XliffKit
                 {
                     if (doc.Root.Elements().First().Elements().Count() == 0)
                     {
-                        doc.Root.Elements().First().FirstNode.AddBeforeSelf(new XElement("meta", new XAttribute("http-equiv", "Content-Type"), new XAttribute("content", "text/html;charset=utf-8")));
+                        doc.Root.Elements().First().AddFirst(new XElement("meta", new XAttribute("http-equiv", "Content-Type"), new XAttribute("content", "text/html;charset=utf-8")));
                     }
                     else
                     {
@@ -674,7 +674,7 @@ namespace TELTATRO.XliffKit
             Regex whitespaces = new Regex("\\s{2,}");
 
             IList<ITagToken> tokens = str.Tags;
-            int lastTagIdx = 0;
+            int removed = 0;
 
             string result = whitespaces.Replace(temp,
                 delegate(Match m)
@@ -683,14 +683,14 @@ namespace TELTATRO.XliffKit
 
                     if (tokens.Count > 0)
                     {
-                        var search = from tag in tokens.Skip<ITagToken>(lastTagIdx)
-                                     where (tag as ISubTagToken).Location > m.Index select tag;
+                        var search = from tag in tokens
+                                     where (tag as ISubTagToken).Location > m.Index - removed select tag;
 
                         foreach (ITagToken tag in search) {
                             (tag as ISubTagToken).Location -= delta;
-                            lastTagIdx = tokens.IndexOf(tag) + 1;
                         }
                     }
+                    removed += delta;
 
                     return " ";
                 });

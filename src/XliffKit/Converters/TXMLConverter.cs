@@ -122,7 +122,7 @@ namespace TELTATRO.XliffKit
                 if (targetForProcessing.Count > j)
                 {
                     var index = CalculateBaseOfSourceNode(ref nodesForExtraction, ref node);
-                    var sXpath = XPathHelpers.XPath(nodesForExtraction[index], NamespaceManager);
+                    var sXpath = index >= 0 ? XPathHelpers.XPath(nodesForExtraction[index], NamespaceManager) : string.Empty;
                     var tXpath = XPathHelpers.XPath(targetForProcessing[j], NamespaceManager);
                     if (index >= 0 && tXpath.StartsWith(sXpath))
                     {
@@ -146,7 +146,7 @@ namespace TELTATRO.XliffKit
             var xmlDoc = new XmlDocument();
             XmlDocumentWrapper.Load(xmlDoc, inFile);
             var node = xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath);
-            return node.Value.ToString();
+            return node == null ? null : node.Value;
         }
 
         public static string GetDefaultTargetLanguage(IUrl inFile)
@@ -154,7 +154,7 @@ namespace TELTATRO.XliffKit
             var xmlDoc = new XmlDocument();
             XmlDocumentWrapper.Load(xmlDoc, inFile);
             var node = xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath);
-            return node.Value.ToString();
+            return node == null ? null : node.Value;
         }
 
         #region Xliff --> File Methods

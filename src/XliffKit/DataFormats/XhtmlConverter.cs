@@ -106,6 +106,7 @@ namespace TELTATRO.XliffKit
 				else
 				{
 					numDups++;
+					previousTUCount = SubflowCache[key].ID;
 				}
 				skeletonNode.InnerText = TranslationUnit.StringFromID(previousTUCount);
 			}
@@ -393,7 +394,7 @@ namespace TELTATRO.XliffKit
 					//"MECARD:N:name;ORG:company;TEL:number;EMAIL:address;ADR:address;URL:link;NOTE:text;"
 					var mc = Regex.Match(qrNode.InnerText.Trim(), "MECARD:(.*);");
 					var contactList = mc.Groups[1].Value;
-					var parts = contactList.Split(';');
+					var parts = Regex.Split(contactList, @"(?<!\\);");
 					foreach (var p in parts)
 					{
 						var tucount = retList.Count;

@@ -123,7 +123,7 @@ namespace TELTATRO.XliffKit
 				string filename = binData.InnerText;
 				if (string.IsNullOrEmpty(filename))
 				{
-					filename = binData.GetAttributeString(string.Empty, filename);
+					filename = binData.GetAttributeString("w:name", filename).Replace("wordml://", string.Empty);
 				}
 
 				var realPath = Original.ToFolder().AddFileEscaped(filename);
@@ -256,13 +256,13 @@ namespace TELTATRO.XliffKit
 					XmlDocumentWrapper.Save(doc, xmlFile);
 
 					//HACK: workaround until word office formats are 100% trustworthy
-					if (string.IsNullOrEmpty(nonxml.Extension))
+					MsWordWrapper.FileFormat format;
+					if (string.IsNullOrEmpty(nonxml.Extension) || !Enum.TryParse(nonxml.Extension, true, out format))
 					{
 						retval = xmlFile;
 					}
 					else
 					{
-						MsWordWrapper.FileFormat format = (MsWordWrapper.FileFormat)Enum.Parse(typeof(MsWordWrapper.FileFormat), nonxml.Extension, true);
 						if (format != MsWordWrapper.FileFormat.Xml)
 						{
 							bool isInstalled = false;

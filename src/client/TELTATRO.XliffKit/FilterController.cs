@@ -162,7 +162,7 @@ namespace TELTATRO.XliffKit
                         var docnode = XmlNodeWrapper.LookupChild(setnode, "dtdOrSchema");
                         if (docnode == null) continue;
                         var fltrDtd = new Url(XmlNodeWrapper.GetAttributeString(docnode, "referencedFile","")).Name;
-                        if (fltrDtd == dtd || schemaLocation == fltrDtd)
+                        if (!string.IsNullOrEmpty(fltrDtd) && (fltrDtd == dtd || schemaLocation == fltrDtd))
                             return fltr;
                     }
                 }

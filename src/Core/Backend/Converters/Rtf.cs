@@ -37,6 +37,11 @@ namespace TELTATRO.XliffKit
             {
                 foreach (Match m in matches)
                 {
+                    if (m.Index == startIndex)
+                    {
+                        startIndex = m.Index + m.Value.Length;
+                        continue;
+                    }
                     int length = m.Index - startIndex;
                     string key = meat.ComparisonString.Substring(startIndex, length);
                     var subTags = meat.Tags.Where(t => t.Location >= startIndex && t.Location < m.Index).ToList();
@@ -50,7 +55,7 @@ namespace TELTATRO.XliffKit
                     int id = result.Count + 1;
                     string transID = TranslationUnit.StringFromID(id);
                     var tokenized = new TokenizedString(key, subTags);
-                    contents = contents.Replace(tokenized.TaggedString, transID);
+                    contents = new Regex(Regex.Escape(tokenized.TaggedString)).Replace(contents, transID, 1);
                     result.Add(new KeyValuePair<string, ITokenizedString>("rtf", tokenized));
 
                     startIndex = m.Index + m.Value.Length;
@@ -68,7 +73,7 @@ namespace TELTATRO.XliffKit
                 int id = result.Count + 1;
                 string transID = TranslationUnit.StringFromID(id);
                 var tokenized = new TokenizedString(key, subTags);
-                contents = contents.Replace(tokenized.TaggedString, transID);
+                contents = new Regex(Regex.Escape(tokenized.TaggedString)).Replace(contents, transID, 1);
                 result.Add(new KeyValuePair<string, ITokenizedString>("rtf", tokenized));
             }
 
@@ -110,7 +115,7 @@ namespace TELTATRO.XliffKit
         {
             Regex regex = new Regex(@"([\s\w\?!])((\r?\n)+)", RegexOptions.Singleline);
             var tokens = str.Tags;
-            int lastTagIdx = 0;
+            int removed = 0;
             var repl = regex.Replace(
                 str.ComparisonString,
                 m =>
@@ -118,13 +123,13 @@ namespace TELTATRO.XliffKit
                     int length = m.Groups[2].Value.Length;
                     if (tokens.Count > 0)
                     {
-                        var relevantTags = tokens.Skip(lastTagIdx).Where(tag => tag.Location > m.Index);
+                        var relevantTags = tokens.Where(tag => tag.Location > m.Index - removed);
                         foreach (var rt in relevantTags)
                         {
                             rt.Location -= length;
-                            lastTagIdx = tokens.IndexOf(rt) + 1;
                         }
                     }
+                    removed += length;
                     return m.Groups[1].Value;
                 });
 

@@ -494,7 +494,7 @@ namespace TELTATRO.XliffKit
 		/// <returns>The original text for use in the UI selected with the content extension method.</returns>
 		public string GetOriginal(bool scrambleIfTrial)
 		{
-			return SegSource.GetOutputContent(scrambleIfTrial);
+			return (SegSource ?? Source).GetOutputContent(scrambleIfTrial);
 		}
 
 		/// <summary>
@@ -596,7 +596,7 @@ namespace TELTATRO.XliffKit
 		/// <param name="element"></param>
 		protected void RemoveEmptyChildNodes(XmlElement element)
 		{
-			var nodes = element.ChildNodes.Cast<XmlNode>().Where(xn => xn.NodeType != XmlNodeType.Element && xn.InnerText.Length == 0);
+			var nodes = element.ChildNodes.Cast<XmlNode>().Where(xn => xn.NodeType != XmlNodeType.Element && xn.InnerText.Length == 0).ToList();
 			foreach (var node in nodes)
 				element.RemoveChild(node);
 		}

@@ -98,7 +98,7 @@ namespace TELTATRO.XliffKit
 					}
 					var patternResult = TextSegmentRegex.Replace(line, delegate(Match mreg)
 					{
-						if (mreg.Groups.Count < 2)
+						if (mreg.Groups.Count < 2 || String.IsNullOrEmpty(mreg.Groups[1].Value.Trim()))
 						{
 							return mreg.Value;
 						}

@@ -184,7 +184,7 @@ namespace TELTATRO.XliffKit
                 if (!this.LastCharIsEscaped(key))
                 {
                     // We have a valid delimiter, and the key was not escaped
-                    value = line.Substring(delimiterIndex + 1).TrimStart(new[] { ' ', '\t', '=', ':' });
+                    value = Regex.Replace(line.Substring(delimiterIndex), @"^[ \t\f]*[=:]?[ \t\f]*", string.Empty);
                     return key;
                 }
                 else

@@ -110,7 +110,7 @@ namespace TELTATRO.XliffKit
 			{
 				XmlNode stringDataTrans = transNodes[i];
 				XmlNode stringData = stringDataTrans.SelectSingleNode(this.SourceXpath);
-				string sourceString = stringData.InnerText.Trim();
+				string sourceString = stringData == null ? null : stringData.InnerText.Trim();
 				if (string.IsNullOrEmpty(sourceString))
 				{
 					continue;

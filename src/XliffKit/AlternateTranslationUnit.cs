@@ -19,8 +19,7 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-				var result = Root.GetAttributeString("mid", null); 
-				return result;
+				return Root.GetAttributeString("mid", null);
 			}
 			protected set
 			{

@@ -246,12 +246,12 @@ namespace TELTATRO.XliffKit
         }
 
         #region Restore xliff to skeleton
-        internal void RestoreSource(XliffFile xliffFile, IUrl iUrl, IUrl restoredFile)
+        internal void RestoreSource(XliffFile xliffFile, IUrl skeleton, IUrl restoredFile)
         {
             try
             {
                 this.SourceRestorationMode = true;
-                Restore(xliffFile, iUrl, restoredFile);
+                Restore(xliffFile, skeleton, restoredFile);
             }
             finally
             {
@@ -504,7 +504,7 @@ namespace TELTATRO.XliffKit
             Regex cpgRegex = new Regex(@"\\ansicpg(?<codepage>\d+)");
             replaced = cpgRegex.Replace(replaced, delegate(Match m) {
                 changed = true;
-                return String.Format(@"\ansicpg{0}", xl.CodePage.ToString());
+                return String.Format(@"\ansicpg{0}", xl.CodePage);
             });
 
             if (!changed)
@@ -630,7 +630,7 @@ namespace TELTATRO.XliffKit
 
             doc.Descendants().Where(node => node.HasAttributes).Select(node => new { node, attr = node.Attribute(langAttrName) }).
               Where(a => (a.attr != null) && !a.attr.Value.Equals(targetLanguage)).Where(a => a.attr != null).Select(a => a.attr)
-              .ToList().ForEach(by => by.Value = targetLanguage);
+              .ToList().ForEach(attr => attr.Value = targetLanguage);
         }
         #endregion
 
@@ -684,10 +684,10 @@ namespace TELTATRO.XliffKit
                     if (tokens.Count > 0)
                     {
                         var search = from tag in tokens
-                                     where (tag as ISubTagToken).Location > m.Index - removed select tag;
+                                     where tag.Location > m.Index - removed select tag;
 
                         foreach (ITagToken tag in search) {
-                            (tag as ISubTagToken).Location -= delta;
+                            tag.Location -= delta;
                         }
                     }
                     removed += delta;
@@ -700,11 +700,10 @@ namespace TELTATRO.XliffKit
 
         protected virtual string CapitalizeForDisplay(String str)
         {
-            Regex ExtraUpper = new Regex(@"([a-z])_([a-z])", RegexOptions.Compiled);
-            String t = ExtraUpper.Replace(str, delegate(Match m) {
+            Regex extraUpper = new Regex(@"([a-z])_([a-z])", RegexOptions.Compiled);
+            return extraUpper.Replace(str, delegate(Match m) {
                 return String.Format("{0} {1}", m.Groups[1].Value, m.Groups[2].Value.ToUpper());
             });
-            return t;
         }
 
         /// <summary>
@@ -750,14 +749,14 @@ namespace TELTATRO.XliffKit
             foreach (Match m in matches)
             {
                 if (restypeBuilder.Length > 0) { restypeBuilder.Append(" - "); }
-                string translucent = String.Format("{0}{1}", m.Groups[1].Value.ToUpper(), m.Groups[2].Value);
-                switch (translucent)
+                string word = String.Format("{0}{1}", m.Groups[1].Value.ToUpper(), m.Groups[2].Value);
+                switch (word)
                 {
                     case "X":
                     case "Html":
                         break;
                     default:
-                        restypeBuilder.Append(CapitalizeForDisplay(translucent));
+                        restypeBuilder.Append(CapitalizeForDisplay(word));
                         break;
                 }
             }
@@ -780,8 +779,8 @@ namespace TELTATRO.XliffKit
                     }
                 }
                 var txt = node.InnerXml.Trim();
-                Regex cc = new Regex(" xmlns=\".*?\"");
-                txt = cc.Replace(txt, String.Empty);
+                Regex namespaceDeclaration = new Regex(" xmlns=\".*?\"");
+                txt = namespaceDeclaration.Replace(txt, String.Empty);
                 if (node.Name == "input")
                 {
                     var attrVal = node.GetAttribute("value");

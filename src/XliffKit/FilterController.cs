@@ -47,7 +47,7 @@ namespace TELTATRO.XliffKit
 						if (fi.Name.EndsWith(FilterExtension) && fi.Name.StartsWithIgnoreCase(FileTypePrefix) && !string.IsNullOrEmpty(FileTypePrefix))
 						{
 							Url url = new Url(fi.Name.Substring(fi.Name.IndexOf(FilterNameDelimiter) + 1));
-							filterList.Add((url.RemoveExtension()).Name);
+							filterList.Add(url.RemoveExtension().Name);
 						}
 					}
 				}
@@ -119,7 +119,7 @@ namespace TELTATRO.XliffKit
             if (!string.IsNullOrEmpty(file.Filter))
             {
                 var existingFilter =
-                    new Url(FilterFolderLocation.AddFile(file.Filter)).AddExtension("mcfilter") as Url;
+                    new Url(FilterFolderLocation.AddFile(file.Filter)).AddExtension(FilterExtension);
                 if (FileSystem.Shared.DoesFileExist(existingFilter))
                 {
                     XmlDocumentWrapper.Load(filterDoc, existingFilter);

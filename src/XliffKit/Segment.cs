@@ -43,10 +43,10 @@ namespace TELTATRO.XliffKit
         {
             get
             {
-                int lNC = Registry.Shared.GetInt("TM/ContextMatchColor",-1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/ContextMatchColor",-1);
+                if (storedColor == -1)
 					return Color.FromArgb(0xFF, 0x99, 0xDD, 0x85);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/ContextMatchColor", value.ToArgb().ToString()); }
@@ -55,10 +55,10 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-                int lNC = Registry.Shared.GetInt("TM/RepetitionColor",-1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/RepetitionColor",-1);
+                if (storedColor == -1)
 					return Color.FromArgb(0xFF, 0xDE, 0xC9, 0x86);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/RepetitionColor", value.ToArgb().ToString()); }
@@ -67,10 +67,10 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-                int lNC = Registry.Shared.GetInt("TM/MTColor",-1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/MTColor",-1);
+                if (storedColor == -1)
 					return Color.FromArgb(0xFF, 0xF7, 0x42, 0x42);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/MTColor", value.ToArgb().ToString()); }
@@ -79,10 +79,10 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-                int lNC = Registry.Shared.GetInt("TM/ExactMatchColor",-1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/ExactMatchColor",-1);
+                if (storedColor == -1)
 					return Color.FromArgb(0xFF, 132, 197, 220);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/ExactMatchColor", value.ToArgb().ToString()); }
@@ -91,10 +91,10 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-                int lNC = Registry.Shared.GetInt("TM/FuzzyMatchColor", -1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/FuzzyMatchColor", -1);
+                if (storedColor == -1)
 					return Color.FromArgb(255, 221, 133, 153);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/FuzzyMatchColor", value.ToArgb().ToString()); }
@@ -103,10 +103,10 @@ namespace TELTATRO.XliffKit
 		{
 			get
 			{
-                int lNC = Registry.Shared.GetInt("TM/ApprovedColor", -1);
-                if (lNC == -1)
+                int storedColor = Registry.Shared.GetInt("TM/ApprovedColor", -1);
+                if (storedColor == -1)
 					return Color.FromArgb(0xFF, 0xD3, 0xD3, 0xD3);
-				return Color.FromArgb(lNC);
+				return Color.FromArgb(storedColor);
 
             }
             set { Registry.Shared.SetAttribute("TM/ApprovedColor", value.ToArgb().ToString()); }
@@ -183,10 +183,10 @@ namespace TELTATRO.XliffKit
 			get
 			{
 				//if this text is ending with a full-width sentence terminator we do not need a spacer
-				string	lS = OutputContent;
-				if (String.IsNullOrEmpty(lS)) return false;
-				char	lC = lS[lS.Length - 1];
-				switch (lC)
+				string	content = OutputContent;
+				if (String.IsNullOrEmpty(content)) return false;
+				char	lastChar = content[content.Length - 1];
+				switch (lastChar)
 				{
 					case '\u3002':		//period
 					case '\uFF01':		//exclamation point
@@ -194,7 +194,7 @@ namespace TELTATRO.XliffKit
 						return false;
 				}
 				//also, if the last character(s) are <br />, we don't need a spacer
-				if (lS.ToLowerInvariant().EndsWith("<br />")) return false;
+				if (content.ToLowerInvariant().EndsWith("<br />")) return false;
 				return (true); 
 			}
 		}
@@ -359,26 +359,26 @@ namespace TELTATRO.XliffKit
             // occures when trying to split the source.
             if (XmlNodeCreator.FromXmlText(TokenizedString.ComparisonString).Length != TokenizedString.ComparisonString.Length)
             {
-                string lN = XmlNodeCreator.FromXmlText(TokenizedString.ComparisonString);
+                string decoded = XmlNodeCreator.FromXmlText(TokenizedString.ComparisonString);
                 int shift = 0;
-                bool lJ = false;
+                bool inEntity = false;
                 for (int i = 0; i < TokenizedString.ComparisonString.Length; i++)
                 {
-                    if (lJ == false && i - shift == idx && (i == 0 || TokenizedString.ComparisonString[i - 1] != '&' || i - shift > idx + 1))
+                    if (inEntity == false && i - shift == idx && (i == 0 || TokenizedString.ComparisonString[i - 1] != '&' || i - shift > idx + 1))
                     {
                         break;
                     }
-                    else if (TokenizedString.ComparisonString[i] != lN[i - shift])
+                    else if (TokenizedString.ComparisonString[i] != decoded[i - shift])
                     {
                         if (TokenizedString.ComparisonString[i] != ';')
                         {
                             shift++;
-                            lJ = true;
+                            inEntity = true;
                         }
                     }
                     else
                     {
-                        lJ = false;
+                        inEntity = false;
                     }
 
                 }
@@ -386,26 +386,26 @@ namespace TELTATRO.XliffKit
 
             }
 
-            ITokenizedString lFH = TokenizedString.Substring(idx);
+            ITokenizedString secondHalf = TokenizedString.Substring(idx);
 
             //if we are splitting auto-number fields, this would actually create an empty trans-unit...which we want to discourage
             if (Root.ParentNode != null && (Root.ParentNode.Name == "seg-source" || Root.Name == "source")
-                && (lFH.DisplayString == TELTATRO.TextUtilitiesKit.TokenizedString.Empty.DisplayString || lFH.DisplayString == DisplayString))
+                && (secondHalf.DisplayString == TELTATRO.TextUtilitiesKit.TokenizedString.Empty.DisplayString || secondHalf.DisplayString == DisplayString))
             {
                 return null;
             }
 
-            Segment lA = new Segment(ID + 1, lFH, Datatype);
+            Segment next = new Segment(ID + 1, secondHalf, Datatype);
             TokenizedString = TokenizedString.Substring(0, idx);
 	        RaisePropertyChanged("TokenizedString");
 	        if (SplitEvent != null)
 	        {
-	        	SplitEventArgs	lSEA = new SplitEventArgs();
-	        	lSEA.FirstHalf = this;
-	        	lSEA.SecondHalf = lA;
-	        	SplitEvent(this, lSEA);
+	        	SplitEventArgs	args = new SplitEventArgs();
+	        	args.FirstHalf = this;
+	        	args.SecondHalf = next;
+	        	SplitEvent(this, args);
 	       	}
-	        return (lA);
+	        return (next);
         }
 	
 		//
@@ -413,13 +413,13 @@ namespace TELTATRO.XliffKit
 		//
         public void Join(IEnumerable<Segment> others)
         {
-            List<Segment> lL = others.ToList();
-            foreach (Segment lS in lL)
+            List<Segment> joined = others.ToList();
+            foreach (Segment other in joined)
             {
-                TokenizedString = ((ITokenizedString)((ICloneable)TokenizedString).Clone()).Append(lS.TokenizedString,NeedsSpacerAfter);
+                TokenizedString = ((ITokenizedString)TokenizedString.Clone()).Append(other.TokenizedString,NeedsSpacerAfter);
             }
             RaisePropertyChanged("TokenizedString");
-JoinEvent?.Invoke(this, new JoinEventArgs { Joinables = lL });
+            JoinEvent?.Invoke(this, new JoinEventArgs { Joinables = joined });
         }
  
         public override string ToString()
@@ -449,7 +449,7 @@ JoinEvent?.Invoke(this, new JoinEventArgs { Joinables = lL });
 		
 		protected void RaisePropertyChanged(string p)
 		{
-PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
 		}
 		
 		#endregion

@@ -236,7 +236,7 @@ namespace TELTATRO.XliffKit
 					return base.Content;
 				}
 
-				return Spacinator(s => s.Content);
+				return JoinSegments(s => s.Content);
 			}
 			set { base.Content = value; }
 		}
@@ -390,7 +390,7 @@ namespace TELTATRO.XliffKit
 			// If the element is "Translated" or "Final",
 			// then we will need to coerce all the segments to ACCEPTED because they
 			// are not always marked correctly in XLIFF exports.
-			string stateText = (Root).GetAttributeString("state");
+			string stateText = Root.GetAttributeString("state");
 
 			TargetState state = TextToState(stateText);
 			if (state == TargetState.Translated || state == TargetState.Final)
@@ -432,7 +432,7 @@ namespace TELTATRO.XliffKit
 				return Root;
 			}
 
-			(Root).InnerText = string.Empty;
+			Root.InnerText = string.Empty;
 			foreach (Segment segment in Segments)
 			{
 				XmlElement xml = segment.ToXml(scrambleIfTrial);
@@ -447,12 +447,12 @@ namespace TELTATRO.XliffKit
 				}
 
 				xml.SetAttributeString("comment", segment.Comment);
-				(Root).AppendChildWithClone(xml);
+				Root.AppendChildWithClone(xml);
 			}
 
 			if (this.Root.Name.Contains("source") == false)
 			{
-				(Root).SetAttributeString("state", StateToText(State));
+				Root.SetAttributeString("state", StateToText(State));
 			}
 
 			return Root;
@@ -568,19 +568,19 @@ namespace TELTATRO.XliffKit
 		/// <returns></returns>
 		public string GetSpacedString(IEnumerable<KeyValuePair<string, string>> lookup, bool scramble)
 		{
-			Func<Segment, string> contentor;
+			Func<Segment, string> segmentText;
 
 			if (scramble)
 			{
-				contentor = seg => seg.TokenizedString.GetScrambledStringWithCrossReferences(lookup);
+				segmentText = seg => seg.TokenizedString.GetScrambledStringWithCrossReferences(lookup);
 			}
 			else
 			{
-				contentor =
+				segmentText =
 						seg => seg.TokenizedString.GetTaggedStringWithCrossReferences(lookup, seg.NeedsSpacerAfter);
 			}
 
-			return Spacinator(contentor);
+			return JoinSegments(segmentText);
 		}
 
 		/// <summary>
@@ -604,7 +604,7 @@ namespace TELTATRO.XliffKit
 			return GetSpacedString(null, scramble);
 		}
 
-		private string Spacinator(Func<Segment, string> contentor)
+		private string JoinSegments(Func<Segment, string> segmentText)
 		{
 			var content = new StringBuilder();
 
@@ -616,7 +616,7 @@ namespace TELTATRO.XliffKit
 					content.Append(" ");
 				}
 
-				content.Append(contentor(seg));
+				content.Append(segmentText(seg));
 
 				needsSpace = seg.NeedsSpacerAfter;
 			}

@@ -302,7 +302,7 @@ namespace TELTATRO.XliffKit
 				{
 					SegSource = new TranslatableContent(segSourceElement, restype);
 				}
-				catch (ArgumentOutOfRangeException ex)
+				catch (ArgumentOutOfRangeException)
 				{
 					throw new ArgumentOutOfRangeException("item", "Malformed <mrk> node found in Translation Unit " + mID + " in the segmented source element");
 				}
@@ -323,7 +323,7 @@ namespace TELTATRO.XliffKit
 				{
 					Target = new TranslatableContent(targetElement, restype);
 				}
-				catch (ArgumentOutOfRangeException ex)
+				catch (ArgumentOutOfRangeException)
 				{
 					throw new ArgumentOutOfRangeException("item", "Malformed <mrk> node found in Translation Unit " + mID + " in the target element");
 				}
@@ -354,8 +354,8 @@ namespace TELTATRO.XliffKit
 			if (oldUnit.SegmentCount == 0) return; // Catches case where original and translation were blank
 			if (oldUnit.SegmentCount == 1)
 			{
-				var oldSource = (ITokenizedString)(oldUnit.SegSource ?? oldUnit.Source).TokenizedString;
-				var oldTarget = (ITokenizedString)oldUnit.Target.TokenizedString;
+				var oldSource = (oldUnit.SegSource ?? oldUnit.Source).TokenizedString;
+				var oldTarget = oldUnit.Target.TokenizedString;
 				if (oldSource.Equals(oldTarget)) return; // catches AlternateTranslationUnit created by SegSource added to both AlternateContent SegSource and Target
 				var alternate = new AlternateTranslationUnit(oldSource, oldTarget, similarity){
 					Origin = origin};
@@ -365,8 +365,8 @@ namespace TELTATRO.XliffKit
 			{
 				for (int i = 0; i < oldUnit.SegmentCount; i++)
 				{
-					var oldSource = (ITokenizedString)oldUnit.SegSource[i].TokenizedString;
-					var oldTarget = (ITokenizedString)oldUnit.Target[i].TokenizedString;
+					var oldSource = oldUnit.SegSource[i].TokenizedString;
+					var oldTarget = oldUnit.Target[i].TokenizedString;
 					if (!oldSource.Equals(oldTarget))
 					{
 						var alternate = new AlternateTranslationUnit((i + 1).ToString(CultureInfo.InvariantCulture),
@@ -451,19 +451,19 @@ namespace TELTATRO.XliffKit
 				Root.SetTorbeTraAttribute("is-d2h-link-tag", XliffStructure.kXliffYesValue);
 			}
 			
-			XmlNode nod = Source.ToXml();
-			Root.AppendChildWithClone(nod);
+			XmlNode node = Source.ToXml();
+			Root.AppendChildWithClone(node);
 
 			if (SegSource != null)
 			{
-				nod = SegSource.ToXml();
-				Root.AppendChildWithClone(nod);
+				node = SegSource.ToXml();
+				Root.AppendChildWithClone(node);
 			}
 
 			if (Target != null)
 			{
-				nod = Target.ToXml(scrambleIfTrial);
-				Root.AppendChildWithClone(nod);
+				node = Target.ToXml(scrambleIfTrial);
+				Root.AppendChildWithClone(node);
 			}
 
 			XmlNodeWrapper.SetAttribute(Root, "id", ID);

@@ -39,9 +39,9 @@ namespace TELTATRO.XliffKit
     {
       if (!Skeleton.DoesFileExist())
       {
-        var clientImageSourcePath = Original.AddExtension("skl");
-        if (clientImageSourcePath.DoesFileExist())
-          Skeleton = clientImageSourcePath;
+        var skeletonBesideOriginal = Original.AddExtension(SkeletonExtension);
+        if (skeletonBesideOriginal.DoesFileExist())
+          Skeleton = skeletonBesideOriginal;
         else
         {
           if (!Original.DoesFileExist())
@@ -102,9 +102,9 @@ namespace TELTATRO.XliffKit
 
       if (!Skeleton.DoesFileExist() && !restoredFile.HasExtensionIn("d2h"))
       {
-        var clientImageSourcePath = Original.AddExtension("skl");
-        if (clientImageSourcePath.DoesFileExist())
-          Skeleton = clientImageSourcePath;
+        var skeletonBesideOriginal = Original.AddExtension(SkeletonExtension);
+        if (skeletonBesideOriginal.DoesFileExist())
+          Skeleton = skeletonBesideOriginal;
         else
         {
           if (!Original.DoesFileExist())
@@ -232,11 +232,11 @@ namespace TELTATRO.XliffKit
                          orderby a.segSim descending
                          select new AlternateTranslationUnit((current.Index + 1).ToString(CultureInfo.InvariantCulture), a.old.Source.TokenizedString, a.old.Target.TokenizedString, a.segSim);
 
-        var altId = 0;
+        var bestMatchQuality = 0;
         foreach (var alt in alternates)
         {
-          if (alt.MatchQuality > altId)
-            altId = alt.MatchQuality;
+          if (alt.MatchQuality > bestMatchQuality)
+            bestMatchQuality = alt.MatchQuality;
 
           alt.Origin = "previous-version";
           current.Parent.Alternates.Add(alt);
@@ -244,7 +244,7 @@ namespace TELTATRO.XliffKit
 
         // match alternate from previous version
         var state = SegmentStatus.Untranslated;
-        switch (altId)
+        switch (bestMatchQuality)
         {
           case 0:
             current.Target.DiffStatus = XmlDiffStatus.Modified;
@@ -267,7 +267,7 @@ namespace TELTATRO.XliffKit
             break;
         }
         current.Target.Status = state;
-        current.Target.MatchPercent = altId;
+        current.Target.MatchPercent = bestMatchQuality;
       }
 
       return (newTransUnitCount + totalMerged);
@@ -280,7 +280,7 @@ namespace TELTATRO.XliffKit
       {
         foreach (var alt in tu.Alternates.OrderBy(a => a.MatchQuality))
         {
-          int index = Value.GetIntValue(Math.Max(Value.GetIntValue(alt.ID, 0) - 1, 0), 0);
+          int index = Math.Max(Value.GetIntValue(alt.ID, 0) - 1, 0);
           var seg = tu.Target[index];
           if (alt.MatchQuality == 100)
           {
@@ -403,11 +403,11 @@ namespace TELTATRO.XliffKit
     public void CreateLocalizedSkeleton()
     {
       var skeletonFolderUrl = Skeleton.ToFolder();
-      var lclSklName = Skeleton.NameWithoutAnyExtensions();
-      var restOfName = Skeleton.Name.Substring(lclSklName.Length);
+      var nameWithoutExtensions = Skeleton.NameWithoutAnyExtensions();
+      var restOfName = Skeleton.Name.Substring(nameWithoutExtensions.Length);
 
       var oldSkeleton = Skeleton;
-      Skeleton = skeletonFolderUrl.AddFile(lclSklName + "_" + TargetLanguage + restOfName);
+      Skeleton = skeletonFolderUrl.AddFile(nameWithoutExtensions + "_" + TargetLanguage + restOfName);
       Save();
       FileSystem.Shared.CopyFile(oldSkeleton, Skeleton);
     }
@@ -434,12 +434,12 @@ namespace TELTATRO.XliffKit
       // set tool information
       var toolNode = Root.LookupDescendantWithAttribute("tool", "tool-id");
       toolNode.SetAttributeString("tool-id", GlobalVariables.ProgramTitle);
-      toolNode.SetAttributeString("tool-name", Branding.Name.ToString());
+      toolNode.SetAttributeString("tool-name", Branding.Name);
       toolNode.SetAttributeString("tool-version", System.Windows.Forms.Application.ProductVersion);
       toolNode.SetAttributeString("tool-company", GlobalVariables.Company);
 
       Original = original;
-      Skeleton = Original.AddExtension("skl");
+      Skeleton = Original.AddExtension(SkeletonExtension);
       SourceUrl = xliff;
 
       var wrapper = new XmlNodeWrapper(Root);
@@ -449,7 +449,6 @@ namespace TELTATRO.XliffKit
 
       if (!BilingualXliff)
       {
-        var ctr = 0;
         for (var i = 0; i < mTransUnitCache.Count(); i++)
         {
           var unit = mTransUnitCache[i];
@@ -460,11 +459,10 @@ namespace TELTATRO.XliffKit
             {
               unit.Target.Segments[j].TokenizedString = TokenizedString.Empty;
               unit.Target.Segments[j].Content = "";
-              if (Converter.SourceCommentEntries != null && Converter.SourceCommentEntries.Count > ctr)
-                unit.SegSource.Segments[j].Comment = Converter.SourceCommentEntries[ctr];
+              if (Converter.SourceCommentEntries != null && Converter.SourceCommentEntries.Count > i)
+                unit.SegSource.Segments[j].Comment = Converter.SourceCommentEntries[i];
             }
           }
-          ctr++;
         }
       }
 
@@ -795,8 +793,7 @@ namespace TELTATRO.XliffKit
         if (FileElement == null)
           return String.Empty;
 
-        var datatype = FileElement.GetAttributeString("datatype", String.Format("x-{0}", Original.Extension));
-        return datatype;
+        return FileElement.GetAttributeString("datatype", String.Format("x-{0}", Original.Extension));
       }
       private set
       {
@@ -1125,7 +1122,7 @@ namespace TELTATRO.XliffKit
       GetGroupedUnits(BodyElement);
 
       var sklNode = FileElement.LookupDescendantWithAttribute("external-file", "href");
-      Skeleton = sklNode.GetAttributeUrl("href", SourceUrl.ToFolder(), Original.AddExtension("skl"));
+      Skeleton = sklNode.GetAttributeUrl("href", SourceUrl.ToFolder(), Original.AddExtension(SkeletonExtension));
 
       if (Converter != null)
       {
@@ -1192,9 +1189,9 @@ namespace TELTATRO.XliffKit
 
     protected virtual void RaisePropertyChanged(string propertyName)
     {
-      var test = PropertyChanged;
-      if (test != null)
-        test(this, new PropertyChangedEventArgs(propertyName));
+      var handler = PropertyChanged;
+      if (handler != null)
+        handler(this, new PropertyChangedEventArgs(propertyName));
     }
 
     #endregion

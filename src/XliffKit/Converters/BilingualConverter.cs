@@ -190,8 +190,8 @@ namespace TELTATRO.XliffKit
 
 				unit.Target = new TranslatableContent(ContentElementType.Target, target);
 				var current = 0;
-				var importIntoLingoAsAcceptedTranslations = false;
-				ExtractIndividual(ref unit, source, target, ref importIntoLingoAsAcceptedTranslations, ref current, restype);
+				var append = false;
+				ExtractIndividual(ref unit, source, target, ref append, ref current, restype);
 
 				AssignTranslationStatus(translationStatus, unit);
 				unitList.Add(unit);
@@ -209,7 +209,7 @@ namespace TELTATRO.XliffKit
 		}
 
 		/// <summary>
-		/// Tuble Item1 indicates the restype, Item2 is source tokenized text, Item3 is target tokenized text
+		/// Tuple Item1 indicates the restype, Item2 is source tokenized text, Item3 is target tokenized text
 		/// Item4 is translationStatus
 		/// </summary>
 		protected virtual IEnumerable<Tuple<string, ITokenizedString, ITokenizedString, string>> GetSkeletonStrings()
@@ -223,18 +223,18 @@ namespace TELTATRO.XliffKit
 			var skeletonDoc = doc.CloneNode(true) as XmlDocument;
 
 
-			var xpath = NodesForExtraction(doc);
-			var xpathSkeleton = NodesForExtraction(skeletonDoc);
+			var nodes = NodesForExtraction(doc);
+			var skeletonNodes = NodesForExtraction(skeletonDoc);
 
-			for (int i = 0; i < xpath.Count; i++) {
-				var item = xpathSkeleton[i];
+			for (int i = 0; i < nodes.Count; i++) {
+				var item = skeletonNodes[i];
 				var xpathForNote = item.Item1.XPath(this.NamespaceManager);
 				var xpathForSourceNode = item.Item2 == null ? string.Empty : item.Item2.XPath(this.NamespaceManager); 
 
 
 				int skipNumber = 0;
-				for (int k = i + 1; k < xpath.Count; k++) {
-					var targetItem = xpathSkeleton[k];
+				for (int k = i + 1; k < nodes.Count; k++) {
+					var targetItem = skeletonNodes[k];
 					var targetSubXpath = targetItem.Item1.XPath(this.NamespaceManager);
 
 					var targetSourceXpath = targetItem.Item2 == null ? string.Empty : targetItem.Item2.XPath(this.NamespaceManager);
@@ -271,13 +271,13 @@ namespace TELTATRO.XliffKit
 						sourceV = TokenizedString.CreateFromRtf(sourceString);
 						targetV = TokenizedString.CreateFromRtf(targetString);
 					} else {
-						sourceV = TokenizedString.CreateFromTagged(sourceString, Untranslatables) as TokenizedString;
-						targetV = TokenizedString.CreateFromTagged(targetString, Untranslatables) as TokenizedString;
+						sourceV = TokenizedString.CreateFromTagged(sourceString, Untranslatables);
+						targetV = TokenizedString.CreateFromTagged(targetString, Untranslatables);
 					}
 
 					if (!sourceV.IsEmpty) {
-						ITokenizedString hardSource = ((ICloneable)sourceV).Clone() as ITokenizedString;
-						ITokenizedString hardTarget = ((ICloneable)targetV).Clone() as ITokenizedString;
+						ITokenizedString hardSource = sourceV.Clone() as ITokenizedString;
+						ITokenizedString hardTarget = targetV.Clone() as ITokenizedString;
 						if (!IsGoingToDisplayDetatchedEmpty) {
 							sourceV.DetachEmptyTokenPrefix();
 							sourceV.DetachEmptyTokenSuffix();
@@ -313,12 +313,12 @@ namespace TELTATRO.XliffKit
 								sourceStr = sourceMeat.TaggedString;
 								targetStr = targetMeat.TaggedString;
 							}
-							var nestedText = RestypeForNode(item.Item1);
-							unitList.Add(new Tuple<string, ITokenizedString, ITokenizedString, string>(nestedText, sourceMeat, targetMeat, translationStatus));
+							var restype = RestypeForNode(item.Item1);
+							unitList.Add(new Tuple<string, ITokenizedString, ITokenizedString, string>(restype, sourceMeat, targetMeat, translationStatus));
 
 							string replacementText = TranslationUnit.StringFromID(unitList.Count);
-							XmlNode sourceReplacingNode = xpath[i].Item1;
-							XmlNode targetReplacingNode = xpath[i].Item2;
+							XmlNode sourceReplacingNode = nodes[i].Item1;
+							XmlNode targetReplacingNode = nodes[i].Item2;
 
 							if (sourceString.Equals(sourceStr)) {
 								sourceReplacingNode.InnerXml = replacementText;
@@ -357,7 +357,7 @@ namespace TELTATRO.XliffKit
 		}
 
 		/// <summary>
-		/// This method should return a Tuble having item1 of type XmlNode as
+		/// This method should return a Tuple having item1 of type XmlNode as
 		/// source and item2 as target and item3 as translationstatus which are to be extracted and translated individually
 		/// Note: Source and Target nodes muust contain the same content, except for tags with different values
 		/// Uses XPath for SourceXpath where it has to have the same value as the TargetXpath
@@ -387,20 +387,20 @@ namespace TELTATRO.XliffKit
 
 				if (targetList.Count > targetXmlNodeIndex) {
 					// get Target Node
-					var tempBaseItemIndex = CalculateBaseOfSourceNode(ref baseXmlList, ref sourceNode);
+					var baseItemIndex = CalculateBaseOfSourceNode(ref baseXmlList, ref sourceNode);
 
-					var xpathForBaseItem = tempBaseItemIndex >= 0 ? baseXmlList[tempBaseItemIndex].XPath(this.NamespaceManager) : string.Empty;
+					var xpathForBaseItem = baseItemIndex >= 0 ? baseXmlList[baseItemIndex].XPath(this.NamespaceManager) : string.Empty;
 					var xpathForTargetItem = targetList[targetXmlNodeIndex].XPath(this.NamespaceManager);
 					var xpathForStatusItem = "";
 					if (statusList.Count > statusXmlNodeIndex) {
 						xpathForStatusItem = statusList[statusXmlNodeIndex].XPath(this.NamespaceManager);
 					}
 
-					if (tempBaseItemIndex >= 0 && xpathForTargetItem.StartsWith(xpathForBaseItem)) {
+					if (baseItemIndex >= 0 && xpathForTargetItem.StartsWith(xpathForBaseItem)) {
 						targetNode = targetList[targetXmlNodeIndex];
 						targetXmlNodeIndex++;
 					}
-					if (tempBaseItemIndex >= 0 && xpathForStatusItem.StartsWith(xpathForBaseItem)) {
+					if (baseItemIndex >= 0 && xpathForStatusItem.StartsWith(xpathForBaseItem)) {
 						statusNode = statusList[statusXmlNodeIndex];
 						statusXmlNodeIndex++;
 					}

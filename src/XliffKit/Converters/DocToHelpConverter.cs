@@ -121,7 +121,7 @@ namespace TELTATRO.XliffKit
             DatabaseWrapper dbWrap = new DatabaseWrapper(outFile.ToFileSystemPath());
 			UrlList xlfList = FileSystem.Shared.CollectFiles(file.ToFolder(), FileTreeOperation.ToBottom).FindFilesWithExtensionIn("xlf");
 			xlfList = new UrlList(xlfList.Where(xlfUrl => {
-				return (XliffFile.GetXliff(xlfUrl)).TargetLanguage == xliff.TargetLanguage;
+				return XliffFile.GetXliff(xlfUrl).TargetLanguage == xliff.TargetLanguage;
 			}));
 
 			Dictionary<string, List<AccessLink>> beforeLinksTranslation = new Dictionary<string, List<AccessLink>>();
@@ -275,8 +275,7 @@ namespace TELTATRO.XliffKit
 		}
 
 		private IEnumerable<AccessFile> GetTopiclessProjectFiles(DatabaseWrapper dbWrap) {
-			IEnumerable<AccessFile> projectFiles = dbWrap.GetProjectFiles().Where(pf => pf.TopicID == 0);
-			return projectFiles;
+			return dbWrap.GetProjectFiles().Where(pf => pf.TopicID == 0);
 		}
 
 		private void TryReplaceTopicTitle(DatabaseWrapper dbWrap, OleDbConnection conn, string oldTitle, string newTitle, Dictionary<string, string> dirtyTitles, Dictionary<string, List<AccessLink>> dirtyLinks) {
@@ -452,10 +451,8 @@ namespace TELTATRO.XliffKit
 						string oldExpected = link.Text.Substring(0, link.Text.IndexOf("|"));
 						string oldExpectedPart2 = link.Text.Substring(oldExpected.Length + 1);
 						string newExpected = string.Format("{0}|{1}", oldExpected, oldExpectedPart2.Replace(partToFind, replacementPart));
-						StringBuilder stringBuilder = new StringBuilder();
-						stringBuilder.Append("UPDATE [links] SET [autolink] = @newAutolink, [originaltag] = @newOriginaltag, [text] = @newText WHERE [id] = @id");
 						using (OleDbCommand command = conn.CreateCommand()) {
-							command.CommandText = stringBuilder.ToString();
+							command.CommandText = "UPDATE [links] SET [autolink] = @newAutolink, [originaltag] = @newOriginaltag, [text] = @newText WHERE [id] = @id";
 							command.Parameters.AddWithValue("@newAutolink", originalLinkStrongType);
 							command.Parameters.AddWithValue("@newOriginaltag", originalLink);
 							command.Parameters.AddWithValue("@newText", newExpected);

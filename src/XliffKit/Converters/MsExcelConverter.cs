@@ -131,8 +131,8 @@ namespace TELTATRO.XliffKit
 			mFilterSettings = new Dictionary<string, string>();
 			foreach (XmlNode node in settings.ChildNodes) {
 				if (node.Name.Equals("translationDirection")) {
-					var direcString = node.GetAttributeString("Direction", MsExcelWrapper.GetStringForCellDirection(CellDirection.InrowsHorizontallTranslation));
-					mFilterSettings.Add("Direction", direcString);
+					var direction = node.GetAttributeString("Direction", MsExcelWrapper.GetStringForCellDirection(CellDirection.InrowsHorizontallTranslation));
+					mFilterSettings.Add("Direction", direction);
 					mFilterSettings.Add("sourceColumn", node.GetAttributeString("sourceColumn", string.Empty));
 					mFilterSettings.Add("targetColumn", node.GetAttributeString("targetColumn", string.Empty));
 				} else if (node.Name.Equals("Sheet")) {

@@ -161,13 +161,13 @@ namespace TELTATRO.XliffKit
             {
                 int latestPosition = 0;
                 
-                foreach (ISubTagToken tokie in unit.Tags)
+                foreach (ISubTagToken token in unit.Tags)
                 {
-                    if (tokie.Content == tag)
+                    if (token.Content == tag)
                     {
-                        var sub = unit.Substring(latestPosition, tokie.Location + 1 - latestPosition);
+                        var sub = unit.Substring(latestPosition, token.Location + 1 - latestPosition);
                         yield return sub;
-                        latestPosition = tokie.Location + 1;
+                        latestPosition = token.Location + 1;
                     }
                 }
 
@@ -240,7 +240,7 @@ namespace TELTATRO.XliffKit
                         SourceRestorationMode = false;
                     }
 
-                    excludedHiddentextAndToks.Add(new Tuple<String, List<ITagToken>>(exporting, trans.Source.TokenizedString.Tags.Where(vt => !WordIllegalCharacters.IsIllegalCharTag(vt)).ToList()));
+                    excludedHiddentextAndToks.Add(new Tuple<String, List<ITagToken>>(exporting, trans.Source.TokenizedString.Tags.Where(tag => !WordIllegalCharacters.IsIllegalCharTag(tag)).ToList()));
                 }
             }
 
@@ -272,9 +272,9 @@ namespace TELTATRO.XliffKit
                 for (int startOfParagraphRunIndex = 0; startOfParagraphRunIndex < trans.SegmentCount; startOfParagraphRunIndex += 1)
                 {
                     if(trans.Target.Segments[startOfParagraphRunIndex].IsEmpty)
-                        excludedHiddentextAndSpanToksBeforeThis.AddRange(trans.SegSource.Segments[startOfParagraphRunIndex].TokenizedString.Tags.Where(vt => !WordIllegalCharacters.IsIllegalCharTag(vt)).ToList());
+                        excludedHiddentextAndSpanToksBeforeThis.AddRange(trans.SegSource.Segments[startOfParagraphRunIndex].TokenizedString.Tags.Where(tag => !WordIllegalCharacters.IsIllegalCharTag(tag)).ToList());
                     else
-                        excludedHiddentextAndSpanToksBeforeThis.AddRange(trans.Target.Segments[startOfParagraphRunIndex].TokenizedString.Tags.Where(vt => !WordIllegalCharacters.IsIllegalCharTag(vt)).ToList());
+                        excludedHiddentextAndSpanToksBeforeThis.AddRange(trans.Target.Segments[startOfParagraphRunIndex].TokenizedString.Tags.Where(tag => !WordIllegalCharacters.IsIllegalCharTag(tag)).ToList());
                 }
 
                 restoringIndividual.Add(i++, excludedHiddentextAndSpanToksBeforeThis);
@@ -287,7 +287,7 @@ namespace TELTATRO.XliffKit
                                                                                      {
                                                                                          string toRet = excludedHiddentextAndToks[0].Item1;
                                                                                          List<ITagToken> toksForRet = excludedHiddentextAndToks[0].Item2;
-                                                                                         var currentHiddenTxtTok = currentToks.Where(tok => ((ISubTagToken)tok).Name == "hiddentext").FirstOrDefault();
+                                                                                         var currentHiddenTxtTok = currentToks.Where(tok => tok.Name == "hiddentext").FirstOrDefault();
                                                                                          var pos = currentToks.IndexOf(currentHiddenTxtTok);
 
                                                                                          var measure = new List<ITagToken>();
@@ -300,7 +300,7 @@ namespace TELTATRO.XliffKit
                                                                                              {
                                                                                                  measure.Remove(openSpan);
                                                                                              }
-                                                                                             else if (((ISubTagToken)currentTok).Name == "span")
+                                                                                             else if (currentTok.Name == "span")
                                                                                              {
                                                                                                  measure.Add(currentTok);
                                                                                              }
@@ -319,9 +319,9 @@ namespace TELTATRO.XliffKit
                                                                                              }
                                                                                              else
                                                                                              {
-                                                                                                 var divvier = new Regex(Regex.Escape(((ISubTagToken)toksForRet[0]).Content) + "(.*?)" + Regex.Escape(((ISubTagToken)toksForRet[1]).Content));
+                                                                                                 var betweenTags = new Regex(Regex.Escape(((ISubTagToken)toksForRet[0]).Content) + "(.*?)" + Regex.Escape(((ISubTagToken)toksForRet[1]).Content));
 
-                                                                                                 toRet = divvier.Match(toRet).Groups[1].Value;
+                                                                                                 toRet = betweenTags.Match(toRet).Groups[1].Value;
 
                                                                                              }
                                                                                          }

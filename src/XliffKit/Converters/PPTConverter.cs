@@ -160,7 +160,7 @@ namespace TELTATRO.XliffKit
             {
                 //Rename restoredFile with the xml extension
                 xmlUrl = restoredFile.AddExtension("xml");
-                if(xmlUrl.DoesFileExist()) TELTATRO.CoreKit.FileSystem.Shared.DeleteFile(xmlUrl);
+                if(xmlUrl.DoesFileExist()) FileSystem.Shared.DeleteFile(xmlUrl);
                 
                 FileSystem.Shared.MoveFile(restoredFile, xmlUrl);
                 
@@ -192,7 +192,7 @@ namespace TELTATRO.XliffKit
                 
                 Presentation.SaveCopyAs(nonXmlUrl, fileType, true);
 
-                TELTATRO.CoreKit.FileSystem.Shared.DeleteFile(xmlUrl, true);
+                FileSystem.Shared.DeleteFile(xmlUrl, true);
                 return nonXmlUrl;
             }
 
@@ -215,8 +215,8 @@ namespace TELTATRO.XliffKit
             while (i < nodes.Count)
             {
                 var currentNode = nodes[i];
-                var testNode = currentNode.SelectSingleNode(xpath, NamespaceManager);
-                if(testNode == null)
+                var masterAncestor = currentNode.SelectSingleNode(xpath, NamespaceManager);
+                if(masterAncestor == null)
                     i++;
                 else
                     nodes.RemoveAt(i);

@@ -118,7 +118,7 @@ namespace TELTATRO.XliffKit
             foreach (var unit in xliff.TranslationUnits)
             {
                 var str = GetReplacementString(xliff, unit, scrambleIfTrial);
-                tokenMap.Add(int.Parse(unit.ID), unit.Source.TokenizedString.Tags.Where(vt => !vt.IsIllegalCharTag()).ToList());
+                tokenMap.Add(int.Parse(unit.ID), unit.Source.TokenizedString.Tags.Where(tag => !tag.IsIllegalCharTag()).ToList());
                 if (string.IsNullOrEmpty(str))
                 {
                     SourceRestorationMode = true;
@@ -131,9 +131,9 @@ namespace TELTATRO.XliffKit
             var formats = XliffFile.kIDFormatString.Split(new[] { "{0}" }, StringSplitOptions.RemoveEmptyEntries);
 
             string pattern = "(" + formats[0] + "|LINGOPPT)(\\d+)(LINGOPPT|" + formats[1] + ")";
-            var objRegEx = new Regex(pattern);
+            var idFinder = new Regex(pattern);
 
-            Wrapper.ReplaceRunTexts(strings, objRegEx, tokenMap);
+            Wrapper.ReplaceRunTexts(strings, idFinder, tokenMap);
 
             mLivePreviewTifOutput = null;
 

@@ -27,8 +27,8 @@ namespace TELTATRO.XliffKit
 
             var contents = FileSystem.Shared.TryReadStringFromDisk(Original);
             var wholly = TokenizedString.CreateFromRtf(contents);
-            ITokenizedString whollyDetached = wholly.DetachEmptyTokenPrefix();
-            whollyDetached = wholly.DetachEmptyTokenSuffix();
+            wholly.DetachEmptyTokenPrefix();
+            wholly.DetachEmptyTokenSuffix();
             ITokenizedString meat = wholly.Meat;
             var paraStart = new Regex(@"(?<slashy>(\\\r?\n){2})", RegexOptions.Singleline);
             MatchCollection matches = paraStart.Matches(meat.ComparisonString);
@@ -47,7 +47,7 @@ namespace TELTATRO.XliffKit
                     var subTags = meat.Tags.Where(t => t.Location >= startIndex && t.Location < m.Index).ToList();
                     if (startIndex > 0)
                     {
-                        foreach (ISubTagToken t in subTags)
+                        foreach (var t in subTags)
                         {
                             t.Location -= startIndex;
                         }
@@ -66,7 +66,7 @@ namespace TELTATRO.XliffKit
             {
                 string key = meat.ComparisonString.Substring(startIndex);
                 var subTags = meat.Tags.Where(t => t.Location >= startIndex).ToList();
-                foreach (ISubTagToken t in subTags)
+                foreach (var t in subTags)
                 {
                     t.Location -= startIndex;
                 }
@@ -85,27 +85,27 @@ namespace TELTATRO.XliffKit
         {
             ITokenizedString reduced = ReduceWhitespace(input);
 
-            foreach (ITokenizedString sploot in base.PerformSplit(type, reduced))
+            foreach (ITokenizedString sentence in base.PerformSplit(type, reduced))
             {
                 int location = 0;
-                var parfinder = sploot.Tags.Where(tag => tag.Name.EqualsIgnoreCase("par"));
-                if (parfinder.Count() == 0)
+                var pars = sentence.Tags.Where(tag => tag.Name.EqualsIgnoreCase("par"));
+                if (pars.Count() == 0)
                 {
-                    yield return sploot;
+                    yield return sentence;
                 }
                 else
                 {
-                    foreach (var par in parfinder)
+                    foreach (var par in pars)
                     {
-                        yield return sploot.Substring(location, par.Location - location);
+                        yield return sentence.Substring(location, par.Location - location);
                         var copiedPar = par.Clone() as TagToken;
                         copiedPar.Location = 0;
                         yield return new TokenizedString(par.Marker, copiedPar.ToEnumerable());
                         location = par.Location + 1;
                     }
-                    if (location < sploot.Length)
+                    if (location < sentence.Length)
                     {
-                        yield return sploot.Substring(location);
+                        yield return sentence.Substring(location);
                     }
                 }
             }
@@ -139,8 +139,7 @@ namespace TELTATRO.XliffKit
         protected override string GetReplacementString(XliffFile xlf, TranslationUnit unit)
         {
             string original = base.GetReplacementString(xlf, unit);
-            string result = RtfTokenizer.Escape(original);
-            return result;
+            return RtfTokenizer.Escape(original);
         }
 
         #endregion

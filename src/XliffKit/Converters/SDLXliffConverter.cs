@@ -26,17 +26,17 @@ namespace TELTATRO.XliffKit
 
         protected override string TargetXpath
         {
-            get { return string.Format("//sdlxlf:trans-unit/sdlxlf:target//sdlxlf:mrk"); }
+            get { return "//sdlxlf:trans-unit/sdlxlf:target//sdlxlf:mrk"; }
         }
 
         protected override string SourceXpath
         {
-            get { return string.Format("//sdlxlf:trans-unit/sdlxlf:seg-source//sdlxlf:mrk"); }
+            get { return "//sdlxlf:trans-unit/sdlxlf:seg-source//sdlxlf:mrk"; }
         }
 
         protected override string SegmentStatusXpath
         {
-            get { return string.Format("//sdlxlf:trans-unit/sdl:seg-defs/sdl:seg"); }
+            get { return "//sdlxlf:trans-unit/sdl:seg-defs/sdl:seg"; }
         }
 
         protected override string SourceTag
@@ -106,7 +106,7 @@ namespace TELTATRO.XliffKit
             var xnw = new XmlNodeWrapper(xmlDoc.DocumentElement);
             var nsm = xnw.NamespaceManager;
             nsm.AddNamespace("sdlxlf", "urn:oasis:names:tc:xliff:document:1.2");
-            return xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath, nsm).Value.ToString();
+            return xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath, nsm).Value;
         }
 
         public static string GetDefaultTargetLanguage(IUrl inFile)
@@ -116,7 +116,7 @@ namespace TELTATRO.XliffKit
             var xnw = new XmlNodeWrapper(xmlDoc.DocumentElement);
             var nsm = xnw.NamespaceManager;
             nsm.AddNamespace("sdlxlf", "urn:oasis:names:tc:xliff:document:1.2");
-            return xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath, nsm).Value.ToString();
+            return xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath, nsm).Value;
         }
 
         #region Xliff --> File Methods
@@ -164,14 +164,12 @@ namespace TELTATRO.XliffKit
 
         protected override string TranslationStatusAttributeValue(XmlNode n)
         {
-            string translationStatus;
             foreach (XmlAttribute attr in n.Attributes)
             {
                 //Check if it is using the conf as status
                 if (attr.Name == "conf")
                 {
-                    translationStatus = attr.Value;
-                    return translationStatus;
+                    return attr.Value;
                 }
             }
 

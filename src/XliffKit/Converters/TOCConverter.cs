@@ -191,8 +191,8 @@ namespace TELTATRO.XliffKit
             }
 
             {
-                XmlNodeList nodes2 = xmldoc.SelectNodes(("/descendant::AdobeAir/@Title | /descendant::AdobeAir/@Description | /descendant::Section/@Title"));
-                foreach (XmlNode node in nodes2)
+                XmlNodeList attributes = xmldoc.SelectNodes("/descendant::AdobeAir/@Title | /descendant::AdobeAir/@Description | /descendant::Section/@Title");
+                foreach (XmlNode node in attributes)
                 {
                     if (!String.IsNullOrEmpty(node.InnerText))
                     {

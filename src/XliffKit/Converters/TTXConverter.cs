@@ -39,17 +39,17 @@ namespace TELTATRO.XliffKit
 
         protected override string TargetXpath
         {
-            get { return string.Format("//Tu/Tuv[@Lang='" + FileTargetLanguage + "']"); }
+            get { return "//Tu/Tuv[@Lang='" + FileTargetLanguage + "']"; }
         }
 
         protected override string SourceXpath
         {
-            get { return string.Format("//Tu/Tuv[@Lang='" + FileSourceLanguage + "']"); }
+            get { return "//Tu/Tuv[@Lang='" + FileSourceLanguage + "']"; }
         }
 
         protected override string SegmentStatusXpath
         {
-            get { return string.Format("//Tu"); }
+            get { return "//Tu"; }
         }
 
         protected override string SourceTag
@@ -110,7 +110,7 @@ namespace TELTATRO.XliffKit
             var xmlDoc = new XmlDocument();
             XmlDocumentWrapper.Load(xmlDoc, inFile);
             var node = xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath);
-            return node.Value.ToString();
+            return node.Value;
         }
 
         public static string GetDefaultTargetLanguage(IUrl inFile)
@@ -118,7 +118,7 @@ namespace TELTATRO.XliffKit
             var xmlDoc = new XmlDocument();
             XmlDocumentWrapper.Load(xmlDoc, inFile);
             var node = xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath);
-            return node.Value.ToString();
+            return node.Value;
         }
 
         #region Xliff --> File Methods
@@ -191,8 +191,8 @@ namespace TELTATRO.XliffKit
         protected override IList<Tuple<XmlNode, XmlNode, XmlNode>> NodesForExtraction(XmlDocument doc)
         {
             //Before any nodes for extraction are defined, these two values are set from the doc about to be processed
-            mFileSourceLanguage = doc.SelectSingleNode(FileDefaultSourceLanguageXpath).Value.ToString();
-            mFileTargetLanguage = doc.SelectSingleNode(FileDefaultTargetLanguageXpath).Value.ToString();
+            mFileSourceLanguage = doc.SelectSingleNode(FileDefaultSourceLanguageXpath).Value;
+            mFileTargetLanguage = doc.SelectSingleNode(FileDefaultTargetLanguageXpath).Value;
             return base.NodesForExtraction(doc);
         }
 
@@ -201,21 +201,19 @@ namespace TELTATRO.XliffKit
             //Before they converted back to file type, we need to make sure these values are set
             var xmlDoc = new XmlDocument();
             XmlDocumentWrapper.Load(xmlDoc, inFile);
-            mFileSourceLanguage = xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath).Value.ToString();
-            mFileTargetLanguage = xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath).Value.ToString();
+            mFileSourceLanguage = xmlDoc.SelectSingleNode(FileDefaultSourceLanguageXpath).Value;
+            mFileTargetLanguage = xmlDoc.SelectSingleNode(FileDefaultTargetLanguageXpath).Value;
             base.Restore(xliff, inFile, outFile);
         }
 
         protected override string TranslationStatusAttributeValue(XmlNode n)
         {
-            string translationStatus;
             foreach (XmlAttribute attr in n.Attributes)
             {
                 //Check if it is using the Origin as status
                 if (attr.Name == "Origin")
                 {
-                    translationStatus = attr.Value;
-                    return translationStatus;
+                    return attr.Value;
                 }
             }
 

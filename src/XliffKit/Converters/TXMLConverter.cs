@@ -23,17 +23,17 @@ namespace TELTATRO.XliffKit
 
         protected override string TargetXpath
         {
-            get { return string.Format("//segment/target"); }
+            get { return "//segment/target"; }
         }
 
         protected override string SourceXpath
         {
-            get { return string.Format("//segment/source"); }
+            get { return "//segment/source"; }
         }
 
         protected override string SegmentStatusXpath
         {
-            get { return string.Format("//segment"); }
+            get { return "//segment"; }
         }
 
         protected override string SourceTag

@@ -101,7 +101,7 @@ namespace TELTATRO.XliffKit
           foreach (XmlNode nodeNode in nodesNode.ChildNodes)
           {
             string nodeName = XmlNodeWrapper.GetAttributeString(nodeNode, "name", string.Empty);
-            var nodeOriginalName = nodeName.Clone().ToString();
+            var nodeOriginalName = nodeName;
             XmlNode nodeAttributesNode = XmlNodeWrapper.LookupChild(nodeNode, "nodeAttributes");
             if (nodeAttributesNode != null)
             foreach (XmlNode nodeAttributeNode in nodeAttributesNode.ChildNodes)
@@ -167,7 +167,6 @@ namespace TELTATRO.XliffKit
 
 		private Regex BuildUntranslatableAttributeRegex(string nodeName, string attributeName, List<string> attributeValues, bool include)
 		{
-			Regex rs = null;
 			var sb = new System.Text.StringBuilder();
 			if(include)
 			{
@@ -187,8 +186,7 @@ namespace TELTATRO.XliffKit
 				}
 				sb.Append(".*?</" + nodeName + ">");
 			}
-			rs = new Regex(sb.ToString());
-			return rs;
+			return new Regex(sb.ToString());
 		}
 
     protected override IEnumerable<Regex> Untranslatables
@@ -235,10 +233,8 @@ namespace TELTATRO.XliffKit
         }
         else
         {
-          var s = new string(Enumerable.Repeat(chars, 8)
+          prefix = new string(Enumerable.Repeat(chars, 8)
             .Select(x => x[random.Next(x.Length)]).ToArray());
-
-          prefix = s;
           _defaultNamespaces.Add(prefix, m.Groups["namespace"].Value);
         }
 
@@ -298,21 +294,21 @@ namespace TELTATRO.XliffKit
             }
             else
             {
-              originalTheText = TokenizedString.CreateFromTagged(theText, Untranslatables) as TokenizedString;
+              originalTheText = TokenizedString.CreateFromTagged(theText, Untranslatables);
             }
 
             if (!originalTheText.IsEmpty && alpha.IsMatch(originalTheText.DisplayString))
             {
-              var originalClone = ((ICloneable)originalTheText).Clone() as ITokenizedString;
+              var originalClone = originalTheText.Clone() as ITokenizedString;
 
-              ITokenizedString theString = originalTheText.DetachEmptyTokenPrefix();
-              theString = originalTheText.DetachEmptyTokenSuffix();
-              theString = originalTheText.Meat;
+              originalTheText.DetachEmptyTokenPrefix();
+              originalTheText.DetachEmptyTokenSuffix();
+              ITokenizedString theString = originalTheText.Meat;
 
               var isParsable = true;
               try 
               {
-                var xe = XElement.Parse(string.Format("<d>{0}</d>", theString.TaggedString));
+                XElement.Parse(string.Format("<d>{0}</d>", theString.TaggedString));
               } 
               catch(XmlException)
               {
@@ -341,27 +337,25 @@ namespace TELTATRO.XliffKit
                 results.Add(new KeyValuePair<string, ITokenizedString>(resType, theString));
 
                 string replacementText = TranslationUnit.StringFromID(results.Count);
-
-                var xmlNode = node;
                 if(theText.Equals(tag)) // When the node only has one text token
                 {
-                  xmlNode.InnerXml = replacementText;
+                  node.InnerXml = replacementText;
                 }
                 else if(!originalClone.ComparisonString.Contains(theString.DisplayString))
                 {				
                   if(!theText.Contains(theString.TaggedString))
                   {
-                    xmlNode.InnerXml = originalClone.ReplaceMeat(theString, TokenizedString.Create(replacementText)).TaggedString;
+                    node.InnerXml = originalClone.ReplaceMeat(theString, TokenizedString.Create(replacementText)).TaggedString;
                   }
                   else
                   {
                     // The theText, which is from inside the element that has multiple tokens, doesn't contain a tag, but contains a portion that is tagged, let's replace only that with our string.
-                    xmlNode.InnerXml = theText.Replace(theString.TaggedString, replacementText);
+                    node.InnerXml = theText.Replace(theString.TaggedString, replacementText);
                   }
                 }
                 else
                 {				
-                  xmlNode.InnerXml = originalClone.ReplaceText(tag, replacementText).TaggedString;
+                  node.InnerXml = originalClone.ReplaceText(tag, replacementText).TaggedString;
                 }
               }
             }
@@ -376,10 +370,10 @@ namespace TELTATRO.XliffKit
 
     protected override IList<XmlNode> NodesForExtraction(XmlDocument doc, bool addSubflows)
     {
-      var toRemove = base.NodesForExtraction(doc, addSubflows) as List<XmlNode>;
-      for(var i = 0; i < toRemove.Count; i++)
+      var nodes = base.NodesForExtraction(doc, addSubflows) as List<XmlNode>;
+      for(var i = 0; i < nodes.Count; i++)
       {
-        var node = toRemove[i];
+        var node = nodes[i];
         if (!(node is XmlAttribute))
         {
 					foreach(var nodeName in mUntranslatableParents)
@@ -401,7 +395,7 @@ namespace TELTATRO.XliffKit
 						{
 							var greatestParentXpath = false;
 							var greatestParentXpathLength = 0;
-							foreach(var n in toRemove)
+							foreach(var n in nodes)
 							{
 								if(n.Name.EqualsIgnoreCase(nodeName))
 								{
@@ -415,7 +409,7 @@ namespace TELTATRO.XliffKit
 							}
 							if(!greatestParentXpath)
 							{
-								toRemove.Remove(node);
+								nodes.Remove(node);
 								i--;
 								break;
 							}
@@ -424,7 +418,7 @@ namespace TELTATRO.XliffKit
         }
       }
 
-      return toRemove;
+      return nodes;
     }
 
     public override void Restore(XliffFile xliff, IUrl inFile, IUrl outFile)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using TELTATRO.AppKit;
 using TELTATRO.CoreKit;
@@ -33,17 +34,16 @@ namespace TELTATRO.XliffKit
 
 		#region Overrides
 
-		protected override System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> GetSkeletonStrings()
+		protected override IEnumerable<StringPair> GetSkeletonStrings()
 		{
-			System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> results =
-				new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, ITokenizedString>>();
+			IList<StringPair> results = new List<StringPair>();
 			var clonedStylesheet = DuplicateToSkeleton();
 
 			var originalItems =
-				new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<CssRulesetItem, CssDeclarationItem>>(
+				new List<KeyValuePair<CssRulesetItem, CssDeclarationItem>>(
 					Stylesheet.TranslatableItems);
 			var skeletonItems =
-				new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<CssRulesetItem, CssDeclarationItem>>(
+				new List<KeyValuePair<CssRulesetItem, CssDeclarationItem>>(
 					clonedStylesheet.TranslatableItems);
 			for (int i = 0; i < originalItems.Count; i++)
 			{
@@ -55,8 +55,8 @@ namespace TELTATRO.XliffKit
 					if (!originalPair.Value.Name.Equals("content") || !nakedString.StartsWith("counter("))
 					{
 						var stringValue = TokenizedString.Create(nakedString);
-						var translationUnitId = "x-" + originalPair.Value.Name;
-						results.Add(new StringPair(translationUnitId, stringValue));
+						var restype = "x-" + originalPair.Value.Name;
+						results.Add(new StringPair(restype, stringValue));
 						skeletonPair.Key.Set(originalPair.Value.Name, TranslationUnit.StringFromID(results.Count));
 					}
 				}

@@ -72,42 +72,42 @@ namespace TELTATRO.XliffKit
 		{
 			int location = 0;
 			ITokenizedString reduced = this.ReduceWhitespace(input);
-			foreach (ITokenizedString sploot in base.PerformSplit(type, reduced))
+			foreach (ITokenizedString sentence in base.PerformSplit(type, reduced))
 			{
 				location = 0;
-				var brfinder = from tag in sploot.Tags where ((ISubTagToken)tag).Name.ToLower().Equals("br") select tag;
-				if (brfinder.Count() == 0)
+				var brs = from tag in sentence.Tags where tag.Name.ToLower().Equals("br") select tag;
+				if (brs.Count() == 0)
 				{
-					yield return sploot;
+					yield return sentence;
 					continue;
 				}
 
-				foreach (TagToken br in brfinder)
+				foreach (TagToken br in brs)
 				{
-					yield return sploot.Substring(location, br.Location - location);
+					yield return sentence.Substring(location, br.Location - location);
 					TagToken copiedBr = br.Clone() as TagToken;
 					copiedBr.Location = 0;
 					yield return new TokenizedString(br.Marker, new ITagToken[] { copiedBr });
 					location = br.Location + 1;
 				}
 
-				if( location < sploot.Length)
+				if( location < sentence.Length)
 				{
-					yield return sploot.Substring(location);
+					yield return sentence.Substring(location);
 				}
 			}
 		}
 
 		protected override string GetReplacementString(XliffFile xlf, TranslationUnit unit)
 		{
-			string strBe = base.GetReplacementString(xlf, unit);
+			string replacement = base.GetReplacementString(xlf, unit);
 
-			Regex bepreceded = new Regex("(?<!<Br />)([\\s]+)<Content>");
-			strBe = bepreceded.Replace(strBe, m => string.Format("<Content>{0}", m.Groups[1].Value));
+			Regex spaceBeforeContent = new Regex("(?<!<Br />)([\\s]+)<Content>");
+			replacement = spaceBeforeContent.Replace(replacement, m => string.Format("<Content>{0}", m.Groups[1].Value));
 
-			Regex befollowed = new Regex("</Content>([\\s]+)(?!<Br />)");
-			strBe = befollowed.Replace(strBe, m => string.Format("{0}</Content>", m.Groups[1].Value));
-			return strBe;
+			Regex spaceAfterContent = new Regex("</Content>([\\s]+)(?!<Br />)");
+			replacement = spaceAfterContent.Replace(replacement, m => string.Format("{0}</Content>", m.Groups[1].Value));
+			return replacement;
 		}
 
 		internal override IUrl PostProcess(IUrl restoredFile, string targetLanguage)

@@ -39,20 +39,20 @@ namespace TELTATRO.XliffKit
         {
             string replacingString = XmlNodeCreator.FromXmlText(base.GetReplacementString(xlf, unit, scrambleIfTrial));
 
-            var asciiEncoding = Encoding.GetEncoding("ISO-8859-1");
+            var latin1Encoding = Encoding.GetEncoding("ISO-8859-1");
             var unicodeEncoding = Encoding.UTF8;
 
-            // Convert the string to ASCII, using Unicode escape codes for the unconvertable chars
+            // Convert the string to Latin-1, using Unicode escape codes for the unconvertable chars
             var result = new StringBuilder();
 
             for (int i = 0; i < replacingString.Length; i++)
             {
                 char c = replacingString[i];
 
-                // If the character has no ASCII representation, convert it to a Unicode escape sequence.
+                // If the character has no Latin-1 representation, convert it to a Unicode escape sequence.
                 byte[] unicodeBytes = unicodeEncoding.GetBytes(c.ToString());
-                byte[] asciiBytes = Encoding.Convert(unicodeEncoding, asciiEncoding, unicodeBytes);
-                if (asciiEncoding.GetString(asciiBytes) != c.ToString())
+                byte[] latin1Bytes = Encoding.Convert(unicodeEncoding, latin1Encoding, unicodeBytes);
+                if (latin1Encoding.GetString(latin1Bytes) != c.ToString())
                 {
                     result.Append(string.Format("\\u{0}", Convert.ToUInt32(c).ToString("X4")));
                 }

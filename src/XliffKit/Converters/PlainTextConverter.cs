@@ -26,8 +26,7 @@ namespace TELTATRO.XliffKit
                     {
                         foreach (XmlNode node in settings)
                         {
-                            Regex value = new Regex(node.GetAttributeString("segmentRegex", string.Empty));
-                            return value;
+                            return new Regex(node.GetAttributeString("segmentRegex", string.Empty));
                         }
                     }
                 }
@@ -46,8 +45,7 @@ namespace TELTATRO.XliffKit
                     {
                         foreach (XmlNode node in settings)
                         {
-                            Regex value = new Regex(node.GetAttributeString("noteRegex", string.Empty));
-                            return value;
+                            return new Regex(node.GetAttributeString("noteRegex", string.Empty));
                         }
                     }
                 }

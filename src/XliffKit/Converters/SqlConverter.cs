@@ -33,13 +33,13 @@ namespace TELTATRO.XliffKit
         {
             IList<KeyValuePair<string, ITokenizedString>> results = new List<KeyValuePair<string, ITokenizedString>>();
             // Convert everything to a string.
-            var original_string = TELTATRO.CoreKit.FileSystem.Shared.ReadStringFromDisk(this.Original);
+            var contents = FileSystem.Shared.ReadStringFromDisk(this.Original);
             //Section of the regex: (?<!')['](?!')(.+?)(?<!') Finds single quote chars that have a single quote before or after, skips those found, and also skips single quotes in strings.
             var regex = new Regex(@"(?<!')['](?!')(.+?)(?<!')['](?!')", RegexOptions.Compiled | RegexOptions.Singleline);
 
             // Replace the entire skeleton.
-            var new_skeleton = regex.Replace(
-                original_string,
+            var skeleton = regex.Replace(
+                contents,
                 m =>
                 {
                     // Not enough matches.
@@ -49,8 +49,8 @@ namespace TELTATRO.XliffKit
                     }
 
                     // Trim the string and skip it if it's empty or whitespace.
-                    string t_string = m.Groups[1].Value.Trim();
-                    if (string.IsNullOrEmpty(t_string))
+                    string text = m.Groups[1].Value.Trim();
+                    if (string.IsNullOrEmpty(text))
                     {
                         return m.Value;
                     }
@@ -59,14 +59,14 @@ namespace TELTATRO.XliffKit
                     var id = TranslationUnit.StringFromID(results.Count + 1);
 
                     // Put this string into the list of results.
-                    results.Add(new KeyValuePair<string, ITokenizedString>("string", new TokenizedString(XmlNodeCreator.ToXmlText(t_string.Replace("''", "'")))));
+                    results.Add(new KeyValuePair<string, ITokenizedString>("string", new TokenizedString(XmlNodeCreator.ToXmlText(text.Replace("''", "'")))));
 
-                    // Replace t_string with its ID.
-                    return m.Value.Replace(t_string, id);
+                    // Replace text with its ID.
+                    return m.Value.Replace(text, id);
                 });
 
             // Write the skeleton to disk.
-            TELTATRO.CoreKit.FileSystem.Shared.WriteToDisk(new_skeleton, this.Skeleton, System.Text.Encoding.UTF8);
+            FileSystem.Shared.WriteToDisk(skeleton, this.Skeleton, System.Text.Encoding.UTF8);
 
             return results;
         }

@@ -66,28 +66,28 @@ namespace TELTATRO.XliffKit
 			this.Original = original;
 			this.Skeleton = skeleton;
 			IList<TranslationUnit> returnUnits = new List<TranslationUnit>();
-			foreach (Tuple<string, ITokenizedString, ITokenizedString, string> temp in this.GetSkeletonStrings())
+			foreach (Tuple<string, ITokenizedString, ITokenizedString, string> entry in this.GetSkeletonStrings())
 			{
-				var restype = temp.Item1;
-				var currentSource = temp.Item2;
-				var currentTarget = temp.Item3;
-				TranslationUnit trunit = new TranslationUnit((returnUnits.Count + 1).ToString());
-				trunit.Restype = restype;
-				if (Value.GetIntValue(trunit.ID, int.MaxValue) <= this.TranslatabilityStartpoint)
+				var restype = entry.Item1;
+				var currentSource = entry.Item2;
+				var currentTarget = entry.Item3;
+				TranslationUnit unit = new TranslationUnit((returnUnits.Count + 1).ToString());
+				unit.Restype = restype;
+				if (Value.GetIntValue(unit.ID, int.MaxValue) <= this.TranslatabilityStartpoint)
 				{
-					trunit.CanTranslate = false;
+					unit.CanTranslate = false;
 				}
 
-				trunit.Source = new SourceTranslatableContent(currentSource);
-				trunit.SegSource = new TranslatableContent(ContentElementType.SegSource);
-				trunit.Target = new TranslatableContent(ContentElementType.Target, currentTarget);
-				int temppos = 0;
-				bool appendSpace = false;
+				unit.Source = new SourceTranslatableContent(currentSource);
+				unit.SegSource = new TranslatableContent(ContentElementType.SegSource);
+				unit.Target = new TranslatableContent(ContentElementType.Target, currentTarget);
+				int mrkId = 0;
+				bool append = false;
 
-				this.ExtractIndividual(ref trunit, currentSource, currentTarget, ref appendSpace, ref temppos, restype);
-				trunit.Target.Segments[0].Status = ( temp.Item4 == "translated" ? SegmentStatus.Translated : SegmentStatus.New );
-				trunit.Target.Status = (temp.Item4 == "translated" ? SegmentStatus.Translated : SegmentStatus.New);
-				returnUnits.Add(trunit);
+				this.ExtractIndividual(ref unit, currentSource, currentTarget, ref append, ref mrkId, restype);
+				unit.Target.Segments[0].Status = ( entry.Item4 == "translated" ? SegmentStatus.Translated : SegmentStatus.New );
+				unit.Target.Status = (entry.Item4 == "translated" ? SegmentStatus.Translated : SegmentStatus.New);
+				returnUnits.Add(unit);
 			}
 			return returnUnits;
 		}

@@ -179,8 +179,8 @@ namespace TELTATRO.XliffKit
 
 			for (var i = SubflowCount; i < skeletonNodes.Count; i++)
 			{
-				var _skelNode = xliffNodes[i];
-				var xpath = XPathHelpers.XPath(_skelNode, NamespaceManager);
+				var xliffNode = xliffNodes[i];
+				var xpath = XPathHelpers.XPath(xliffNode, NamespaceManager);
 				var skipCounter = 0;
 				// We want to get the “common denominator” node of this node and its siblings
 				// to tokenize along with them. This common denominator node might be an
@@ -188,42 +188,42 @@ namespace TELTATRO.XliffKit
 				//
 				// An example of this scenario:
 				//
-				//		_skelNode		= <a class="xref">simple text</a>
-				//		_skelNode.parent	= <p>
+				//		xliffNode		= <a class="xref">simple text</a>
+				//		xliffNode.parent	= <p>
 				//		next sibling	= <span class="value">more text</span>
 				//	
 				// In this example we need to output a single translatable string,
-				// consisting of the outputs of both _skelNode and its next
+				// consisting of the outputs of both xliffNode and its next
 				// sibling.
 				for (var j = i + 1; j < xliffNodes.Count; j++)
 				{
-					var nxtNode = xliffNodes[j];
-					var xp = XPathHelpers.XPath(nxtNode, NamespaceManager);
+					var nextNode = xliffNodes[j];
+					var nextXpath = XPathHelpers.XPath(nextNode, NamespaceManager);
 
-					if (!xp.StartsWith(xpath)) break;
+					if (!nextXpath.StartsWith(xpath)) break;
 
 					// Nodes holding both text and child elements are not
 					// tokenized together with the nodes that follow them.
-					if (HasTextAndChildElements(_skelNode))
+					if (HasTextAndChildElements(xliffNode))
 					{
 						// Count how many nodes were skipped.
 						skipCounter++;
 						continue;
 					}
 
-					var j1 = j;
-					var skeleton1 = j;
-					AddIntermediateChildren(_skelNode, nxtNode, xliffNodes, ref j1);
-					AddIntermediateChildren(skeletonNodes[i], skeletonNodes[j], skeletonNodes, ref skeleton1);
+					var xliffPosition = j;
+					var skeletonPosition = j;
+					AddIntermediateChildren(xliffNode, nextNode, xliffNodes, ref xliffPosition);
+					AddIntermediateChildren(skeletonNodes[i], skeletonNodes[j], skeletonNodes, ref skeletonPosition);
 
-					_skelNode = xliffNodes[j];
+					xliffNode = xliffNodes[j];
 					xpath = XPathHelpers.XPath(xliffNodes[j], NamespaceManager);
 					i = j; //move the loop 
 				}
 
 
 				var startId = tokenizedStrings.Count - mResultsPlaceholdersCount + 1; // idCounter starts at 1
-				var text = GetRelevantText(_skelNode);
+				var text = GetRelevantText(xliffNode);
 				var foundHiddenText = new List<string>();
 				if (ConvertingDocToHelpFile) // remove hiddentext tags from source for ms help file (mshc) to make them unidentifiable in generated mshc files as they get modified during the conversion.
 				{
@@ -231,8 +231,8 @@ namespace TELTATRO.XliffKit
 				}
 				bool processAsJson = false;
 				//compensate text item in sharepoint/portal web parts
-				if (XmlNodeWrapper.GetAttributeString(_skelNode, "data-role", null) == "c1-widget-property"
-					&& XmlNodeWrapper.GetAttributeString(_skelNode, "data-name", null) == "tabs"
+				if (XmlNodeWrapper.GetAttributeString(xliffNode, "data-role", null) == "c1-widget-property"
+					&& XmlNodeWrapper.GetAttributeString(xliffNode, "data-name", null) == "tabs"
 					)
 				{
 					processAsJson = true;
@@ -246,21 +246,21 @@ namespace TELTATRO.XliffKit
 
 					var tagCount = 0;
 					var searchIndex = 0;
-					int tagstartIndex2 = 0;
+					int titleStart = 0;
 
 					var tagTokenList = new List<TagToken>();
 
 					var matchResult = jsonMatch.Match(text);
 					while (matchResult.Success)
 					{
-						tagstartIndex2 = matchResult.Groups[1].Index; // 1 is the capture group
+						titleStart = matchResult.Groups[1].Index; // 1 is the capture group
 
-						var spacingToken = new TagToken(searchIndex, text.Substring(searchIndex, tagstartIndex2-searchIndex), string.Empty, string.Empty, TagType.Spacing, tagCount++);
+						var spacingToken = new TagToken(searchIndex, text.Substring(searchIndex, titleStart-searchIndex), string.Empty, string.Empty, TagType.Spacing, tagCount++);
 						tagTokenList.Add(spacingToken); // add the leadup
 						var tokenStrBuilder = new StringBuilder();
 						tokenStrBuilder.Append(text.Substring(0, searchIndex));
 						tokenStrBuilder.Append(TagHelpers.PlaceholderMarker);
-						tokenStrBuilder.Append(text.Substring(tagstartIndex2));
+						tokenStrBuilder.Append(text.Substring(titleStart));
 						text = tokenStrBuilder.ToString();
 
 						searchIndex += matchResult.Groups[1].Value.Length + 1;
@@ -276,7 +276,7 @@ namespace TELTATRO.XliffKit
 
 					var tokenizedString = new TokenizedString(text, tagTokenList);
 					tokenizedString.Consolidate();
-					tokenizedStrings.Add(new KeyValuePair<string, ITokenizedString>(RestypeForNode(_skelNode), tokenizedString));
+					tokenizedStrings.Add(new KeyValuePair<string, ITokenizedString>(RestypeForNode(xliffNode), tokenizedString));
 					
 					var lookupString = TranslationUnit.StringFromID(startId);
 					var skelNode = skeletonNodes[i];
@@ -288,31 +288,31 @@ namespace TELTATRO.XliffKit
 				{
 
 					//tag up text, replace with unique id
-					ITokenizedString ts = TokenizeXml(startId, _skelNode, text);
+					ITokenizedString ts = TokenizeXml(startId, xliffNode, text);
 
 					var d2hml = false;
 					if (ConvertingDocToHelpFile)
 					{
 						// let's see if these tagtokens have a v2 d2hml tag in there
-						var d2hmls = _skelNode.LookupDescendantsWithAttribute(null, "d2hml");
+						var d2hmls = xliffNode.LookupDescendantsWithAttribute(null, "d2hml");
 						d2hml = (d2hmls.Count > 0);
 					}
 					if (!ts.IsEmpty || d2hml)
 					{
 						if (translatablePattern.IsMatch(ts.DisplayString) || ts.IsEmpty && d2hml)
 						{
-							// cloning the ITokenizedString into two pieces, a prefix/suffix and a 'meaty inside' if there are spaces or untranslatables involved
+							// cloning the ITokenizedString into two pieces, a prefix/suffix and a 'meat inside' if there are spaces or untranslatables involved
 							var origString = ts.Clone() as ITokenizedString;
 
 							ts.DetachEmptyTokenPrefix();
 							ts.DetachEmptyTokenSuffix();
 
-							var meaty = ts.Meat;
+							var meat = ts.Meat;
 
-							if ((!meaty.IsEmpty && !string.IsNullOrEmpty(meaty.DisplayString.Trim())) || d2hml)
+							if ((!meat.IsEmpty && !string.IsNullOrEmpty(meat.DisplayString.Trim())) || d2hml)
 							{
 								// only note the PHs as Skeletons if we have a meat and bones situation
-                                var restype = RestypeForNode(_skelNode);
+                                var restype = RestypeForNode(xliffNode);
 
                                 if (d2hml)
                                 {
@@ -469,7 +469,7 @@ namespace TELTATRO.XliffKit
 			if (!string.IsNullOrEmpty(KeywordConceptXpath))
 			{
 				var nodes = doc.DocumentElement.SelectNodes(KeywordConceptXpath, NamespaceManager).Cast<XmlNode>();
-				var filtered = nodes.Cast<XmlNode>().Where(kw => kw.InnerText.Trim().Length > 0);
+				var filtered = nodes.Where(kw => kw.InnerText.Trim().Length > 0);
 				if (addSubflows)
 					SubflowNodes.AddRange(filtered);
 				retList.AddRange(filtered);
@@ -479,7 +479,7 @@ namespace TELTATRO.XliffKit
 			if (!string.IsNullOrEmpty(SubflowXpath))
 			{
 				var attributes = doc.DocumentElement.SelectNodes(SubflowXpath, NamespaceManager).Cast<XmlNode>();
-				var filtered = attributes.Cast<XmlNode>().Where(attr => attr.InnerText.Trim().Length > 0);
+				var filtered = attributes.Where(attr => attr.InnerText.Trim().Length > 0);
 				if (addSubflows)
 					SubflowNodes.AddRange(filtered);
 				retList.AddRange(filtered);
@@ -523,8 +523,8 @@ namespace TELTATRO.XliffKit
 			}
 
 			
-			var dupSpanPattern = new Regex("<hiddentext />");
-			replacementString = dupSpanPattern.Replace(replacementString, m =>
+			var hiddenTextPattern = new Regex("<hiddentext />");
+			replacementString = hiddenTextPattern.Replace(replacementString, m =>
 				{
 					foreach (var hiddenTu in xlf.TranslationUnits)
 					{
@@ -577,12 +577,10 @@ namespace TELTATRO.XliffKit
 				var skelsplits = new StringList(';');
 				skelsplits.AddRange(input.Select(seg => seg.DisplayString.Replace(";", "\\;")));
 
-				var temp = skelsplits.ToString();
-
-				yield return new TokenizedString(temp);
+				yield return new TokenizedString(skelsplits.ToString());
 				yield break;
 			}
-			if (tags.Where(tag => ((ISubTagToken)tag).Name.ToLower().Equals("br")).Count() == 0)
+			if (tags.Where(tag => tag.Name.ToLower().Equals("br")).Count() == 0)
 			{ // This is no segmented content
 				yield return input;
 			}
@@ -629,9 +627,7 @@ namespace TELTATRO.XliffKit
 			var skelsplits = new StringList(';');
 			skelsplits.AddRange(tc.Select(seg => seg.DisplayString.Replace(";", "\\;")));
 
-			var attrstring = skelsplits.ToString();
-
-			return attrstring;
+			return skelsplits.ToString();
 		}
 	}
 }

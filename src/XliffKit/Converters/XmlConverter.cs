@@ -8,14 +8,10 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TELTATRO.AppKit;
 using TELTATRO.TextUtilitiesKit;
-using TMCore = TELTATRO.CoreKit;
+using TELTATRO.CoreKit;
 using TELTATRO.XmlKit;
-using CWord = TELTATRO.MsWordInteropKit;
-using CExcel = TELTATRO.MsExcelKit;
-using CPPT = TELTATRO.MsPowerPointInteropKit;
 using TELTATRO.CssKit;
 using TELTATRO.HtmlKit;
-using UtilTk = TELTATRO.TextUtilitiesKit;
 
 namespace TELTATRO.XliffKit
 {
@@ -117,7 +113,7 @@ namespace TELTATRO.XliffKit
 		/// <param name="url">URL to the file.</param>
 		/// <param name="sourceLanguage">Source language</param>
 		/// <param name="filter">XmlDoc content defining translatable content</param>
-		public XmlConverter(TMCore.IUrl url, string sourceLanguage, XmlDocument filter)
+		public XmlConverter(IUrl url, string sourceLanguage, XmlDocument filter)
 			: base(url, sourceLanguage, filter)
 		{
 			mSubflowNodes = new List<XmlNode>();
@@ -130,7 +126,7 @@ namespace TELTATRO.XliffKit
 
 		private string LoadXpath(string elementName)
 		{
-			var xpathUrl = new TMCore.Url("resources:Xpath/")
+			var xpathUrl = new Url("resources:Xpath/")
 				.AddFile(String.Format("{0}.xpath", GetType().Name));
 
 			if (!xpathUrl.DoesFileExist()) { return String.Empty; }
@@ -164,7 +160,7 @@ namespace TELTATRO.XliffKit
 			{
 				IEnumerable<XmlNode> subflowNodes = doc.SelectNodes(this.SubflowXpath, this.NamespaceManager).Cast<XmlNode>();
 				var subflows =
-						from attr in subflowNodes.Cast<XmlNode>()
+						from attr in subflowNodes
 						where attr.InnerText.Trim().Length > 0
 						select attr;
 
@@ -177,7 +173,7 @@ namespace TELTATRO.XliffKit
 			}
 
 			this.SubflowCount = nodes.Count;
-			IEnumerable<XmlNode> xpathNodes = doc.SelectNodes(this.Xpath, this.NamespaceManager).Cast<XmlNode>().Select(n => n);
+			IEnumerable<XmlNode> xpathNodes = doc.SelectNodes(this.Xpath, this.NamespaceManager).Cast<XmlNode>();
 			nodes.AddRange(xpathNodes);
 
 			return nodes;
@@ -204,9 +200,9 @@ namespace TELTATRO.XliffKit
 			// Preprocess
 			workDoc = PreProcess(workDoc);
 
-			XmlDocument xDocumentclone = workDoc.CloneNode(true) as XmlDocument;
+			XmlDocument cloneDoc = workDoc.CloneNode(true) as XmlDocument;
 			IList<XmlNode> nodes = NodesForExtraction(workDoc, false);
-			IList<XmlNode> cloneNodes = NodesForExtraction(xDocumentclone, true);
+			IList<XmlNode> cloneNodes = NodesForExtraction(cloneDoc, true);
 
 			// Determine which nodes are pure whitespace and which are not.
 			var alphaNumFilter = new Regex(@"\w");
@@ -315,60 +311,60 @@ namespace TELTATRO.XliffKit
 				var tokenizedString = TokenizeXml(translatableStrings.Count + 1, cloneNode, relevantText);
 				if (tokenizedString.IsEmpty || ! alphaNumFilter.IsMatch(tokenizedString.DisplayString)) { continue; }
 
-				ITokenizedString tsV = ((ICloneable)tokenizedString).Clone() as ITokenizedString;
+				ITokenizedString wholeString = tokenizedString.Clone() as ITokenizedString;
 				
 				// Removing whitespaces
-				ITokenizedString nwst = tokenizedString.DetachEmptyTokenPrefix();
-				nwst = tokenizedString.DetachEmptyTokenSuffix();
+				tokenizedString.DetachEmptyTokenPrefix();
+				tokenizedString.DetachEmptyTokenSuffix();
 
 				// Using the meat of the tokenizedstring without the tags
-				nwst = tokenizedString.Meat;
-				var nwstIsValid = true;
+				ITokenizedString meat = tokenizedString.Meat;
+				var meatIsValid = true;
 				try
 				{
-					XElement.Parse(String.Format("<d>{0}</d>", nwst.TaggedString));
+					XElement.Parse(String.Format("<d>{0}</d>", meat.TaggedString));
 				}
 				catch (XmlException)
 				{
-					nwstIsValid = false;
+					meatIsValid = false;
 				}
 
 				// Ensures the replaced element retains its tags:
-				if (!nwstIsValid)
+				if (!meatIsValid)
 				{
-					nwst = tokenizedString;
+					meat = tokenizedString;
 				}
 
-				if (nwst.IsEmpty || String.IsNullOrEmpty(nwst.DisplayString.Trim())) { continue; }
+				if (meat.IsEmpty || String.IsNullOrEmpty(meat.DisplayString.Trim())) { continue; }
 
 				string legible;
 				if (cloneNode.NodeType == XmlNodeType.Attribute)
 				{
-					legible = nwst.DisplayString;
+					legible = meat.DisplayString;
 				}
 				else
 				{
-					legible = nwst.TaggedString;
+					legible = meat.TaggedString;
 				}
 
 				string restype = RestypeForNode(cloneNode);
 
 				if (restype == "x-variable-datetime" &&
-				    nwst is TokenizedString &&
+				    meat is TokenizedString &&
 				    cloneNode.Attributes != null)
 				{
 					XmlAttribute typeAttribute = cloneNode.Attributes["Type"];
 					if (typeAttribute != null && typeAttribute.Value != null)
 					{
-						(nwst as TokenizedString).VariableType = typeAttribute.Value;
+						(meat as TokenizedString).VariableType = typeAttribute.Value;
 					}
 					else
 					{
-						(nwst as TokenizedString).VariableType = null;
+						(meat as TokenizedString).VariableType = null;
 					}
 				}
 
-				translatableStrings.Add(new KeyValuePair<string, ITokenizedString>(restype, nwst));
+				translatableStrings.Add(new KeyValuePair<string, ITokenizedString>(restype, meat));
 
 				string replacementString = TranslationUnit.StringFromID(translatableStrings.Count);
 
@@ -378,20 +374,20 @@ namespace TELTATRO.XliffKit
 				}
 				// Check to see if the full string differs from the string being edited.
 				// i.e. this was an extract joined from multiple fragments.
-				else if (!tsV.ComparisonString.Contains(nwst.DisplayString))
+				else if (!wholeString.ComparisonString.Contains(meat.DisplayString))
 				{
-					if (!relevantText.Contains(nwst.TaggedString))
+					if (!relevantText.Contains(meat.TaggedString))
 					{
-						actualNode.InnerXml = tsV.ReplaceMeat(nwst, TokenizedString.Create(replacementString)).TaggedString;
+						actualNode.InnerXml = wholeString.ReplaceMeat(meat, TokenizedString.Create(replacementString)).TaggedString;
 					}
 					else
 					{
-						actualNode.InnerXml = relevantText.Replace(nwst.TaggedString, replacementString);
+						actualNode.InnerXml = relevantText.Replace(meat.TaggedString, replacementString);
 					}
 				}
 				else
 				{
-					actualNode.InnerXml = tsV.ReplaceText(legible, replacementString).TaggedString;
+					actualNode.InnerXml = wholeString.ReplaceText(legible, replacementString).TaggedString;
 				}
 			}
 
@@ -416,7 +412,7 @@ namespace TELTATRO.XliffKit
 			bool isRtf = relevantText.StartsWith("{\\rtf");
 			var ts = isRtf ?
 				TokenizedString.CreateFromRtf(relevantText) :
-				TokenizedString.CreateFromTagged(relevantText, Untranslatables) as ITokenizedString;
+				TokenizedString.CreateFromTagged(relevantText, Untranslatables);
 
 			if (!SubflowNodes.Any() || ts.Tags.Count == 0)
 			{
@@ -427,7 +423,6 @@ namespace TELTATRO.XliffKit
 			Func<ITagToken, ITagToken> subflowCacheMapper = (subtagHolder) => {
 				string content = (subtagHolder as ISubTagToken).Content;
 				var subflowResults = SubflowNodes
-									.Cast<XmlNode>()
 									.Where(subflow => subflow.NodeType == XmlNodeType.Attribute)
 									.Select(subflow => new { subflow, attr = subflow as XmlAttribute })
 									.Select(a => new { a, key = ComputeCacheKey(a.attr) })
@@ -437,7 +432,7 @@ namespace TELTATRO.XliffKit
 									.Select(a => new { a, ownerElement = a.a.a.attr.OwnerElement })
 									.Where(a => a.ownerElement != null)
 									.Select(a => new { a, r = new Regex(String.Format(@"<{0}\b", a.ownerElement.Name), RegexOptions.IgnoreCase) })
-									.Where(a => a.a.ownerElement.Name == (subtagHolder as ISubTagToken).Name ||
+									.Where(a => a.a.ownerElement.Name == subtagHolder.Name ||
 												a.r.IsMatch((subtagHolder as ISubTagToken).Content))
 									.Select(a => new {
 										guts = a.a.a.guts,
@@ -456,7 +451,7 @@ namespace TELTATRO.XliffKit
 				}
 
 				return subflowTokens.Count == 0 ? subtagHolder :
-					new TagToken((subtagHolder as ISubTagToken).Location, content, subtagHolder.Type, (subtagHolder as ISubTagToken).ID) { Subflows = subflowTokens };
+					new TagToken(subtagHolder.Location, content, subtagHolder.Type, (subtagHolder as ISubTagToken).ID) { Subflows = subflowTokens };
 			};
 
 			ts.SubstituteSubflows(subflowCacheMapper);
@@ -502,7 +497,7 @@ namespace TELTATRO.XliffKit
 				.Select(a => new { a, subflowContent = GetSubflowContent(a.innerTC) })
 				.Select(a => new KeyValuePair<string, string>(a.a.unt.ID, a.subflowContent));
 
-			return tc.GetSpacedString(subflowDict, TMCore.GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial);
+			return tc.GetSpacedString(subflowDict, GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial);
 		}
 
 		/// <summary>

@@ -200,14 +200,14 @@ namespace TELTATRO.XliffKit
                 else
                 {
                     //TokenizedTextIsXMLEncoded
-                    tstring = TokenizedString.CreateFromTagged(relevantText, Untranslatables) as TokenizedString;
+                    tstring = TokenizedString.CreateFromTagged(relevantText, Untranslatables);
                 }
 
                 if (!tstring.IsEmpty && capableOfTranslationRx.IsMatch(tstring.DisplayString))
                 {
                     ITokenizedString oldTstring = tstring.Clone() as ITokenizedString;
-                    ITokenizedString empty = tstring.DetachEmptyTokenPrefix();
-                    empty = tstring.DetachEmptyTokenSuffix();
+                    tstring.DetachEmptyTokenPrefix();
+                    tstring.DetachEmptyTokenSuffix();
                     ITokenizedString trimmedTstring = tstring.Meat;
 
                     // Don't add strings that contain nothing...

@@ -33,8 +33,7 @@ namespace TELTATRO.XliffKit {
 			string MText = "MText";
 			var markers = from markernode in mifdoc.RootNode.CollectDescendantsByTagName(Marker) where IsAcceptableMType(markernode.GetChildIntValue(MType, -1)) || IsAcceptableMTypeName(markernode.GetChildStringValue(MTypeName, string.Empty)) select new { markernode, mtextnode = markernode.GetChildByTagName(MText)};
 			var nonnull = markers.Where(a => a.mtextnode != null && !string.IsNullOrEmpty(a.mtextnode.ValueInUnicode));
-			var itsonlynodesthatimwanting = from a in nonnull select a.mtextnode;
-			return itsonlynodesthatimwanting;
+			return from a in nonnull select a.mtextnode;
 		}
 
 
@@ -47,7 +46,7 @@ namespace TELTATRO.XliffKit {
 		}
 
 		static public IEnumerable<KeyValuePair<IUrl, IUrl>> UpdateLinks(this MifDocument book, IUrl oldFolder, bool includeDerived) {
-			Dictionary<IUrl, IUrl> dic = new Dictionary<IUrl, IUrl>();
+			Dictionary<IUrl, IUrl> moved = new Dictionary<IUrl, IUrl>();
 
 			IUrl bookUrl = book.SourceUrl;
 			IUrl destinationFolder = bookUrl.ToFolder();
@@ -55,7 +54,7 @@ namespace TELTATRO.XliffKit {
 			string FileName = "FileName";
 			string DeriveType = "DeriveType";
 			IEnumerable<MifNode> bookcomponents = from child in book.RootNode.ChildNodes.Cast<MifNode>() where child.EqualNoCase(BookComponent) select child;
-			var query = from child in bookcomponents let isDerived = (child.GetChildByTagName(DeriveType) != null) let filename = child.GetChildStringValue(FileName, null) where filename != null && (filename.EndsWith(".fm") || filename.EndsWith(".mif")) let cnv = new MifDIPath2UrlConverter(filename) let fromDestination = new Url(destinationFolder, cnv.UrlSource) let fromCurrent = new Url(oldFolder, cnv.UrlSource) let arghhh = new Url(oldFolder, fromCurrent.Name) select new { IsDerived = isDerived, BookComponent = child, Chapter = arghhh, Alternate = fromCurrent, FromDestination = fromDestination };
+			var query = from child in bookcomponents let isDerived = (child.GetChildByTagName(DeriveType) != null) let filename = child.GetChildStringValue(FileName, null) where filename != null && (filename.EndsWith(".fm") || filename.EndsWith(".mif")) let cnv = new MifDIPath2UrlConverter(filename) let fromDestination = new Url(destinationFolder, cnv.UrlSource) let fromCurrent = new Url(oldFolder, cnv.UrlSource) let chapterInOldFolder = new Url(oldFolder, fromCurrent.Name) select new { IsDerived = isDerived, BookComponent = child, Chapter = chapterInOldFolder, Alternate = fromCurrent, FromDestination = fromDestination };
 			foreach (var arg in query) {
 				IUrl chapter = arg.Chapter;
 				if (!chapter.DoesFileExist()) {
@@ -66,12 +65,12 @@ namespace TELTATRO.XliffKit {
 					}
 				}
 				IUrl newLocation = destinationFolder.AddFileEscaped(chapter.Name);
-				string s = MifDIPathBuilder.Format(newLocation.ToRelative(destinationFolder));
-				arg.BookComponent.SetChildStringValue(FileName, s);
-				if (!arg.IsDerived || includeDerived) dic[chapter] = newLocation;
+				string relativePath = MifDIPathBuilder.Format(newLocation.ToRelative(destinationFolder));
+				arg.BookComponent.SetChildStringValue(FileName, relativePath);
+				if (!arg.IsDerived || includeDerived) moved[chapter] = newLocation;
 			}
 			book.Save(bookUrl);
-			return dic;
+			return moved;
 		}
 
 		/// <summary>
@@ -80,7 +79,7 @@ namespace TELTATRO.XliffKit {
 		static public void UpdateXRef(this MifDocument mif, IUrl oldFolder) {
 			IUrl bookUrl = mif.SourceUrl;
 			string XRefSrcFile = "XRefSrcFile";
-			var query = from MifNode xrefsrc in mif.RootNode.CollectDescendantsByTagName(XRefSrcFile) let xrefdir = new MifDIPath2UrlConverter(xrefsrc.ValueInUnicode) let srcFilePath = new Url(xrefdir.UrlSource) where !srcFilePath.IsRelative let srcFile = new Url(oldFolder, xrefdir.UrlSource) let arghhh = new Url(oldFolder, srcFile.Name) select new { Node = xrefsrc, XRef = arghhh, Alternate = srcFile };
+			var query = from MifNode xrefsrc in mif.RootNode.CollectDescendantsByTagName(XRefSrcFile) let xrefdir = new MifDIPath2UrlConverter(xrefsrc.ValueInUnicode) let srcFilePath = new Url(xrefdir.UrlSource) where !srcFilePath.IsRelative let srcFile = new Url(oldFolder, xrefdir.UrlSource) let srcFileInOldFolder = new Url(oldFolder, srcFile.Name) select new { Node = xrefsrc, XRef = srcFileInOldFolder, Alternate = srcFile };
 			int sum = 0;
 			foreach (var a in query) {
 				a.Node.ValueInUnicode = MifDIPathBuilder.Format(a.XRef.ToRelative(oldFolder));
@@ -117,9 +116,9 @@ namespace TELTATRO.XliffKit {
 
 		public static IEnumerable<MifNode> DetachChildrenAfter(this MifNode parent, MifNode keeper) {
 			List<MifNode> removed = new List<MifNode>();
-			for (MifNode anc = parent.ChildNodes.LastNode; anc != keeper; anc = parent.ChildNodes.LastNode) {
-				removed.Insert(0, anc);
-				parent.RemoveChild(anc);
+			for (MifNode last = parent.ChildNodes.LastNode; last != keeper; last = parent.ChildNodes.LastNode) {
+				removed.Insert(0, last);
+				parent.RemoveChild(last);
 			}
 			return removed;
 		}
@@ -130,10 +129,9 @@ namespace TELTATRO.XliffKit {
 		/// </summary>
 		public static string NameWithoutAnyExtensions(this IUrl u) {
 			if (u == null) return string.Empty;
-			int s = u.Name.IndexOf('.');
-			if (s <= 0) return u.Name;
-			var ss = u.Name.Substring(0, s);
-			return (ss);
+			int dot = u.Name.IndexOf('.');
+			if (dot <= 0) return u.Name;
+			return u.Name.Substring(0, dot);
 		}
 
 	}

@@ -1,66 +1,75 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
 using TELTATRO.MifKit;
+using TELTATRO.TextUtilitiesKit;
+using TELTATRO.XmlKit;
 namespace TELTATRO.XliffKit
 {
     public class MifConverter : Converter
     {
-        public MifConverter(TELTATRO.CoreKit.IUrl url, string sourceLanguage, System.Xml.XmlDocument filter)
+        public MifConverter(IUrl url, string sourceLanguage, XmlDocument filter)
             : base(url, sourceLanguage, filter)
         {
-            this.Keywords = new System.Collections.Generic.Dictionary<string, TELTATRO.TextUtilitiesKit.SubTagToken>();
-            this.Tables = new System.Collections.Generic.Dictionary<int, TELTATRO.MifKit.MifNode>();
+            this.Keywords = new Dictionary<string, SubTagToken>();
+            this.Tables = new Dictionary<int, MifNode>();
         }
         public override bool IsLivePreviewCapable
         {
             get { return true; }
         }
-        public System.Text.RegularExpressions.Regex FormatterRegex { get; protected set; }
-        protected System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string>> SubflowLookup
+        public Regex FormatterRegex { get; protected set; }
+        protected IEnumerable<KeyValuePair<string, string>> SubflowLookup
         {
             get;
             set;
         }
-        private System.Collections.Generic.Dictionary<string, TELTATRO.TextUtilitiesKit.SubTagToken> Keywords
+        private Dictionary<string, SubTagToken> Keywords
         {
             get;
             set;
         }
-        private System.Collections.Generic.Dictionary<int, TELTATRO.MifKit.MifNode> Tables
+        private Dictionary<int, MifNode> Tables
         {
             get;
             set;
         }
-        private System.Collections.Generic.List<string> mTranslatableTFTags = null;
-        protected System.Collections.Generic.IList<string> TranslatableTFTags
+        private List<string> mTranslatableTFTags = null;
+        protected IList<string> TranslatableTFTags
         {
             get
             {
                 if (mTranslatableTFTags == null)
                 {
-                    mTranslatableTFTags = new System.Collections.Generic.List<string>();
+                    mTranslatableTFTags = new List<string>();
                     mTranslatableTFTags.Add("A");
                     mTranslatableTFTags.Add(string.Empty);
                 }
                 return mTranslatableTFTags;
             }
         }
-        private System.Collections.Generic.IEnumerable<MifNode> CollectTranslatables(MifNode root)
+        private IEnumerable<MifNode> CollectTranslatables(MifNode root)
         {
             return CollectTranslatables(root, null);
         }
-        private System.Collections.Generic.IEnumerable<MifNode> CollectTranslatables(MifNode root, System.Text.RegularExpressions.Regex r)
+        private IEnumerable<MifNode> CollectTranslatables(MifNode root, Regex r)
         {
-            System.Collections.Generic.List<MifNode> hits = new System.Collections.Generic.List<MifNode>();
-            System.Collections.Generic.List<int> tblIDRefs = new System.Collections.Generic.List<int>();
+            List<MifNode> hits = new List<MifNode>();
+            List<int> tblIDRefs = new List<int>();
             foreach (MifNode child in root.ChildNodes)
             {
                 if (child.EqualNoCase("Pgf"))
                 {
-                    System.Collections.Generic.List<MifNode> stuff = new System.Collections.Generic.List<MifNode>();
-                    child.CollectChildNodesByTagName("PgfNumFormat", stuff);
-                    if (stuff.Count > 0)
+                    List<MifNode> numberFormats = new List<MifNode>();
+                    child.CollectChildNodesByTagName("PgfNumFormat", numberFormats);
+                    if (numberFormats.Count > 0)
                     {
-                        hits.AddRange(stuff.Where(p => IsTranslatable(p)));
+                        hits.AddRange(numberFormats.Where(p => IsTranslatable(p)));
                     }
                 }
                 else if (child.EqualNoCase("TextLine") && child.Parent.Name == "Frame")
@@ -82,7 +91,7 @@ namespace TELTATRO.XliffKit
                     {
                         tblIDRefs.AddRange(CollectATbls(child));
 
-                        System.Collections.Generic.List<MifNode> subs = new System.Collections.Generic.List<MifNode>();
+                        List<MifNode> subs = new List<MifNode>();
                         child.CollectChildNodesByTagName("ParaLine", subs);
 
                         if (subs.Count != 0)
@@ -99,8 +108,8 @@ namespace TELTATRO.XliffKit
                                     continue;
                                 }
                             }
-                            System.Collections.Generic.List<MifNode> strings = child.CollectStrings();
-                            System.Collections.Generic.List<MifNode> validStrings = strings.Where(s => this.IsTranslatable(s)).ToList();
+                            List<MifNode> strings = child.CollectStrings();
+                            List<MifNode> validStrings = strings.Where(s => this.IsTranslatable(s)).ToList();
                             if (validStrings.Count != 0)
                             {
                                 hits.Add(child);
@@ -127,19 +136,18 @@ namespace TELTATRO.XliffKit
 
             return hits;
         }
-        private System.Collections.Generic.IEnumerable<int> CollectATbls(MifNode mnode)
+        private IEnumerable<int> CollectATbls(MifNode mnode)
         {
-            System.Collections.Generic.IList<MifNode> atbls = mnode.CollectDescendantsByTagName("ATbl");
+            IList<MifNode> atbls = mnode.CollectDescendantsByTagName("ATbl");
             foreach (MifNode atbl in atbls)
             {
-                int atblValue = TELTATRO.CoreKit.Value.GetIntValue(atbl.ValueInUnicode, 0);
-                yield return atblValue;
+                yield return Value.GetIntValue(atbl.ValueInUnicode, 0);
             }
         }
-        private string ParseSubflows(TELTATRO.MifKit.MifNode mifnode, out System.Collections.Generic.List<TELTATRO.AppKit.ISubTagToken> subs)
+        private string ParseSubflows(MifNode mifnode, out List<ISubTagToken> subs)
         {
             string processedInnerMif = mifnode.ToRealOuterMif();
-            subs = new System.Collections.Generic.List<TELTATRO.AppKit.ISubTagToken>();
+            subs = new List<ISubTagToken>();
             if (!mifnode.EqualNoCase("Marker"))
             {
                 return processedInnerMif;
@@ -149,7 +157,7 @@ namespace TELTATRO.XliffKit
             {
                 return processedInnerMif;
             }
-            TELTATRO.MifKit.MifNode mtext = mifnode.GetChildByTagName("MText");
+            MifNode mtext = mifnode.GetChildByTagName("MText");
             //note: whitespace is ignored as a marker, so we need to ensure that the marker value
             // is valid.
             if (mtext == null || string.IsNullOrEmpty(mtext.ValueInUnicode))
@@ -158,7 +166,7 @@ namespace TELTATRO.XliffKit
             }
             string comparisonMif = mtext.ToRealOuterMif();
             int comparisonIndex = processedInnerMif.IndexOf(comparisonMif);
-            TELTATRO.TextUtilitiesKit.SubTagToken marker;
+            SubTagToken marker;
             if (!Keywords.TryGetValue(mtext.ValueInUnicode, out marker))
             {
                 return processedInnerMif;
@@ -169,28 +177,28 @@ namespace TELTATRO.XliffKit
 
             return processedInnerMif;
         }
-        public override void Restore(XliffFile xliff, TELTATRO.CoreKit.IUrl inFile, TELTATRO.CoreKit.IUrl outFile)
+        public override void Restore(XliffFile xliff, IUrl inFile, IUrl outFile)
         {
             this.Restore(xliff, inFile, outFile, true, null, null);
         }
-        public override void Restore(XliffFile xliff, TELTATRO.CoreKit.IUrl inFile, TELTATRO.CoreKit.IUrl outFile, bool scrambleIfTrial, TELTATRO.CoreKit.IUrl altFormatOutFile, object docWrapper)
+        public override void Restore(XliffFile xliff, IUrl inFile, IUrl outFile, bool scrambleIfTrial, IUrl altFormatOutFile, object docWrapper)
         {
-            System.Text.StringBuilder mifSource = new System.Text.StringBuilder(TELTATRO.CoreKit.FileSystem.Shared.TryReadStringFromDisk(inFile));
+            StringBuilder mifSource = new StringBuilder(FileSystem.Shared.TryReadStringFromDisk(inFile));
             TELTATRO.MifKit.Parser mifParser = new TELTATRO.MifKit.Parser();
             mifParser.Settings.ExtractImportObjects = false;
-            TELTATRO.CoreKit.SeekableTextReader markupReader = new TELTATRO.CoreKit.SeekableTextReader(mifSource.ToString());
-            TELTATRO.MifKit.MifDocument mif = new TELTATRO.MifKit.MifDocument();
+            SeekableTextReader markupReader = new SeekableTextReader(mifSource.ToString());
+            MifDocument mif = new MifDocument();
             mifParser.Parse(markupReader, mif);
 
             this.SubflowLookup = from unt in xliff.UntranslatableUnits
-                                 let stuff = new
+                                 let entry = new
                                  {
                                      untranslatable = unt,
                                      subflowContent = this.GetSubflowContent(unt.TranslationContent)
                                  }
-                                 select new System.Collections.Generic.KeyValuePair<string, string>(stuff.untranslatable.ID.ToString(), stuff.subflowContent);
+                                 select new KeyValuePair<string, string>(entry.untranslatable.ID.ToString(), entry.subflowContent);
             string idfinder = mif.IsUnicodeEnabled ? XliffFile.kIDFormatString.Replace("{0}", @"(\d+)") : @"\?\?\?\?(\d+)\?\?\?";
-            System.Text.RegularExpressions.Regex idfinderExp = new System.Text.RegularExpressions.Regex(idfinder);
+            Regex idfinderExp = new Regex(idfinder);
             var hits = from mn in this.GetNodesToRestore(mif.RootNode, idfinderExp)
                        let m = idfinderExp.Match(mn.ValueInUnicode)
                        let x = new
@@ -204,35 +212,35 @@ namespace TELTATRO.XliffKit
                 string id = hit.Match.Groups[1].Value;
                 if (string.IsNullOrEmpty(id))
                 {
-                    throw new System.Exception("Invalid replacement string found in the skeleton file");
+                    throw new Exception("Invalid replacement string found in the skeleton file");
                 }
                 TranslationUnit unit = xliff.TranslationUnits.Where(u => u.ID == id).FirstOrDefault();
                 hit.Node.InnerMif = this.GetReplacementString(xliff, unit, scrambleIfTrial);
             }
             mif.SaveToDisk(outFile, inFile.RemoveExtension());
         }
-        internal override TELTATRO.CoreKit.IUrl PostProcess(TELTATRO.CoreKit.IUrl restoredFile, string targetLanguage)
+        internal override IUrl PostProcess(IUrl restoredFile, string targetLanguage)
         {
             if (IsComplexScript(targetLanguage))
             {
                 string targetFontName;
-                if (!TELTATRO.AppKit.GraphicsHelper.TryGetAsianFontName(out targetFontName, targetLanguage))
+                if (!GraphicsHelper.TryGetAsianFontName(out targetFontName, targetLanguage))
                 {
-                    throw new System.ApplicationException();
+                    throw new ApplicationException();
                 }
                 string sourceFontName;
-                if (!IsComplexScript(this.SourceLanguage) || !TELTATRO.AppKit.GraphicsHelper.TryGetAsianFontName(out sourceFontName, this.SourceLanguage))
+                if (!IsComplexScript(this.SourceLanguage) || !GraphicsHelper.TryGetAsianFontName(out sourceFontName, this.SourceLanguage))
                 {
                     sourceFontName = null;
                 }
 
                 if (!targetFontName.Equals(sourceFontName))
                 {
-                    TELTATRO.MifKit.MifDocument mif = new TELTATRO.MifKit.MifDocument();
+                    MifDocument mif = new MifDocument();
                     TELTATRO.MifKit.Parser parser = new TELTATRO.MifKit.Parser();
                     parser.Settings.ExtractImportObjects = false;
                     parser.Parse(restoredFile, mif);
-                    System.Collections.Generic.IEnumerable<MifNode> parralines = from a in from para in CollectTranslatables(mif.RootNode)
+                    IEnumerable<MifNode> paraLines = from a in from para in CollectTranslatables(mif.RootNode)
                                                                                       from pline in para.ChildNodes
                                                                                       select new
                                                                                       {
@@ -241,9 +249,9 @@ namespace TELTATRO.XliffKit
                                                                                       }
                                                                                   where a.pline.EqualNoCase("ParaLine")
                                                                                   select a.pline;
-                    foreach (MifNode parraline in parralines)
+                    foreach (MifNode paraLine in paraLines)
                     {
-                        this.PostProcessParaLine(parraline, targetFontName);
+                        this.PostProcessParaLine(paraLine, targetFontName);
                     }
                     mif.Save(restoredFile);
                     return restoredFile;
@@ -252,10 +260,10 @@ namespace TELTATRO.XliffKit
             return base.PostProcess(restoredFile, targetLanguage);
         }
 
-        protected override System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> GetSkeletonStrings()
+        protected override IEnumerable<KeyValuePair<string, ITokenizedString>> GetSkeletonStrings()
         {
-            System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> result = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>>();
-            TELTATRO.MifKit.MifDocument mif = new TELTATRO.MifKit.MifDocument();
+            IList<KeyValuePair<string, ITokenizedString>> result = new List<KeyValuePair<string, ITokenizedString>>();
+            MifDocument mif = new MifDocument();
             TELTATRO.MifKit.Parser mifParser = new TELTATRO.MifKit.Parser();
             mifParser.Settings.ExtractImportObjects = false;
             mifParser.Parse(this.Original, mif);
@@ -277,7 +285,7 @@ namespace TELTATRO.XliffKit
                            }
                            select new
                             {
-                                Keyword = TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(x.mtext.ValueInUnicode, TELTATRO.MifKit.MifCharSet.Unicode),
+                                Keyword = MifCharCodeConverter.ToUnicodeString(x.mtext.ValueInUnicode, MifCharSet.Unicode),
                                 MText = x.mtext,
                                 Marker = x.marker,
                                 Ctype = x.ctype
@@ -286,29 +294,29 @@ namespace TELTATRO.XliffKit
                 {
                     if (!this.Keywords.ContainsKey(hit.Keyword))
                     {
-                        string outergarb = hit.Marker.ToRealOuterMif();
-                        string innergarb = hit.MText.ToRealOuterMif();
-                        int markerIndex = outergarb.IndexOf(innergarb);
-                        TELTATRO.TextUtilitiesKit.SubTagToken marker = new TELTATRO.TextUtilitiesKit.SubTagToken(markerIndex, hit.Keyword, hit.Ctype, "mif", hit.MText.Name, this.Keywords.Count + 1);
+                        string markerMif = hit.Marker.ToRealOuterMif();
+                        string mtextMif = hit.MText.ToRealOuterMif();
+                        int markerIndex = markerMif.IndexOf(mtextMif);
+                        SubTagToken marker = new SubTagToken(markerIndex, hit.Keyword, hit.Ctype, "mif", hit.MText.Name, this.Keywords.Count + 1);
                         marker.Xid = (result.Count + 1).ToString();
-                        TELTATRO.TextUtilitiesKit.TokenizedString ts = new TELTATRO.TextUtilitiesKit.TokenizedString(hit.Keyword);
-                        result.Add(new System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>(hit.Ctype, ts));
+                        TokenizedString ts = new TokenizedString(hit.Keyword);
+                        result.Add(new KeyValuePair<string, ITokenizedString>(hit.Ctype, ts));
                         this.Keywords[hit.Keyword] = marker;
                     }
                 }
             }
             this.TranslatabilityStartpoint = result.Count;
             {
-                System.Collections.Generic.IEnumerable<TELTATRO.MifKit.MifNode> translatables = this.CollectTranslatables(mif.RootNode);
+                IEnumerable<MifNode> translatables = this.CollectTranslatables(mif.RootNode);
                 string type = string.Empty;
-                System.Collections.Generic.Dictionary<MifNode, MifNode> trash = new System.Collections.Generic.Dictionary<MifNode, MifNode>();
+                Dictionary<MifNode, MifNode> trash = new Dictionary<MifNode, MifNode>();
                 foreach (MifNode el in translatables)
                 {
-                    TELTATRO.AppKit.ITokenizedString tok = TELTATRO.TextUtilitiesKit.TokenizedString.Empty;
+                    ITokenizedString tok = TokenizedString.Empty;
                     int id = (result.Count + 1);
                     if (el.Name.StartsWith("Para"))
                     {
-                        foreach (System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString> r in ExtractPara(el, result, trash))
+                        foreach (KeyValuePair<string, ITokenizedString> r in ExtractPara(el, result, trash))
                         {
                             if (!r.Value.IsEmpty)
                             {
@@ -361,11 +369,11 @@ namespace TELTATRO.XliffKit
                             continue;
                         }
                     }
-                    result.Add(new System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>(type, tok));
+                    result.Add(new KeyValuePair<string, ITokenizedString>(type, tok));
                 }
                 // This is here, and not in the foreach(el in translatables), because of a bug
                 // where each paraline would be detached after the first pass. Don't move unless you want heisenbugs.
-                foreach (System.Collections.Generic.KeyValuePair<TELTATRO.MifKit.MifNode, TELTATRO.MifKit.MifNode> pair in trash)
+                foreach (KeyValuePair<MifNode, MifNode> pair in trash)
                 {
                     pair.Key.DetachChildrenAfter(pair.Value);
                 }
@@ -374,37 +382,37 @@ namespace TELTATRO.XliffKit
                 return result;
             }
         }
-        private System.Text.RegularExpressions.Regex ComputeFormatterRegex(TELTATRO.MifKit.MifDocument mif)
+        private Regex ComputeFormatterRegex(MifDocument mif)
         {
-            System.Text.StringBuilder gpsSb = new System.Text.StringBuilder(@"<(?<tagContent>(?<tagName>\$|/|[A-Za-z][+=]");
+            StringBuilder pattern = new StringBuilder(@"<(?<tagContent>(?<tagName>\$|/|[A-Za-z][+=]");
             MifNode fontCatalog = mif.AquireFontCatalog();
-            System.Collections.Generic.IList<MifNode> FTags = fontCatalog.CollectDescendantsByTagName("FTag");
-            foreach (MifNode fTag in FTags)
+            IList<MifNode> fTags = fontCatalog.CollectDescendantsByTagName("FTag");
+            foreach (MifNode fTag in fTags)
             {
-                gpsSb.AppendFormat("|{0}", System.Text.RegularExpressions.Regex.Escape(fTag.ValueInUnicode));
+                pattern.AppendFormat("|{0}", Regex.Escape(fTag.ValueInUnicode));
             }
-            gpsSb.Append(@"|Default|[hH]ypertext|HeaderBold|XREF|URL|[sS]u(per|b)script|"
+            pattern.Append(@"|Default|[hH]ypertext|HeaderBold|XREF|URL|[sS]u(per|b)script|"
                 + @"[dD]ingbat|z\w+|[sS]ymbol|[jJ]ump x-ref|[uU]nderline|[sS]mall [cC]aps|[bB]old|DC-Red)[^>]*)>");
-            return new System.Text.RegularExpressions.Regex(gpsSb.ToString());
+            return new Regex(pattern.ToString());
         }
 
-        private TELTATRO.AppKit.ITokenizedString TokenizeDef(int id, TELTATRO.MifKit.MifNode node, out string type)
+        private ITokenizedString TokenizeDef(int id, MifNode node, out string type)
         {
-            System.Text.StringBuilder inner = new System.Text.StringBuilder();
-            System.Collections.Generic.List<TELTATRO.AppKit.ITagToken> tags = new System.Collections.Generic.List<TELTATRO.AppKit.ITagToken>();
-            System.Text.RegularExpressions.Regex separator = new System.Text.RegularExpressions.Regex(string.Format(@"(?<whitespace>(?<=\>)\s+(?=\<))|{0}", this.FormatterRegex.ToString()));
+            StringBuilder inner = new StringBuilder();
+            List<ITagToken> tags = new List<ITagToken>();
+            Regex separator = new Regex(string.Format(@"(?<whitespace>(?<=\>)\s+(?=\<))|{0}", this.FormatterRegex.ToString()));
             string srcStr = separator.Replace(node.ValueInUnicode, m =>
             {
                 string whitespace = m.Groups["whitespace"].Value;
 
                 if (!string.IsNullOrEmpty(whitespace))
                 {
-                    TELTATRO.TextUtilitiesKit.TagToken plainWs = new TELTATRO.TextUtilitiesKit.TagToken(
+                    TagToken plainWs = new TagToken(
                         m.Index,
                         "\u00a0",
                         string.Format("x-mif-{0}-whitespace", node.Name.ToLower()),
                         "Whitespace",
-                        TELTATRO.AppKit.TagType.Isolated,
+                        TagType.Isolated,
                         tags.Count + 1);
 
                     tags.Add(plainWs);
@@ -423,50 +431,50 @@ namespace TELTATRO.XliffKit
                 }
                 csstype = string.Format("x-mif-{0}", markType.ToLower());
 
-                TELTATRO.TextUtilitiesKit.TagToken x = new TELTATRO.TextUtilitiesKit.TagToken(
+                TagToken x = new TagToken(
                     m.Index,
                     m.Value,
                     csstype,
                     markType,
-                    TELTATRO.AppKit.TagType.Start,
+                    TagType.Start,
                     tags.Count + 1);
 
                 tags.Add(x);
                 return x.Marker;
             });
 
-            inner.Append(TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(srcStr, TELTATRO.MifKit.MifCharSet.ASCII));
+            inner.Append(MifCharCodeConverter.ToUnicodeString(srcStr, MifCharSet.ASCII));
 
-            string eyedee = node.Name;
-            string xmlText = TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(inner.ToString());
-            TELTATRO.TextUtilitiesKit.MifTokenizedString result = new TELTATRO.TextUtilitiesKit.MifTokenizedString(eyedee, xmlText, tags);
+            string nodeName = node.Name;
+            string xmlText = XmlNodeCreator.ToXmlText(inner.ToString());
+            MifTokenizedString result = new MifTokenizedString(nodeName, xmlText, tags);
             type = result.XliffType;
 
             if (result.IsEmpty || this.IsIgnorable(result))
             {
-                return TELTATRO.TextUtilitiesKit.TokenizedString.Empty;
+                return TokenizedString.Empty;
             }
             node.InnerMif = TranslationUnit.StringFromID(id);
 
             return result;
         }
-        private bool IsIgnorable(TELTATRO.AppKit.ITokenizedString ts)
+        private bool IsIgnorable(ITokenizedString ts)
         {
             return IsIgnorableString(ts.ComparisonString);
         }
         private bool IsIgnorableString(string s)
         {
-            System.Text.RegularExpressions.Regex rxWords = new System.Text.RegularExpressions.Regex(@"\w");
-            string cleanString = TELTATRO.TextUtilitiesKit.TagHelpers.StripTokenMarkers(s);
+            Regex rxWords = new Regex(@"\w");
+            string cleanString = TagHelpers.StripTokenMarkers(s);
             return !rxWords.IsMatch(cleanString);
         }
-        protected bool IsTranslatable(TELTATRO.MifKit.MifNode node)
+        protected bool IsTranslatable(MifNode node)
         {
             if (string.IsNullOrEmpty(node.ValueInUnicode))
             {
                 return false;
             }
-            System.Text.RegularExpressions.Regex rxWords;
+            Regex rxWords;
             string stringWithoutEscapeChars;
             switch (node.Name)
             {
@@ -476,8 +484,8 @@ namespace TELTATRO.XliffKit
                 case "PgfNumString":
                     break;
                 case "PgfNumFormat":
-                    rxWords = new System.Text.RegularExpressions.Regex(@"(?<![<])\w(?![>:])"); // if there's a word char, with no preceeding as well as immediately preceeding '<', and no following chars of '>' or ':'
-                    stringWithoutEscapeChars = System.Text.RegularExpressions.Regex.Unescape(node.ValueInUnicode);
+                    rxWords = new Regex(@"(?<![<])\w(?![>:])"); // if there's a word char, with no preceeding as well as immediately preceeding '<', and no following chars of '>' or ':'
+                    stringWithoutEscapeChars = Regex.Unescape(node.ValueInUnicode);
                     return rxWords.IsMatch(stringWithoutEscapeChars);
                 default:
                     return false;
@@ -504,28 +512,28 @@ namespace TELTATRO.XliffKit
             }
             int beginIndex = mifString.ComputeChildIndex();
             MifNode lastPreviousChild = beginIndex == 0 ? null : paraline.ChildNodes[beginIndex - 1];
-            System.Collections.Generic.IEnumerable<MifNode> children = paraline.DetachChildrenAfter(lastPreviousChild);
+            IEnumerable<MifNode> children = paraline.DetachChildrenAfter(lastPreviousChild);
             MifNode fontStart = paraline.AppendFont("");
             fontStart.AddChild("FFamily", fontname);
             foreach (MifNode child in children)
             {
                 paraline.AddChild(child);
             }
-            fontStart = paraline.AppendFont("");
-            MifNode fontEnd = paraline.AppendFont("");
+            paraline.AppendFont("");
+            paraline.AppendFont("");
         }
-        private TELTATRO.AppKit.ITokenizedString CutOffAggregator(int id, MifNode aggregator, System.Collections.Generic.IDictionary<MifNode, MifNode> trash, out string type)
+        private ITokenizedString CutOffAggregator(int id, MifNode aggregator, IDictionary<MifNode, MifNode> trash, out string type)
         {
-            TELTATRO.AppKit.ITokenizedString tok = this.TokenizeMif(id, aggregator, out type);
+            ITokenizedString tok = this.TokenizeMif(id, aggregator, out type);
             if (tok.IsEmpty)
             {
-                return TELTATRO.TextUtilitiesKit.TokenizedString.Empty;
+                return TokenizedString.Empty;
             }
             trash[aggregator.Parent] = aggregator;
             return tok;
         }
 
-        private System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> ExtractPara(MifNode para, System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>> holder, System.Collections.Generic.IDictionary<MifNode, MifNode> trash)
+        private IEnumerable<KeyValuePair<string, ITokenizedString>> ExtractPara(MifNode para, ICollection<KeyValuePair<string, ITokenizedString>> holder, IDictionary<MifNode, MifNode> trash)
         {
             MifNode aggregator = null;
             foreach (MifNode child in para.ChildNodes)
@@ -537,8 +545,8 @@ namespace TELTATRO.XliffKit
                         if (this.HasHardReturn(child))
                         {
                             string type;
-                            TELTATRO.AppKit.ITokenizedString hardCase = this.TokenizeMif(holder.Count + 1, child, out type);
-                            yield return new System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>(type, hardCase);
+                            ITokenizedString hardCase = this.TokenizeMif(holder.Count + 1, child, out type);
+                            yield return new KeyValuePair<string, ITokenizedString>(type, hardCase);
                             continue;
                         }
                         else
@@ -549,15 +557,15 @@ namespace TELTATRO.XliffKit
                     }
                     else
                     {
-                        foreach (MifNode newGuy in child.ChildNodes)
+                        foreach (MifNode grandchild in child.ChildNodes)
                         {
-                            aggregator.AddChild(newGuy);
+                            aggregator.AddChild(grandchild);
                         }
                         if (this.HasHardReturn(child))
                         {
                             string type;
-                            TELTATRO.AppKit.ITokenizedString miftok = this.CutOffAggregator(holder.Count + 1, aggregator, trash, out type);
-                            yield return new System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>(type, miftok);
+                            ITokenizedString miftok = this.CutOffAggregator(holder.Count + 1, aggregator, trash, out type);
+                            yield return new KeyValuePair<string, ITokenizedString>(type, miftok);
                             aggregator = null;
                         }
                     }
@@ -566,8 +574,8 @@ namespace TELTATRO.XliffKit
             if (aggregator != null)
             {
                 string type2;
-                TELTATRO.AppKit.ITokenizedString tok = this.CutOffAggregator(holder.Count + 1, aggregator, trash, out type2);
-                yield return new System.Collections.Generic.KeyValuePair<string, TELTATRO.AppKit.ITokenizedString>(type2, tok);
+                ITokenizedString tok = this.CutOffAggregator(holder.Count + 1, aggregator, trash, out type2);
+                yield return new KeyValuePair<string, ITokenizedString>(type2, tok);
             }
         }
 
@@ -580,9 +588,9 @@ namespace TELTATRO.XliffKit
             }
             return lastChild.EqualNoCase("Char") && lastChild.ValueInUnicode == "HardReturn";
         }
-        private System.Collections.Generic.IEnumerable<MifNode> GetNodesToRestore(MifNode root, System.Text.RegularExpressions.Regex idfinder)
+        private IEnumerable<MifNode> GetNodesToRestore(MifNode root, Regex idfinder)
         {
-            System.Collections.Generic.List<MifNode> result = new System.Collections.Generic.List<MifNode>();
+            List<MifNode> result = new List<MifNode>();
             if (root.ValueInUnicode != null && idfinder.IsMatch(root.ValueInUnicode))
             {
                 result.Add(root);
@@ -596,26 +604,26 @@ namespace TELTATRO.XliffKit
             }
             return result;
         }
-        private System.Collections.Generic.IEnumerable<MifNode> DetermineNodesToScan(MifNode miffy)
+        private IEnumerable<MifNode> DetermineNodesToScan(MifNode parent)
         {
-            System.Collections.Generic.List<MifNode> scanNodes = new System.Collections.Generic.List<MifNode>();
-            if (miffy.ChildNodes.Count == 0)
+            List<MifNode> scanNodes = new List<MifNode>();
+            if (parent.ChildNodes.Count == 0)
             {
-                scanNodes.Add(miffy);
+                scanNodes.Add(parent);
             }
             else
             {
-                System.Collections.Generic.List<MifNode> allStrings = miffy.CollectStrings();
-                System.Collections.Generic.List<MifNode> strings = (from str in allStrings
-                                                                    let olderBrother = str.GetPreviousSibling()
-                                                                    where olderBrother == null || !olderBrother.EqualNoCase("String")
+                List<MifNode> allStrings = parent.CollectStrings();
+                List<MifNode> strings = (from str in allStrings
+                                                                    let previous = str.GetPreviousSibling()
+                                                                    where previous == null || !previous.EqualNoCase("String")
                                                                     select str).ToList<MifNode>();
                 if (strings.Count > 0)
                 {
-                    this.ConsolidateStrings(miffy, strings);
+                    this.ConsolidateStrings(parent, strings);
                     if (strings.Count > 1)
                     {
-                        scanNodes.AddRange(miffy.ChildNodes);
+                        scanNodes.AddRange(parent.ChildNodes);
                     }
                     else
                     {
@@ -625,27 +633,27 @@ namespace TELTATRO.XliffKit
             }
             return scanNodes;
         }
-        private void ConsolidateStrings(MifNode miffy, System.Collections.Generic.IList<MifNode> firstStrings)
+        private void ConsolidateStrings(MifNode parent, IList<MifNode> firstStrings)
         {
-            MifNode futurebuddy;
+            MifNode nextSibling;
             foreach (MifNode str in firstStrings)
             {
-                futurebuddy = str.GetNextSibling();
-                while (futurebuddy != null && futurebuddy.EqualNoCase("String"))
+                nextSibling = str.GetNextSibling();
+                while (nextSibling != null && nextSibling.EqualNoCase("String"))
                 {
-                    str.ValueInUnicode += futurebuddy.ValueInUnicode;
-                    miffy.RemoveChild(futurebuddy);
-                    futurebuddy = str.GetNextSibling();
+                    str.ValueInUnicode += nextSibling.ValueInUnicode;
+                    parent.RemoveChild(nextSibling);
+                    nextSibling = str.GetNextSibling();
                 }
             }
         }
-        private TELTATRO.AppKit.ITokenizedString TokenizeMif(int id, MifNode node, out string type)
+        private ITokenizedString TokenizeMif(int id, MifNode node, out string type)
         {
-            System.Text.RegularExpressions.MatchEvaluator subflowHandler = null;
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            bool sawars = false;
-            System.Collections.Generic.List<TELTATRO.AppKit.ITagToken> tags = new System.Collections.Generic.List<TELTATRO.AppKit.ITagToken>();
-            System.Collections.Generic.List<MifNode> scanNodes = this.DetermineNodesToScan(node).ToList();
+            MatchEvaluator subflowHandler = null;
+            StringBuilder sb = new StringBuilder();
+            bool sawText = false;
+            List<ITagToken> tags = new List<ITagToken>();
+            List<MifNode> scanNodes = this.DetermineNodesToScan(node).ToList();
             if (scanNodes.Count == 1)
             {
                 node = scanNodes[0];
@@ -655,13 +663,13 @@ namespace TELTATRO.XliffKit
                 MifNode cur = scanNodes[i];
                 if (i > 0 && i < scanNodes.Count - 1)
                 { // if it ain't first or last
-                    if (sb.Length > 0 && TELTATRO.TextUtilitiesKit.TagHelpers.TokenRegex.IsMatch(sb[sb.Length - 1].ToString())// AND the previous character was window dressing
+                    if (sb.Length > 0 && TagHelpers.TokenRegex.IsMatch(sb[sb.Length - 1].ToString())// AND the previous character was window dressing
                         && cur.EqualNoCase("String") // AND the current node is a joe mif string
                         && string.IsNullOrEmpty(cur.ValueInUnicode.Trim()))// AND it CONSISTS solely of whitespace
                     {
                         MifNode previous = scanNodes[i - 1];
                         MifNode next = scanNodes[i + 1];
-                        TELTATRO.AppKit.ITagToken marker = this.GenerateInedibleWhitespace(sb.Length, tags.Count + 1, previous, cur, next);
+                        ITagToken marker = this.GenerateInedibleWhitespace(sb.Length, tags.Count + 1, previous, cur, next);
                         if (marker != null)
                         {
                             sb.Append(marker.Marker);
@@ -680,20 +688,20 @@ namespace TELTATRO.XliffKit
                     {
                         break;
                     }
-                    string lookup = TELTATRO.MifKit.MifCharCodeConverter.LookupMifChar(cur.Value);
+                    string lookup = MifCharCodeConverter.LookupMifChar(cur.Value);
                     if (lookup != null)
                     {
-                        string unicodeish = TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(lookup, TELTATRO.MifKit.MifCharSet.ASCII);
+                        string unicodeish = MifCharCodeConverter.ToUnicodeString(lookup, MifCharSet.ASCII);
                         if (string.IsNullOrEmpty(unicodeish.Trim()))
                         {
-                            if (!sawars)
+                            if (!sawText)
                             {
-                                TELTATRO.TextUtilitiesKit.TagToken x = new TELTATRO.TextUtilitiesKit.TagToken(
+                                TagToken x = new TagToken(
                                     sb.Length,
                                     cur.ToRealOuterMif(),
                                     "x-mif-char",
                                     cur.Name,
-                                    TELTATRO.AppKit.TagType.Isolated,
+                                    TagType.Isolated,
                                     tags.Count + 1);
 
                                 tags.Add(x);
@@ -703,14 +711,14 @@ namespace TELTATRO.XliffKit
                         }
                         else //it's real-world visible text
                         {
-                            sawars = true;
+                            sawText = true;
                         }
                         sb.Append(unicodeish);
                     }
                 }
                 else if (cur.Name.EndsWith("String") || cur.EqualNoCase("MText"))//typically a mif string, but a marker mtext can be recursive in rather surprising ways...i.e. naked xref markers
                 {
-                    System.Text.RegularExpressions.Regex rxTags = this.FormatterRegex;
+                    Regex rxTags = this.FormatterRegex;
                     string processedInnerMif = cur.ValueInUnicode;
                     if (subflowHandler == null)
                     {
@@ -728,12 +736,12 @@ namespace TELTATRO.XliffKit
                             }
                             csstype = string.Format("x-mif-{0}", markType.ToLower());
 
-                            TELTATRO.TextUtilitiesKit.TagToken x = new TELTATRO.TextUtilitiesKit.TagToken(
+                            TagToken x = new TagToken(
                                 sb.Length + m.Index,
                                 m.Value,
                                 csstype,
                                 markType,
-                                TELTATRO.AppKit.TagType.Start,
+                                TagType.Start,
                                 tags.Count + 1);
                             tags.Add(x);
                             return x.Marker;
@@ -743,11 +751,11 @@ namespace TELTATRO.XliffKit
                     string clean = rxTags.Replace(processedInnerMif, subflowHandler);
                     if (!this.IsIgnorableString(clean))
                     {
-                        sawars = true;
+                        sawText = true;
                     }
                     if (cur.EqualNoCase("PgfNumString"))
                     {
-                        sb.Append(TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(clean, TELTATRO.MifKit.MifCharSet.ASCII));
+                        sb.Append(MifCharCodeConverter.ToUnicodeString(clean, MifCharSet.ASCII));
                     }
                     else
                     {
@@ -756,77 +764,77 @@ namespace TELTATRO.XliffKit
                 }
                 else
                 {
-                    System.Collections.Generic.List<TELTATRO.AppKit.ISubTagToken> subflows;
+                    List<ISubTagToken> subflows;
                     string subStr = this.ParseSubflows(cur, out subflows);
-                    subStr = TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(subStr, TELTATRO.MifKit.MifCharSet.ASCII, true);
-                    TELTATRO.TextUtilitiesKit.TagToken x = new TELTATRO.TextUtilitiesKit.TagToken(
+                    subStr = MifCharCodeConverter.ToUnicodeString(subStr, MifCharSet.ASCII, true);
+                    TagToken x = new TagToken(
                         sb.Length,
                         subStr,
                         string.Format("x-mif-{0}", cur.Name.ToLower()),
                         cur.Name,
-                        TELTATRO.AppKit.TagType.Isolated,
+                        TagType.Isolated,
                         tags.Count + 1);
                     x.Subflows = subflows;
                     tags.Add(x);
                     sb.Append(x.Marker);
-                    sawars = false;
+                    sawText = false;
                 }
             }
-            string eyedee = node.Name;
-            string xmlText = TELTATRO.XmlKit.XmlNodeCreator.ToXmlText(sb.ToString());
-            TELTATRO.TextUtilitiesKit.MifTokenizedString result = new TELTATRO.TextUtilitiesKit.MifTokenizedString(eyedee, xmlText, tags);
+            string nodeName = node.Name;
+            string xmlText = XmlNodeCreator.ToXmlText(sb.ToString());
+            MifTokenizedString result = new MifTokenizedString(nodeName, xmlText, tags);
             type = result.XliffType;
 
             if (result.IsEmpty || this.IsIgnorable(result))
             {
-                return TELTATRO.TextUtilitiesKit.TokenizedString.Empty;
+                return TokenizedString.Empty;
             }
-            if (eyedee == "MText")
+            if (nodeName == "MText")
             {
                 return result;
             }
             node.InnerMif = TranslationUnit.StringFromID(id);
             return result;
         }
-        private TELTATRO.AppKit.ITagToken GenerateInedibleWhitespace(int loc, int id, MifNode previous, MifNode relevantNode, MifNode next)
+        private ITagToken GenerateInedibleWhitespace(int loc, int id, MifNode previous, MifNode relevantNode, MifNode next)
         {
-            return new TELTATRO.TextUtilitiesKit.TagToken(
+            return new TagToken(
                 loc,
                 relevantNode.ToRealOuterMif(),
                 "x-mif-whitespace", "Whitespace",
-                TELTATRO.AppKit.TagType.Isolated,
+                TagType.Isolated,
                 id);
         }
-        private TELTATRO.AppKit.ITokenizedString TokenizePgfNumFormat(int id, MifNode mn, out string type)
+        private ITokenizedString TokenizePgfNumFormat(int id, MifNode mn, out string type)
         {
-            System.Text.RegularExpressions.Regex rxTags = new System.Text.RegularExpressions.Regex(string.Format(@"(?<tab>\t)|(?<goofy>^[A-Z]:|\<[a-z\s](=[0-9]*)?\+?\>)|(?<whitespace>(?<=\>)\s+(?=\<))|{0}", this.FormatterRegex.ToString()));
-            System.Collections.Generic.List<TELTATRO.AppKit.ITagToken> tags = new System.Collections.Generic.List<TELTATRO.AppKit.ITagToken>();
-            string clean = rxTags.Replace(System.Text.RegularExpressions.Regex.Unescape(mn.ValueInUnicode), m =>
+            Regex rxTags = new Regex(string.Format(@"(?<tab>\t)|(?<goofy>^[A-Z]:|\<[a-z\s](=[0-9]*)?\+?\>)|(?<whitespace>(?<=\>)\s+(?=\<))|{0}", this.FormatterRegex.ToString()));
+            List<ITagToken> tags = new List<ITagToken>();
+            string clean = rxTags.Replace(Regex.Unescape(mn.ValueInUnicode), m =>
             {
                 string goofy = m.Groups["goofy"].Value;
                 if (!string.IsNullOrEmpty(goofy))
                 {
                     string markType = m.Index == 0 ? "Prefix" : "Counter";
                     string csstype = string.Format("x-mif-{0}-{1}", mn.Name.ToLower(), markType.ToLower());
-                    TELTATRO.TextUtilitiesKit.TagToken goofyGarb = new TELTATRO.TextUtilitiesKit.TagToken(
+                    TagToken counterTag = new TagToken(
                     m.Index,
                     m.Value,
                     csstype,
                     markType,
-                    TELTATRO.AppKit.TagType.Start,
+                    TagType.Start,
                     tags.Count + 1);
-                    tags.Add(goofyGarb);
-                    return goofyGarb.Marker;
+                    tags.Add(counterTag);
+                    return counterTag.Marker;
                 }
                 string whitespace = m.Groups["whitespace"].Value;
                 if (!string.IsNullOrEmpty(whitespace))
                 {
-                    TELTATRO.TextUtilitiesKit.TagToken plainWs = new TELTATRO.TextUtilitiesKit.TagToken(
+                    TagToken plainWs = new TagToken(
                         m.Index,
                         "\u00a0",
                         "x-mif-whitespace",
                         "Whitespace",
-                        TELTATRO.AppKit.TagType.Isolated,
+                        TagType.Isolated,
                         tags.Count + 1);
 
                     tags.Add(plainWs);
@@ -835,12 +843,12 @@ namespace TELTATRO.XliffKit
                 string tab = m.Groups["tab"].Value;
                 if (!string.IsNullOrEmpty(tab))
                 {
-                    TELTATRO.TextUtilitiesKit.TagToken plainWs = new TELTATRO.TextUtilitiesKit.TagToken(
+                    TagToken plainWs = new TagToken(
                         m.Index,
                         "\u00a0",
                         "x-mif-tab",
                         "Tab",
-                        TELTATRO.AppKit.TagType.Isolated,
+                        TagType.Isolated,
                         tags.Count + 1);
 
                     tags.Add(plainWs);
@@ -859,40 +867,40 @@ namespace TELTATRO.XliffKit
                 }
                 csstype2 = string.Format("x-mif-{0}", markType2.ToLower());
 
-                TELTATRO.TextUtilitiesKit.TagToken x = new TELTATRO.TextUtilitiesKit.TagToken(
+                TagToken x = new TagToken(
                     m.Index,
                     m.Value,
                     csstype2,
                     markType2,
-                    TELTATRO.AppKit.TagType.Start,
+                    TagType.Start,
                     tags.Count + 1);
 
                 tags.Add(x);
                 return x.Marker;
             });
-            TELTATRO.TextUtilitiesKit.MifTokenizedString result = new TELTATRO.TextUtilitiesKit.MifTokenizedString(mn.Name, TELTATRO.MifKit.MifCharCodeConverter.ToUnicodeString(clean, TELTATRO.MifKit.MifCharSet.ASCII), tags);
+            MifTokenizedString result = new MifTokenizedString(mn.Name, MifCharCodeConverter.ToUnicodeString(clean, MifCharSet.ASCII), tags);
             type = result.XliffType;
             if (result.IsEmpty)
             {
-                return TELTATRO.TextUtilitiesKit.TokenizedString.Empty;
+                return TokenizedString.Empty;
             }
             mn.InnerMif = TranslationUnit.StringFromID(id);
             return result;
         }
 
-        protected override System.Collections.Generic.IEnumerable<TELTATRO.AppKit.ITokenizedString> PerformSplit(string type, TELTATRO.AppKit.ITokenizedString input)
+        protected override IEnumerable<ITokenizedString> PerformSplit(string type, ITokenizedString input)
         {
             if (this.Keywords.ContainsKey(input.DisplayString))
             {
-                TELTATRO.CoreKit.StringList list = new TELTATRO.CoreKit.StringList(input.DisplayString, ';');
+                StringList list = new StringList(input.DisplayString, ';');
                 foreach (string content in list)
                 {
-                    yield return new TELTATRO.TextUtilitiesKit.TokenizedString(content);
+                    yield return new TokenizedString(content);
                 }
             }
             else
             {
-                foreach (TELTATRO.AppKit.ITokenizedString tok in base.PerformSplit(type, input))
+                foreach (ITokenizedString tok in base.PerformSplit(type, input))
                 {
                     yield return tok;
                 }
@@ -919,24 +927,24 @@ namespace TELTATRO.XliffKit
             {
                 case "x-mif-string":
                     value = tc.Content;
-                    TELTATRO.XmlKit.XmlNodeCreator xnc = TELTATRO.XmlKit.XmlNodeCreator.SafeCreate("bob");
+                    XmlNodeCreator xnc = XmlNodeCreator.SafeCreate("bob");
                     xnc.AppendInnerXml(value);
                     value = xnc.Node.InnerText;
 
-                    if (TELTATRO.CoreKit.GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial)
+                    if (GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial)
                     {
-                        value = TELTATRO.TextUtilitiesKit.TagHelpers.Scramble(value, 0, 4);
+                        value = TagHelpers.Scramble(value, 0, 4);
                     }
                     break;
                 default:
-                    value = tc.GetSpacedString(this.SubflowLookup, TELTATRO.CoreKit.GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial);
+                    value = tc.GetSpacedString(this.SubflowLookup, GlobalVariables.InTrial && !this.SourceRestorationMode && scrambleIfTrial);
                     break;
             }
             return value;
         }
         protected override string GetSubflowContent(TranslatableContent translatableContent)
         {
-            TELTATRO.CoreKit.StringList content = new TELTATRO.CoreKit.StringList(';');
+            StringList content = new StringList(';');
             content.AddRange(translatableContent.Select(seg => seg.DisplayString));
             return content.ToString();
         }

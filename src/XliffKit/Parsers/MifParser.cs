@@ -173,8 +173,7 @@ namespace TELTATRO.XliffKit
 			IList<MifNode> atbls = mnode.CollectDescendantsByTagName("ATbl");
 			foreach (MifNode atbl in atbls)
 			{
-				int atblValue = Value.GetIntValue(atbl.ValueInUnicode,0);
-				yield return atblValue;
+				yield return Value.GetIntValue(atbl.ValueInUnicode,0);
 			}			
 		}
 		
@@ -581,25 +580,25 @@ namespace TELTATRO.XliffKit
 			return nodes;
 		}
 
-		private IEnumerable<MifNode> DetermineNodesToScan(MifNode miffy)
+		private IEnumerable<MifNode> DetermineNodesToScan(MifNode parent)
 		{
 			List<MifNode> toScan = new List<MifNode>();
-			if (miffy.ChildNodes.Count == 0)
+			if (parent.ChildNodes.Count == 0)
 			{
-				toScan.Add(miffy);
+				toScan.Add(parent);
 			}
 			else
 			{
-				List<MifNode> strings = miffy.CollectStrings();
-				List<MifNode> firstStrings = strings.Select(str => new { str, olderBrother = str.GetPreviousSibling() }).Where(f => f.olderBrother == null || !f.olderBrother.EqualNoCase("String")).Select(f => f.str).ToList();
+				List<MifNode> strings = parent.CollectStrings();
+				List<MifNode> firstStrings = strings.Select(str => new { str, previous = str.GetPreviousSibling() }).Where(f => f.previous == null || !f.previous.EqualNoCase("String")).Select(f => f.str).ToList();
 				
 				if (firstStrings.Count > 0)
 				{
-					ConsolidateStrings(miffy, firstStrings);
+					ConsolidateStrings(parent, firstStrings);
 
 					if (firstStrings.Count > 1)
 					{
-						toScan.AddRange(miffy.ChildNodes);
+						toScan.AddRange(parent.ChildNodes);
 					}
 					else
 					{
@@ -611,7 +610,7 @@ namespace TELTATRO.XliffKit
 			return toScan;
 		}
 		
-		private void ConsolidateStrings(MifNode miffy, IList<MifNode> firstStrings)
+		private void ConsolidateStrings(MifNode parent, IList<MifNode> firstStrings)
 		{
 			foreach(MifNode str in firstStrings)
 			{
@@ -619,7 +618,7 @@ namespace TELTATRO.XliffKit
 				while(next != null && next.EqualNoCase("String"))
 				{
 					str.ValueInUnicode += next.ValueInUnicode;
-					miffy.RemoveChild(next);
+					parent.RemoveChild(next);
 					next = str.GetNextSibling();
 				}
 			}
